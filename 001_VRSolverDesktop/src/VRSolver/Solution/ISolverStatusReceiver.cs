@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+namespace VRSolver
+{
+    [ComVisible(true)]
+    public interface ISolverStatusReceiver
+    {
+        void MessageFromSolver(string message, Solution bestSolution, Solution currentSolution);
+    }
+}

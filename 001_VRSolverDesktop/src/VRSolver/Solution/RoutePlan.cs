@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+namespace VRSolver
+{
+    [ComVisible(true)]
+    public enum RouteItemType
+    {
+        Start,
+        Job,
+        End
+    }
+}
