@@ -214,10 +214,10 @@ public class Solver
   {
     for (int jobIndex = 0; jobIndex < solution.Problem.Jobs.Length; ++jobIndex)
     {
-      if (solution.a(jobIndex))
+      if (solution.IsJobAssigned(jobIndex))
       {
         Job job = solution.Problem.Jobs[jobIndex];
-        foreach (RouteNode node in FindJobNodes(solution.A(job), job))
+        foreach (RouteNode node in FindJobNodes(solution._GetRouteByJob(job), job))
         {
           if (node == null)
             ConsoleLog.WriteWarning("Warning : vertices[x]==null @ CheckAssignments");
@@ -228,29 +228,29 @@ public class Solver
 
   private static (bool, double) CheckRoute(RouteBuilder route)
   {
-    Problem problem = route.ParentSolution().Problem;
+    Problem problem = route.ParentSolution.Problem;
     double distance = 0.0;
-    RouteNode node = route.HeadNode().Previous();
-    double[] load = new double[route.HeadNode().Load().Values.Length];
+    RouteNode node = route.HeadNode.Previous;
+    double[] load = new double[route.HeadNode.Load.Values.Length];
     for (int index = 0; index < load.Length; ++index)
-      load[index] = route.HeadNode().Load().Values[index];
-    long time = problem.LeaveStartLocationAsLateAsPossible ? route.VehicleResource().EarliestStartTicks : node.Next().FinishTicks();
+      load[index] = route.HeadNode.Load.Values[index];
+    long time = problem.LeaveStartLocationAsLateAsPossible ? route.VehicleResource.EarliestStartTicks : node.Next.FinishTicks;
     do
     {
-      RouteNode from = node.Next();
-      TravelTime travel = problem.GetTimeDistance(route.VehicleResource(), RouteBuilder.FindBackwardLocation(from), node.Location());
+      RouteNode from = node.Next;
+      TravelTime travel = problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
       distance += travel.Distance;
       long arrival = time + travel.Time;
-      if (!node.JobPart().IsArrivalFeasible(arrival))
+      if (!node.JobPart.IsArrivalFeasible(arrival))
         return (false, distance);
-      LoadVector.AddInto(load, node.JobPart().Loads.Values);
-      if (!route.VehicleResource().IsLoadFeasible(load))
+      LoadVector.AddInto(load, node.JobPart.Loads.Values);
+      if (!route.VehicleResource.IsLoadFeasible(load))
         return (false, distance);
-      time = Math.Max(arrival, node.JobPart().WindowStartTicks) + node.JobPart().GetJobTime(route.VehicleResource());
-      node = node.Previous();
+      time = Math.Max(arrival, node.JobPart.WindowStartTicks) + node.JobPart.GetJobTime(route.VehicleResource);
+      node = node.Previous;
     }
     while (node != null);
-    if (DoubleComparer.IsNotEqual(distance, route.TotalDistance()))
+    if (DoubleComparer.IsNotEqual(distance, route.TotalDistance))
       return (false, distance);
     return (true, distance);
   }
@@ -258,22 +258,22 @@ public class Solver
   private static void CheckRouteDistance(RouteBuilder route)
   {
     double distance = 0.0;
-    RouteNode node = route.HeadNode().Previous();
-    Problem problem = route.ParentSolution().Problem;
-    for (; node != null; node = node.Previous())
+    RouteNode node = route.HeadNode.Previous;
+    Problem problem = route.ParentSolution.Problem;
+    for (; node != null; node = node.Previous)
     {
-      RouteNode from = node.Next();
-      TravelTime travel = problem.GetTimeDistance(route.VehicleResource(), RouteBuilder.FindBackwardLocation(from), node.Location());
+      RouteNode from = node.Next;
+      TravelTime travel = problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
       distance += travel.Distance;
     }
-    if (DoubleComparer.IsNotEqual(route.TotalDistance(), distance))
-      ConsoleLog.WriteWarning("Tour distance incorrect(" + route.TotalDistance().ToString() + ", " + distance.ToString() + ")");
+    if (DoubleComparer.IsNotEqual(route.TotalDistance, distance))
+      ConsoleLog.WriteWarning("Tour distance incorrect(" + route.TotalDistance.ToString() + ", " + distance.ToString() + ")");
   }
 
   private static bool CheckDistances(Solution solution)
   {
     double total = 0.0;
-    foreach (RouteBuilder route in solution.A())
+    foreach (RouteBuilder route in solution._routes)
     {
       (bool feasible, double distance) = CheckRoute(route);
       if (!feasible)
@@ -287,24 +287,24 @@ public class Solver
 
   private static void CheckTimeConstraints(Solution solution)
   {
-    foreach (RouteBuilder route in solution.A())
+    foreach (RouteBuilder route in solution._routes)
     {
-      long originalEndTime = route.AnchorNode().ArrivalTicks();
-      long arrivalTime = !solution.Problem.LeaveStartLocationAsLateAsPossible ? route.HeadNode().ArrivalTicks() : route.ComputeLatestStart();
-      RouteNode node = route.HeadNode().Previous();
+      long originalEndTime = route.AnchorNode.ArrivalTicks;
+      long arrivalTime = !solution.Problem.LeaveStartLocationAsLateAsPossible ? route.HeadNode.ArrivalTicks : route.ComputeLatestStart();
+      RouteNode node = route.HeadNode.Previous;
       do
       {
-        RouteNode from = node.Next();
-        TravelTime travel = route.ParentSolution().Problem.GetTimeDistance(route.VehicleResource(), RouteBuilder.FindBackwardLocation(from), node.Location());
-        arrivalTime = from.JobPart().GetJobTime(route.VehicleResource()) + Math.Max(arrivalTime, from.JobPart().WindowStartTicks) + travel.Time;
-        node = node.Previous();
+        RouteNode from = node.Next;
+        TravelTime travel = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
+        arrivalTime = from.JobPart.GetJobTime(route.VehicleResource) + Math.Max(arrivalTime, from.JobPart.WindowStartTicks) + travel.Time;
+        node = node.Previous;
       }
       while (node != null);
-      if (route.VehicleResource().MaxDrivingTime.Ticks >= 0L && route.DrivingTicks() > route.VehicleResource().MaxDrivingTime.Ticks)
+      if (route.VehicleResource.MaxDrivingTime.Ticks >= 0L && route.DrivingTicks > route.VehicleResource.MaxDrivingTime.Ticks)
         ConsoleLog.WriteWarning("Warning: CheckTimeConstraints violation (tour.DrivingTime > tour.Resource.MaxDrivingTime.Ticks)");
       if (originalEndTime != arrivalTime)
         ConsoleLog.WriteWarning("Warning: CheckTimeConstraints violation (originalEndtime != arrivalTime) " + (originalEndTime - arrivalTime).ToString());
-      if (route.VehicleResource().MaxWorkTime.Ticks >= 0L && route.WorkTimeTicks() > route.VehicleResource().MaxWorkTime.Ticks)
+      if (route.VehicleResource.MaxWorkTime.Ticks >= 0L && route.WorkTimeTicks > route.VehicleResource.MaxWorkTime.Ticks)
         ConsoleLog.WriteWarning("Warning: CheckTimeConstraints violation (tour.WorkTime > tour.Resource.MaxWorkTime.Ticks)");
     }
   }
@@ -313,11 +313,11 @@ public class Solver
   {
     for (int jobIndex = 0; jobIndex < solution.Problem.Jobs.Length; ++jobIndex)
     {
-      if (solution.a(jobIndex))
+      if (solution.IsJobAssigned(jobIndex))
       {
         Job job = solution.Problem.Jobs[jobIndex];
-        RouteBuilder route = solution.A(job);
-        solution.Problem.SetFixAssign(job, route.VehicleResource());
+        RouteBuilder route = solution._GetRouteByJob(job);
+        solution.Problem.SetFixAssign(job, route.VehicleResource);
       }
     }
   }
@@ -354,8 +354,8 @@ public class Solver
   {
     if (this.SolverStatusReceiver == null && this.SolverStatusUpdated == null)
       return;
-    if (DoubleComparer.IsLess(current.c(), this.BestSolution.c()))
-      this.BestSolution.A(current);
+    if (DoubleComparer.IsLess(current.TotalObjectiveFunctionValue, this.BestSolution.TotalObjectiveFunctionValue))
+      this.BestSolution._copyStructure(current);
     if (DateTime.UtcNow.Subtract(this.LastStatusUpdate).TotalMilliseconds < 100.0)
       return;
     this.LastStatusUpdate = DateTime.UtcNow;
@@ -390,7 +390,7 @@ public class Solver
     nodes[0] = node;
     for (int index = 1; index < nodes.Length; ++index)
     {
-      RouteNode found = route.FindNodeFrom(node.Previous(), job.Parts[index]);
+      RouteNode found = route.FindNodeFrom(node.Previous, job.Parts[index]);
       nodes[index] = found;
       node = found;
     }
@@ -409,16 +409,16 @@ public class Solver
   {
     JobPart[] parts = new JobPart[nodes.Length - 1];
     for (int index = 0; index < parts.Length; ++index)
-      parts[index] = nodes[index + 1].Next().JobPart();
+      parts[index] = nodes[index + 1].Next.JobPart;
     return parts;
   }
 
   private List<RouteBuilder> GetUsedRoutes(Solution solution)
   {
-    List<RouteBuilder> routes = new List<RouteBuilder>(solution.A().Length);
-    for (int index = 0; index < solution.A().Length; ++index)
+    List<RouteBuilder> routes = new List<RouteBuilder>(solution._routes.Length);
+    for (int index = 0; index < solution._routes.Length; ++index)
     {
-      RouteBuilder route = solution.A()[index];
+      RouteBuilder route = solution._routes[index];
       if (!route.HasOnlyBreaks())
         routes.Add(route);
     }
@@ -427,7 +427,7 @@ public class Solver
 
   private string DescribeSolution(Solution solution)
   {
-    return "\n       " + solution.ResourcesUsedCount.ToString() + " routes\n       " + solution.b().ToString() + " job" + (solution.b() != 1 ? "s" : "") + " not assigned\n       " + solution.TotalDistance.ToString("0.00", CultureInfo.InvariantCulture) + " distance\n       " + FormatMinutes((int) solution.TotalWorkTime.TotalMinutes) + " work time (" + solution.TotalWorkTime.TotalMinutes.ToString("0.00", CultureInfo.InvariantCulture) + ")\n       " + solution.c().ToString("#,##0.00", CultureInfo.InvariantCulture) + " objective function";
+    return "\n       " + solution.ResourcesUsedCount.ToString() + " routes\n       " + solution.JobsNotAssignedCount.ToString() + " job" + (solution.JobsNotAssignedCount != 1 ? "s" : "") + " not assigned\n       " + solution.TotalDistance.ToString("0.00", CultureInfo.InvariantCulture) + " distance\n       " + FormatMinutes((int) solution.TotalWorkTime.TotalMinutes) + " work time (" + solution.TotalWorkTime.TotalMinutes.ToString("0.00", CultureInfo.InvariantCulture) + ")\n       " + solution.TotalObjectiveFunctionValue.ToString("#,##0.00", CultureInfo.InvariantCulture) + " objective function";
   }
 
   private string BuildSummary()
@@ -458,7 +458,7 @@ public class Solver
     summary.AppendLine(rate.ToString("#,#", CultureInfo.InvariantCulture));
     summary.AppendLine();
     summary.Append("Objective function value : ");
-    summary.AppendLine(this.BestSolution.c().ToString("G", CultureInfo.InvariantCulture));
+    summary.AppendLine(this.BestSolution.TotalObjectiveFunctionValue.ToString("G", CultureInfo.InvariantCulture));
     return summary.ToString();
   }
 
@@ -468,7 +468,7 @@ public class Solver
     {
       if (resource.FixedAssignments.Count != 0)
       {
-        RouteBuilder route = solution.A(resource);
+        RouteBuilder route = solution._GetRouteByRes(resource);
         if (route == null)
         {
           ConsoleLog.WriteWarning("Warning: Missing resource at IFA");
@@ -480,9 +480,9 @@ public class Solver
             Shuffle(this.Rng, jobs);
           foreach (Job job in jobs)
           {
-            if (solution.a(job.Index))
+            if (solution.IsJobAssigned(job.Index))
             {
-              if (solution.A(job).VehicleResource() != resource)
+              if (solution._GetRouteByJob(job).VehicleResource != resource)
                 ConsoleLog.WriteWarning("Warning: Job already assigned to another resource at IFA");
             }
             else if (!this.Matrix.IsAssignable(route, job))
@@ -492,9 +492,9 @@ public class Solver
             else
             {
               InsertionCandidate candidate = route.BuildRouteCandidate(job);
-              this.SolutionsGenerated += candidate.StartTicks();
-              if (candidate.IsFeasible())
-                route.AssignJobParts(job, candidate.Sequence(), candidate.Cost());
+              this.SolutionsGenerated += candidate.StartTicks;
+              if (candidate.IsFeasible)
+                route.AssignJobParts(job, candidate.Sequence, candidate.Cost);
               else
                 ConsoleLog.WriteWarning("Warning: Unable to find feasible position for a Fixed Assignment.");
             }
@@ -508,7 +508,7 @@ public class Solver
   {
     Problem problem = solution.Problem;
     this.NearestJobs = new Job[problem.Jobs.Length][];
-    Resource resource = solution.A()[0].VehicleResource();
+    Resource resource = solution._routes[0].VehicleResource;
     for (int jobIndex = 0; jobIndex < this.NearestJobs.Length; ++jobIndex)
     {
       Job anchorJob = problem.Jobs[jobIndex];
@@ -537,9 +537,9 @@ public class Solver
     if (!force && this.SolutionsGenerated - this.LastRefreshAt < this.RefreshInterval)
       return;
     this.LastRefreshAt = this.SolutionsGenerated;
-    double before = solution.c();
-    solution.D();
-    double after = solution.c();
+    double before = solution.TotalObjectiveFunctionValue;
+    solution.SetObjectiveFunction();
+    double after = solution.TotalObjectiveFunctionValue;
     if (force)
       return;
     if (DoubleComparer.IsNotEqual(after, before))
@@ -582,9 +582,9 @@ public class Solver
     this.InsertUnassigned(solution, true);
     Solution current = solution.Clone();
     this.Improve(solution);
-    if (DoubleComparer.IsLess(solution.c(), current.c()))
+    if (DoubleComparer.IsLess(solution.TotalObjectiveFunctionValue, current.TotalObjectiveFunctionValue))
       current = solution.Clone();
-    if (DoubleComparer.IsLess(solution.c(), this.BestSolution.c()))
+    if (DoubleComparer.IsLess(solution.TotalObjectiveFunctionValue, this.BestSolution.TotalObjectiveFunctionValue))
       this.BestSolution = solution.Clone();
     while (!this.IsStopped && (this.IterationCount < this.iterationLimit || this.iterationLimit <= 0) && !this.IsLimitReached())
     {
@@ -615,15 +615,15 @@ public class Solver
         this.LnsIterations = InitialLnsIterations;
       }
       this.Improve(solution);
-      if (DoubleComparer.IsLess(solution.c(), current.c()))
+      if (DoubleComparer.IsLess(solution.TotalObjectiveFunctionValue, current.TotalObjectiveFunctionValue))
       {
         current = solution.Clone();
         this.DisruptionPercent = InitialDisruptionPercent;
         this.RestartsWithoutImprovement = 0;
-        if (DoubleComparer.IsLess(current.c(), this.BestSolution.c()))
+        if (DoubleComparer.IsLess(current.TotalObjectiveFunctionValue, this.BestSolution.TotalObjectiveFunctionValue))
           this.BestSolution = current.Clone();
       }
-      else if (DoubleComparer.AreEqual(solution.c(), current.c()))
+      else if (DoubleComparer.AreEqual(solution.TotalObjectiveFunctionValue, current.TotalObjectiveFunctionValue))
       {
         this.DisruptionPercent += DisruptionStep;
         this.LnsIterations = InitialLnsIterations;
@@ -632,7 +632,7 @@ public class Solver
       else
         ++this.RestartsWithoutImprovement;
     }
-    if (DoubleComparer.IsLess(this.BestSolution.c(), solution.c()))
+    if (DoubleComparer.IsLess(this.BestSolution.TotalObjectiveFunctionValue, solution.TotalObjectiveFunctionValue))
       solution = this.BestSolution.Clone();
     this.SolveDuration = DateTime.UtcNow - this.StartTime;
     this.SolvingSummary = this.BuildSummary();
@@ -668,10 +668,10 @@ public class Solver
     if (this.IsStopped || this.IsLimitReached())
       return;
     if (this.verbose)
-      ConsoleLog.WriteSuccess("Solution  pre lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.b().ToString());
+      ConsoleLog.WriteSuccess("Solution  pre lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.JobsNotAssignedCount.ToString());
     this.RunLns(solution);
     if (this.verbose)
-      ConsoleLog.WriteSuccess("Solution post lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.b().ToString());
+      ConsoleLog.WriteSuccess("Solution post lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.JobsNotAssignedCount.ToString());
     this.RefreshObjectiveIfDue(solution, false);
   }
 
@@ -689,11 +689,11 @@ public class Solver
       if (this.IsStopped || this.IsLimitReached())
         return;
       if (this.verbose)
-        ConsoleLog.WriteSuccess("Solution  pre lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.b().ToString());
+        ConsoleLog.WriteSuccess("Solution  pre lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.JobsNotAssignedCount.ToString());
       objectiveFunctionValue = solution.ObjectiveFunctionValue;
       this.RunLns(solution);
       if (this.verbose)
-        ConsoleLog.WriteSuccess("Solution post lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.b().ToString());
+        ConsoleLog.WriteSuccess("Solution post lns=\t" + solution.ObjectiveFunctionValue.ToString() + "\tres=" + solution.ResourcesUsedCount.ToString() + "\tuna=" + solution.JobsNotAssignedCount.ToString());
       this.RefreshObjectiveIfDue(solution, false);
       if (DoubleComparer.IsLess(solution.ObjectiveFunctionValue, objectiveFunctionValue))
         rounds = 1;
@@ -723,15 +723,15 @@ public class Solver
   {
     if (sourceTour.HasOnlyBreaks())
       return (0, 1);
-    RouteNode tourNode = sourceTour.NodeAtPosition(this.Rng.Next(sourceTour.JobCount()));
-    Job job = tourNode.JobPart().Job;
+    RouteNode tourNode = sourceTour.NodeAtPosition(this.Rng.Next(sourceTour.JobCount));
+    Job job = tourNode.JobPart.Job;
     if (!sourceTour.IsNotFixed(job))
       return (0, 1);
-    RouteNode node = tourNode.Next();
+    RouteNode node = tourNode.Next;
     RouteNode[] nodes = sourceTour.GetJobNodes(tourNode);
     JobPart[] parts = this.CollectParts(nodes);
-    Solution solution = sourceTour.ParentSolution();
-    double objectiveFunctionValue = solution.c();
+    Solution solution = sourceTour.ParentSolution;
+    double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
     if (!sourceTour.RemoveNodesAndCheck(nodes, sourceTourFirst))
     {
       sourceTour.AppendJobParts(job, node, parts, objectiveFunctionValue);
@@ -743,7 +743,7 @@ public class Solver
     while (visited < tours.Count)
     {
       RouteBuilder targetTour = tours[index];
-      if (targetTour.SolutionIndex() != sourceTour.SolutionIndex())
+      if (targetTour.SolutionIndex != sourceTour.SolutionIndex)
       {
         ++tried;
         if (this.Matrix.IsAssignable(targetTour, job))
@@ -751,37 +751,37 @@ public class Solver
           if (sourceTourFirst)
           {
             InsertionCandidate candidate = targetTour.BuildRouteCandidate(job);
-            this.SolutionsGenerated += candidate.StartTicks();
-            if (candidate.IsFeasible())
+            this.SolutionsGenerated += candidate.StartTicks;
+            if (candidate.IsFeasible)
             {
-              targetTour.AssignJobParts(job, candidate.Sequence(), candidate.Cost());
+              targetTour.AssignJobParts(job, candidate.Sequence, candidate.Cost);
               return (1, tried);
             }
           }
           else if (!targetTour.HasOnlyBreaks())
           {
-            RouteNode otherTourNode = targetTour.NodeAtPosition(this.Rng.Next(targetTour.JobCount()));
-            Job otherJob = otherTourNode.JobPart().Job;
+            RouteNode otherTourNode = targetTour.NodeAtPosition(this.Rng.Next(targetTour.JobCount));
+            Job otherJob = otherTourNode.JobPart.Job;
             if (targetTour.IsNotFixed(otherJob) && this.Matrix.IsAssignable(sourceTour, otherJob))
             {
-              RouteNode otherNode = otherTourNode.Next();
+              RouteNode otherNode = otherTourNode.Next;
               RouteNode[] otherNodes = targetTour.GetJobNodes(otherTourNode);
               JobPart[] otherParts = this.CollectParts(otherNodes);
-              double otherObjectiveFunctionValue = solution.c();
+              double otherObjectiveFunctionValue = solution.TotalObjectiveFunctionValue;
               targetTour.RemoveNodesAndCheck(otherNodes, false);
               InsertionCandidate swapIn = sourceTour.BuildRouteCandidate(otherJob);
-              this.SolutionsGenerated += swapIn.StartTicks();
-              if (swapIn.IsFeasible())
+              this.SolutionsGenerated += swapIn.StartTicks;
+              if (swapIn.IsFeasible)
               {
-                sourceTour.AssignJobParts(otherJob, swapIn.Sequence(), swapIn.Cost());
+                sourceTour.AssignJobParts(otherJob, swapIn.Sequence, swapIn.Cost);
                 InsertionCandidate swapOut = targetTour.BuildRouteCandidate(job);
-                this.SolutionsGenerated += swapOut.StartTicks();
-                if (swapOut.IsFeasible())
+                this.SolutionsGenerated += swapOut.StartTicks;
+                if (swapOut.IsFeasible)
                 {
-                  targetTour.AssignJobParts(job, swapOut.Sequence(), swapOut.Cost());
+                  targetTour.AssignJobParts(job, swapOut.Sequence, swapOut.Cost);
                   return (1, tried);
                 }
-                sourceTour.RemoveNodesAndCheck(sourceTour.GetJobNodes(sourceTour.FindNode(otherTourNode.JobPart())), false);
+                sourceTour.RemoveNodesAndCheck(sourceTour.GetJobNodes(sourceTour.FindNode(otherTourNode.JobPart)), false);
               }
               targetTour.AppendJobParts(otherJob, otherNode, otherParts, otherObjectiveFunctionValue);
             }
@@ -807,7 +807,7 @@ public class Solver
     int roundsWithoutImprovement = 0;
     int stamp = 0;
     if (tStamps == null)
-      tStamps = new int[solution.A().Length];
+      tStamps = new int[solution._routes.Length];
     while (true)
     {
       for (int index = 0; index < improverSet.Length; ++index)
@@ -835,7 +835,7 @@ public class Solver
       return;
     Solution current = solution.Clone();
     Solution best = solution.Clone();
-    double bestValue = best.c();
+    double bestValue = best.TotalObjectiveFunctionValue;
     NullAcceptance acceptance = new NullAcceptance();
     double[] history = new double[LnsHistoryLength];
     Fill(history, bestValue);
@@ -845,7 +845,7 @@ public class Solver
     while (iteration - lastImprovement < LnsPatience || iteration < this.LnsIterations)
     {
       ++iteration;
-      bool[] updatedTours = new bool[solution.A().Length];
+      bool[] updatedTours = new bool[solution._routes.Length];
       List<RouteBuilder> routes = this.GetUsedRoutes(solution);
       int removed;
       if (this.Rng.NextDouble() <= StrategyProbability)
@@ -853,7 +853,7 @@ public class Solver
         if (routes.Count != 0)
         {
           RouteBuilder tour = routes[this.Rng.Next(routes.Count)];
-          Job seedJob = tour.NodeAtPosition(this.Rng.Next(tour.JobCount())).JobPart().Job;
+          Job seedJob = tour.NodeAtPosition(this.Rng.Next(tour.JobCount)).JobPart.Job;
           removed = this.RemoveRelatedJobs(solution, this.Rng.Next(27) + MinRelatedRemovals, seedJob, updatedTours);
         }
         else
@@ -863,34 +863,34 @@ public class Solver
         removed = this.RemoveRandomJobs(solution, this.Rng.Next(61) + MinRandomRemovals, updatedTours);
       if (removed != 0)
       {
-        int[] tStamps = new int[solution.A().Length];
+        int[] tStamps = new int[solution._routes.Length];
         for (int index = 0; index < updatedTours.Length; ++index)
         {
           if (!updatedTours[index])
             tStamps[index] = -this.lnsImprovers.Length;
         }
         this.RunImprovers(solution, true, this.lnsImprovers, acceptance, false, tStamps, false);
-        double value = solution.c();
+        double value = solution.TotalObjectiveFunctionValue;
         int slot = historyIndex % history.Length;
         ++historyIndex;
         if (DoubleComparer.IsLess(value, history[slot]))
         {
           history[slot] = value;
-          current.A(solution);
-          if (DoubleComparer.IsLess(value, best.c()))
+          current._copyStructure(solution);
+          if (DoubleComparer.IsLess(value, best.TotalObjectiveFunctionValue))
           {
-            best.A(solution);
+            best._copyStructure(solution);
             lastImprovement = iteration;
           }
         }
         else
-          solution.A(current);
+          solution._copyStructure(current);
         this.ReportStatus("Stage : LNS (" + this.RestartsWithoutImprovement.ToString() + "/" + this.IterationCount.ToString() + ")", best);
         if (this.IsStopped || this.IsLimitReached())
           break;
       }
     }
-    solution.A(best);
+    solution._copyStructure(best);
     if (iteration - lastImprovement > LnsPatience)
       this.LnsIterations = Math.Max(800, this.LnsIterations - LnsPatience);
     else
@@ -904,14 +904,14 @@ public class Solver
     for (int count = Math.Min(maxRoutes - 1, relatedJobs.Length), index = 0; index < count; ++index)
     {
       Job job = relatedJobs[index];
-      if (solution.a(job.Index))
+      if (solution.IsJobAssigned(job.Index))
       {
-        RouteBuilder tour = solution.A(job);
+        RouteBuilder tour = solution._GetRouteByJob(job);
         if (tour.IsNotFixed(job))
         {
-          double objectiveFunctionValue = solution.c();
+          double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
           RouteNode[] nodes = FindJobNodes(tour, job);
-          RouteNode node = nodes[0].Next();
+          RouteNode node = nodes[0].Next;
           JobPart[] parts = this.CollectParts(nodes);
           if (!tour.RemoveNodesAndCheck(nodes, true))
           {
@@ -919,7 +919,7 @@ public class Solver
           }
           else
           {
-            updatedTours[tour.SolutionIndex()] = true;
+            updatedTours[tour.SolutionIndex] = true;
             ++removed;
           }
         }
@@ -937,20 +937,20 @@ public class Solver
     for (int index = 0; index < maxRoutes; ++index)
     {
       RouteBuilder tour = routes[this.Rng.Next(routes.Count)];
-      RouteNode tourNode = tour.NodeAtPosition(this.Rng.Next(tour.JobCount()));
+      RouteNode tourNode = tour.NodeAtPosition(this.Rng.Next(tour.JobCount));
       if (tour.IsNodeMovable(tourNode))
       {
-        double objectiveFunctionValue = solution.c();
-        RouteNode node = tourNode.Next();
+        double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
+        RouteNode node = tourNode.Next;
         RouteNode[] nodes = tour.GetJobNodes(tourNode);
         JobPart[] parts = this.CollectParts(nodes);
         if (!tour.RemoveNodesAndCheck(nodes, true))
         {
-          tour.AppendJobParts(tourNode.JobPart().Job, node, parts, objectiveFunctionValue);
+          tour.AppendJobParts(tourNode.JobPart.Job, node, parts, objectiveFunctionValue);
         }
         else
         {
-          updatedTours[tour.SolutionIndex()] = true;
+          updatedTours[tour.SolutionIndex] = true;
           ++removed;
           if (tour.HasOnlyBreaks())
           {
@@ -974,11 +974,11 @@ public class Solver
     GateBase improvementCondition,
     bool reportStatus)
   {
-    if (solution.b() == 0)
+    if (solution.JobsNotAssignedCount == 0)
       return 0;
     int[] jobOrder = this.CreateJobIndexes(solution);
     Shuffle(this.Rng, jobOrder);
-    bool[] allTours = new bool[solution.A().Length];
+    bool[] allTours = new bool[solution._routes.Length];
     Fill(allTours, true);
     int inserted = 0;
     for (int index = 0; index < jobOrder.Length; ++index)
@@ -988,16 +988,16 @@ public class Solver
       if (reportStatus)
         this.ReportStatus(stage, solution);
       int jobIndex = jobOrder[index];
-      if (!solution.a(jobIndex))
+      if (!solution.IsJobAssigned(jobIndex))
       {
         Job unassignedJob = solution.Problem.Jobs[jobIndex];
-        double objectiveFunctionValue = solution.c();
+        double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
         InsertionCandidate bestCost = this.FindBestInsertion(solution, unassignedJob, allTours, includeEmptyRoutes);
-        if (improvementCondition.Evaluate(bestCost.IsFeasible(), objectiveFunctionValue, bestCost.Cost()))
+        if (improvementCondition.Evaluate(bestCost.IsFeasible, objectiveFunctionValue, bestCost.Cost))
         {
-          bestCost.Route().AssignJobParts(unassignedJob, bestCost.Sequence(), bestCost.Cost());
+          bestCost.Route.AssignJobParts(unassignedJob, bestCost.Sequence, bestCost.Cost);
           ++inserted;
-          tStamps[bestCost.Route().SolutionIndex()] = currentStamp;
+          tStamps[bestCost.Route.SolutionIndex] = currentStamp;
         }
       }
     }
@@ -1028,7 +1028,7 @@ public class Solver
         if (reportStatus)
           this.ReportStatus(stage, solution);
         int jobIndex = jobOrder[index];
-        if (!solution.a(jobIndex))
+        if (!solution.IsJobAssigned(jobIndex))
         {
           Job job = solution.Problem.Jobs[jobIndex];
           Job[] neighbours = this.NearestJobs[jobIndex];
@@ -1036,26 +1036,26 @@ public class Solver
           {
             Job neighbour = neighbours[neighbourPosition];
             int neighbourIndex = neighbour.Index;
-            if (jobIndex != neighbourIndex && solution.a(neighbourIndex))
+            if (jobIndex != neighbourIndex && solution.IsJobAssigned(neighbourIndex))
             {
-              RouteBuilder tour = solution.B(neighbourIndex);
+              RouteBuilder tour = solution._GetRouteByJob(neighbourIndex);
               if (tour.IsNotFixed(neighbour) && this.Matrix.IsAssignable(tour, job))
               {
-                double objectiveFunctionValue = solution.c();
+                double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
                 RouteNode[] nodes = FindJobNodes(tour, neighbour);
-                RouteNode node = nodes[0].Next();
+                RouteNode node = nodes[0].Next;
                 JobPart[] parts = new JobPart[nodes.Length - 1];
                 for (int partIndex = 1; partIndex < nodes.Length; ++partIndex)
-                  parts[partIndex - 1] = nodes[partIndex].Next().JobPart();
+                  parts[partIndex - 1] = nodes[partIndex].Next.JobPart;
                 tour.RemoveNodesAndCheck(nodes, false);
                 InsertionCandidate bestCost = tour.BuildRouteCandidate(job);
-                this.SolutionsGenerated += bestCost.StartTicks();
-                if (improvementCondition.Evaluate(bestCost.IsFeasible(), objectiveFunctionValue, bestCost.Cost()))
+                this.SolutionsGenerated += bestCost.StartTicks;
+                if (improvementCondition.Evaluate(bestCost.IsFeasible, objectiveFunctionValue, bestCost.Cost))
                 {
-                  tour.AssignJobParts(job, bestCost.Sequence(), bestCost.Cost());
+                  tour.AssignJobParts(job, bestCost.Sequence, bestCost.Cost);
                   improved = true;
                   ++replaced;
-                  tStamps[tour.SolutionIndex()] = currentStamp;
+                  tStamps[tour.SolutionIndex] = currentStamp;
                   break;
                 }
                 tour.AppendJobParts(neighbour, node, parts, objectiveFunctionValue);
@@ -1079,16 +1079,16 @@ public class Solver
     bool reportStatus)
   {
     int moves = 0;
-    RouteBuilder[] toursArray = new RouteBuilder[solution.A().Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution.A()[index];
+      toursArray[index] = solution._routes[index];
     Shuffle(this.Rng, toursArray);
     for (int index = 0; index < toursArray.Length; ++index)
     {
       if (this.IsStopped || this.IsLimitReached())
         return moves;
       RouteBuilder tour = toursArray[index];
-      if (currentStamp - tStamps[tour.SolutionIndex()] < nStages)
+      if (currentStamp - tStamps[tour.SolutionIndex] < nStages)
       {
         if (reportStatus)
           this.ReportStatus(stage, solution);
@@ -1100,41 +1100,41 @@ public class Solver
             if (this.IsStopped || this.IsLimitReached())
               return moves;
             improved = false;
-            RouteNode jobNode = tour.HeadNode().Previous();
+            RouteNode jobNode = tour.HeadNode.Previous;
             int counter = 0;
             this.RefreshObjectiveIfDue(solution, false);
-            for (; jobNode != null; jobNode = jobNode.Previous())
+            for (; jobNode != null; jobNode = jobNode.Previous)
             {
-              if (tour.StopCount() >= 50 && ++counter % 8 == 0)
+              if (tour.StopCount >= 50 && ++counter % 8 == 0)
               {
                 if (this.IsStopped || this.IsLimitReached())
                   return moves;
                 if (reportStatus)
                   this.ReportStatus(stage, solution);
               }
-              if (jobNode.JobPart().PartIndex == 0 && jobNode != tour.EndNode())
+              if (jobNode.JobPart.PartIndex == 0 && jobNode != tour.EndNode)
               {
                 RouteNode[] nodes = tour.GetJobNodes(jobNode);
-                RouteNode node = jobNode.Next();
+                RouteNode node = jobNode.Next;
                 JobPart[] parts = this.CollectParts(nodes);
-                double objectiveFunctionValue = solution.c();
+                double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
                 if (!tour.RemoveNodesAndCheck(nodes, false))
                 {
-                  tour.AppendJobParts(jobNode.JobPart().Job, node, parts, objectiveFunctionValue);
+                  tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
                 }
                 else
                 {
-                  InsertionCandidate cost = tour.BuildRouteCandidate(jobNode.JobPart().Job);
-                  this.SolutionsGenerated += cost.StartTicks();
-                  if (improvementCondition.Evaluate(cost.IsFeasible(), objectiveFunctionValue, cost.Cost()))
+                  InsertionCandidate cost = tour.BuildRouteCandidate(jobNode.JobPart.Job);
+                  this.SolutionsGenerated += cost.StartTicks;
+                  if (improvementCondition.Evaluate(cost.IsFeasible, objectiveFunctionValue, cost.Cost))
                   {
-                    cost.Route().AssignJobParts(jobNode.JobPart().Job, cost.Sequence(), cost.Cost());
+                    cost.Route.AssignJobParts(jobNode.JobPart.Job, cost.Sequence, cost.Cost);
                     improved = true;
                     ++moves;
-                    tStamps[tour.SolutionIndex()] = currentStamp;
+                    tStamps[tour.SolutionIndex] = currentStamp;
                     break;
                   }
-                  tour.AppendJobParts(jobNode.JobPart().Job, node, parts, objectiveFunctionValue);
+                  tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
                 }
               }
             }
@@ -1158,17 +1158,17 @@ public class Solver
     bool improved = true;
     int moves = 0;
     int round = 1;
-    int[] changedInRound = new int[solution.A().Length];
+    int[] changedInRound = new int[solution._routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution.A().Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution.A()[index];
+      toursArray[index] = solution._routes[index];
     Shuffle(this.Rng, toursArray);
-    bool[] candidateTours = new bool[solution.A().Length];
+    bool[] candidateTours = new bool[solution._routes.Length];
     while (improved)
     {
       improved = false;
@@ -1181,63 +1181,63 @@ public class Solver
         RouteBuilder tour = toursArray[index];
         if (!tour.HasOnlyBreaks())
         {
-          RouteNode jobNode = tour.HeadNode().Previous();
+          RouteNode jobNode = tour.HeadNode.Previous;
           for (int other = 0; other < candidateTours.Length; ++other)
-            candidateTours[other] = round - changedInRound[tour.SolutionIndex()] <= 1 || round - changedInRound[other] <= 1;
+            candidateTours[other] = round - changedInRound[tour.SolutionIndex] <= 1 || round - changedInRound[other] <= 1;
           int counter = 0;
           this.RefreshObjectiveIfDue(solution, false);
           while (jobNode != null)
           {
-            if (tour.StopCount() >= 50 && ++counter % 10 == 0)
+            if (tour.StopCount >= 50 && ++counter % 10 == 0)
             {
               if (this.IsStopped || this.IsLimitReached())
                 return moves;
               if (reportStatus)
                 this.ReportStatus(stage, solution);
             }
-            if (jobNode.JobPart().PartIndex == 0 && jobNode != tour.EndNode() && tour.IsNodeMovable(jobNode))
+            if (jobNode.JobPart.PartIndex == 0 && jobNode != tour.EndNode && tour.IsNodeMovable(jobNode))
             {
               RouteNode[] nodes = tour.GetJobNodes(jobNode);
-              RouteNode node = jobNode.Next();
+              RouteNode node = jobNode.Next;
               JobPart[] parts = this.CollectParts(nodes);
-              double objectiveFunctionValue = solution.c();
-              RouteNode resumeNode = jobNode.Next();
+              double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
+              RouteNode resumeNode = jobNode.Next;
               if (!tour.RemoveNodesAndCheck(nodes, true))
               {
-                tour.AppendJobParts(jobNode.JobPart().Job, node, parts, objectiveFunctionValue);
+                tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
               }
               else
               {
-                if (improvementCondition.Evaluate(true, objectiveFunctionValue, solution.c()))
+                if (improvementCondition.Evaluate(true, objectiveFunctionValue, solution.TotalObjectiveFunctionValue))
                 {
-                  jobNode = resumeNode.Previous();
+                  jobNode = resumeNode.Previous;
                   improved = true;
                   ++moves;
-                  changedInRound[tour.SolutionIndex()] = round;
-                  tStamps[tour.SolutionIndex()] = currentStamp;
+                  changedInRound[tour.SolutionIndex] = round;
+                  tStamps[tour.SolutionIndex] = currentStamp;
                   for (int other = 0; other < candidateTours.Length; ++other)
                     candidateTours[other] = true;
                   continue;
                 }
-                InsertionCandidate bestCost = this.FindBestInsertion(solution, jobNode.JobPart().Job, candidateTours, includeEmptyRoutes);
-                if (improvementCondition.Evaluate(bestCost.IsFeasible(), objectiveFunctionValue, bestCost.Cost()))
+                InsertionCandidate bestCost = this.FindBestInsertion(solution, jobNode.JobPart.Job, candidateTours, includeEmptyRoutes);
+                if (improvementCondition.Evaluate(bestCost.IsFeasible, objectiveFunctionValue, bestCost.Cost))
                 {
-                  bestCost.Route().AssignJobParts(jobNode.JobPart().Job, bestCost.Sequence(), bestCost.Cost());
-                  jobNode = resumeNode.Previous();
+                  bestCost.Route.AssignJobParts(jobNode.JobPart.Job, bestCost.Sequence, bestCost.Cost);
+                  jobNode = resumeNode.Previous;
                   improved = true;
                   ++moves;
-                  changedInRound[tour.SolutionIndex()] = round;
-                  changedInRound[bestCost.Route().SolutionIndex()] = round;
-                  tStamps[tour.SolutionIndex()] = currentStamp;
-                  tStamps[bestCost.Route().SolutionIndex()] = currentStamp;
+                  changedInRound[tour.SolutionIndex] = round;
+                  changedInRound[bestCost.Route.SolutionIndex] = round;
+                  tStamps[tour.SolutionIndex] = currentStamp;
+                  tStamps[bestCost.Route.SolutionIndex] = currentStamp;
                   for (int other = 0; other < candidateTours.Length; ++other)
                     candidateTours[other] = true;
                   continue;
                 }
-                tour.AppendJobParts(jobNode.JobPart().Job, node, parts, objectiveFunctionValue);
+                tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
               }
             }
-            jobNode = jobNode.Previous();
+            jobNode = jobNode.Previous;
           }
         }
       }
@@ -1259,15 +1259,15 @@ public class Solver
     bool improved = true;
     int swaps = 0;
     int round = 1;
-    int[] changedInRound = new int[solution.A().Length];
+    int[] changedInRound = new int[solution._routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution.A().Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution.A()[index];
+      toursArray[index] = solution._routes[index];
     Shuffle(this.Rng, toursArray);
     while (improved)
     {
@@ -1279,77 +1279,77 @@ public class Solver
         if (reportStatus)
           this.ReportStatus(stage, solution);
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode1 = tour1.HeadNode().Previous();
+        RouteNode tourNode1 = tour1.HeadNode.Previous;
         this.RefreshObjectiveIfDue(solution, false);
         while (tourNode1 != null)
         {
-          if (tourNode1.JobPart().PartIndex != 0 || tourNode1 == tour1.EndNode() || !tour1.IsNodeMovable(tourNode1))
+          if (tourNode1.JobPart.PartIndex != 0 || tourNode1 == tour1.EndNode || !tour1.IsNodeMovable(tourNode1))
           {
-            tourNode1 = tourNode1.Previous();
+            tourNode1 = tourNode1.Previous;
             continue;
           }
-          Job job1 = tourNode1.JobPart().Job;
-          RouteNode node1 = tourNode1.Next();
+          Job job1 = tourNode1.JobPart.Job;
+          RouteNode node1 = tourNode1.Next;
           RouteNode[] nodes1 = tour1.GetJobNodes(tourNode1);
           JobPart[] parts1 = this.CollectParts(nodes1);
-          double objectiveFunctionValue1 = solution.c();
+          double objectiveFunctionValue1 = solution.TotalObjectiveFunctionValue;
           tour1.RemoveNodesAndCheck(nodes1, false);
           bool swapped = false;
           for (int index2 = index1 + 1; index2 < toursArray.Length && !swapped; ++index2)
           {
             RouteBuilder tour2 = toursArray[index2];
-            if ((round - changedInRound[tour1.SolutionIndex()] <= 1 || round - changedInRound[tour2.SolutionIndex()] <= 1) && this.Matrix.IsAssignable(tour2, job1))
+            if ((round - changedInRound[tour1.SolutionIndex] <= 1 || round - changedInRound[tour2.SolutionIndex] <= 1) && this.Matrix.IsAssignable(tour2, job1))
             {
-              RouteNode tourNode2 = tour2.HeadNode().Previous();
+              RouteNode tourNode2 = tour2.HeadNode.Previous;
               while (tourNode2 != null)
               {
-                if (tourNode2.JobPart().PartIndex != 0 || tourNode2 == tour2.EndNode() || !tour2.IsNodeMovable(tourNode2))
+                if (tourNode2.JobPart.PartIndex != 0 || tourNode2 == tour2.EndNode || !tour2.IsNodeMovable(tourNode2))
                 {
-                  tourNode2 = tourNode2.Previous();
+                  tourNode2 = tourNode2.Previous;
                   continue;
                 }
-                Job job2 = tourNode2.JobPart().Job;
+                Job job2 = tourNode2.JobPart.Job;
                 if (!this.Matrix.IsAssignable(tour1, job2))
                 {
-                  tourNode2 = tourNode2.Previous();
+                  tourNode2 = tourNode2.Previous;
                   continue;
                 }
                 RouteNode[] nodes2 = tour2.GetJobNodes(tourNode2);
                 JobPart[] parts2 = this.CollectParts(nodes2);
-                RouteNode node2 = tourNode2.Next();
-                double objectiveFunctionValue2 = solution.c();
+                RouteNode node2 = tourNode2.Next;
+                double objectiveFunctionValue2 = solution.TotalObjectiveFunctionValue;
                 tour2.RemoveNodesAndCheck(nodes2, false);
                 InsertionCandidate bestCost = tour1.BuildRouteCandidate(job2);
-                this.SolutionsGenerated += bestCost.StartTicks();
-                if (bestCost.IsFeasible())
+                this.SolutionsGenerated += bestCost.StartTicks;
+                if (bestCost.IsFeasible)
                 {
-                  tour1.AssignJobParts(job2, bestCost.Sequence(), bestCost.Cost());
+                  tour1.AssignJobParts(job2, bestCost.Sequence, bestCost.Cost);
                   InsertionCandidate cost = tour2.BuildRouteCandidate(job1);
-                  this.SolutionsGenerated += cost.StartTicks();
-                  if (improvementCondition.Evaluate(cost.IsFeasible(), objectiveFunctionValue1, cost.Cost()))
+                  this.SolutionsGenerated += cost.StartTicks;
+                  if (improvementCondition.Evaluate(cost.IsFeasible, objectiveFunctionValue1, cost.Cost))
                   {
-                    tour2.AssignJobParts(job1, cost.Sequence(), cost.Cost());
+                    tour2.AssignJobParts(job1, cost.Sequence, cost.Cost);
                     improved = true;
                     ++swaps;
-                    tourNode1 = tour1.HeadNode().Previous();
-                    tStamps[tour1.SolutionIndex()] = currentStamp;
-                    tStamps[tour2.SolutionIndex()] = currentStamp;
-                    changedInRound[tour1.SolutionIndex()] = round;
-                    changedInRound[tour2.SolutionIndex()] = round;
+                    tourNode1 = tour1.HeadNode.Previous;
+                    tStamps[tour1.SolutionIndex] = currentStamp;
+                    tStamps[tour2.SolutionIndex] = currentStamp;
+                    changedInRound[tour1.SolutionIndex] = round;
+                    changedInRound[tour2.SolutionIndex] = round;
                     swapped = true;
                     break;
                   }
-                  tour1.RemoveNodesAndCheck(tour1.GetJobNodes(tour1.FindNode(tourNode2.JobPart())), false);
+                  tour1.RemoveNodesAndCheck(tour1.GetJobNodes(tour1.FindNode(tourNode2.JobPart)), false);
                 }
                 tour2.AppendJobParts(job2, node2, parts2, objectiveFunctionValue2);
-                tourNode2 = tourNode2.Previous();
+                tourNode2 = tourNode2.Previous;
               }
             }
           }
           if (swapped)
             continue;
           tour1.AppendJobParts(job1, node1, parts1, objectiveFunctionValue1);
-          tourNode1 = tourNode1.Previous();
+          tourNode1 = tourNode1.Previous;
         }
       }
       ++round;
@@ -1370,7 +1370,7 @@ public class Solver
     bool improved = true;
     int moves = 0;
     int round = 1;
-    int[] changedInRound = new int[solution.A().Length];
+    int[] changedInRound = new int[solution._routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
@@ -1379,9 +1379,9 @@ public class Solver
     RouteBuilder[] toursArray;
     if (includeEmptyRoutes)
     {
-      toursArray = new RouteBuilder[solution.A().Length];
+      toursArray = new RouteBuilder[solution._routes.Length];
       for (int index = 0; index < toursArray.Length; ++index)
-        toursArray[index] = solution.A()[index];
+        toursArray[index] = solution._routes[index];
     }
     else
     {
@@ -1398,20 +1398,20 @@ public class Solver
         if (reportStatus)
           this.ReportStatus(stage, solution);
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode = tour1.HeadNode().Previous();
+        RouteNode tourNode = tour1.HeadNode.Previous;
         this.RefreshObjectiveIfDue(solution, false);
         while (tourNode != null)
         {
-          if (tourNode.JobPart().PartIndex != 0 || tourNode == tour1.EndNode() || !tour1.IsNodeMovable(tourNode))
+          if (tourNode.JobPart.PartIndex != 0 || tourNode == tour1.EndNode || !tour1.IsNodeMovable(tourNode))
           {
-            tourNode = tourNode.Previous();
+            tourNode = tourNode.Previous;
             continue;
           }
-          Job job1 = tourNode.JobPart().Job;
+          Job job1 = tourNode.JobPart.Job;
           RouteNode[] nodes1 = tour1.GetJobNodes(tourNode);
           JobPart[] parts1 = this.CollectParts(nodes1);
-          RouteNode node1 = tourNode.Next();
-          double objectiveFunctionValue = solution.c();
+          RouteNode node1 = tourNode.Next;
+          double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
           bool moved = false;
           if (tour1.RemoveNodesAndCheck(nodes1, true))
           {
@@ -1420,63 +1420,63 @@ public class Solver
               if (index2 == index1)
                 continue;
               RouteBuilder tour2 = toursArray[index2];
-              RouteNode tourNode2 = tour2.HeadNode().Previous();
+              RouteNode tourNode2 = tour2.HeadNode.Previous;
               while (tourNode2 != null)
               {
-                if (tourNode2.JobPart().PartIndex != 0 || tourNode2 == tour2.EndNode() || !this.Matrix.IsAssignable(tour2, job1) || !tour2.IsNodeMovable(tourNode2))
+                if (tourNode2.JobPart.PartIndex != 0 || tourNode2 == tour2.EndNode || !this.Matrix.IsAssignable(tour2, job1) || !tour2.IsNodeMovable(tourNode2))
                 {
-                  tourNode2 = tourNode2.Previous();
+                  tourNode2 = tourNode2.Previous;
                   continue;
                 }
-                Job job2 = tourNode2.JobPart().Job;
-                RouteNode node2 = tourNode2.Next();
+                Job job2 = tourNode2.JobPart.Job;
+                RouteNode node2 = tourNode2.Next;
                 RouteNode[] nodes2 = tour2.GetJobNodes(tourNode2);
                 JobPart[] parts2 = this.CollectParts(nodes2);
-                double objectiveFunctionValue2 = solution.c();
+                double objectiveFunctionValue2 = solution.TotalObjectiveFunctionValue;
                 tour2.RemoveNodesAndCheck(nodes2, false);
                 InsertionCandidate bestCost = tour2.BuildRouteCandidate(job1);
-                this.SolutionsGenerated += bestCost.StartTicks();
-                if (bestCost.IsFeasible())
+                this.SolutionsGenerated += bestCost.StartTicks;
+                if (bestCost.IsFeasible)
                 {
-                  tour2.AssignJobParts(job1, bestCost.Sequence(), bestCost.Cost());
+                  tour2.AssignJobParts(job1, bestCost.Sequence, bestCost.Cost);
                   for (int index3 = 0; index3 < toursArray.Length && !moved; ++index3)
                   {
                     if (index3 == index2 || index3 == index1)
                       continue;
                     RouteBuilder tour3 = toursArray[index3];
-                    if ((round - changedInRound[tour1.SolutionIndex()] <= 1 || round - changedInRound[tour2.SolutionIndex()] <= 1 || round - changedInRound[tour3.SolutionIndex()] <= 1) && this.Matrix.IsAssignable(tour3, job2))
+                    if ((round - changedInRound[tour1.SolutionIndex] <= 1 || round - changedInRound[tour2.SolutionIndex] <= 1 || round - changedInRound[tour3.SolutionIndex] <= 1) && this.Matrix.IsAssignable(tour3, job2))
                     {
                       InsertionCandidate cost = tour3.BuildRouteCandidate(job2);
-                      this.SolutionsGenerated += cost.StartTicks();
-                      if (improvementCondition.Evaluate(cost.IsFeasible(), objectiveFunctionValue, cost.Cost()))
+                      this.SolutionsGenerated += cost.StartTicks;
+                      if (improvementCondition.Evaluate(cost.IsFeasible, objectiveFunctionValue, cost.Cost))
                       {
-                        tour3.AssignJobParts(tourNode2.JobPart().Job, cost.Sequence(), cost.Cost());
+                        tour3.AssignJobParts(tourNode2.JobPart.Job, cost.Sequence, cost.Cost);
                         improved = true;
                         ++moves;
-                        tourNode = tour1.HeadNode().Previous();
-                        tStamps[tour1.SolutionIndex()] = currentStamp;
-                        tStamps[tour2.SolutionIndex()] = currentStamp;
-                        tStamps[tour3.SolutionIndex()] = currentStamp;
-                        changedInRound[tour1.SolutionIndex()] = round;
-                        changedInRound[tour2.SolutionIndex()] = round;
-                        changedInRound[tour3.SolutionIndex()] = round;
+                        tourNode = tour1.HeadNode.Previous;
+                        tStamps[tour1.SolutionIndex] = currentStamp;
+                        tStamps[tour2.SolutionIndex] = currentStamp;
+                        tStamps[tour3.SolutionIndex] = currentStamp;
+                        changedInRound[tour1.SolutionIndex] = round;
+                        changedInRound[tour2.SolutionIndex] = round;
+                        changedInRound[tour3.SolutionIndex] = round;
                         moved = true;
                       }
                     }
                   }
                   if (moved)
                     break;
-                  tour2.RemoveNodesAndCheck(tour2.GetJobNodes(tour2.FindNode(tourNode.JobPart())), false);
+                  tour2.RemoveNodesAndCheck(tour2.GetJobNodes(tour2.FindNode(tourNode.JobPart)), false);
                 }
-                tour2.AppendJobParts(tourNode2.JobPart().Job, node2, parts2, objectiveFunctionValue2);
-                tourNode2 = tourNode2.Previous();
+                tour2.AppendJobParts(tourNode2.JobPart.Job, node2, parts2, objectiveFunctionValue2);
+                tourNode2 = tourNode2.Previous;
               }
             }
           }
           if (moved)
             continue;
           tour1.AppendJobParts(job1, node1, parts1, objectiveFunctionValue);
-          tourNode = tourNode.Previous();
+          tourNode = tourNode.Previous;
         }
       }
       ++round;
@@ -1497,15 +1497,15 @@ public class Solver
     bool improved = true;
     int swaps = 0;
     int round = 1;
-    int[] changedInRound = new int[solution.A().Length];
+    int[] changedInRound = new int[solution._routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution.A().Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution.A()[index];
+      toursArray[index] = solution._routes[index];
     Shuffle(this.Rng, toursArray);
     while (improved)
     {
@@ -1516,22 +1516,22 @@ public class Solver
           return swaps;
         if (reportStatus)
           this.ReportStatus(stage, solution);
-        double objectiveFunctionValue = solution.c();
+        double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode = tour1.HeadNode().Previous();
-        JobPart[] parts1 = new JobPart[tour1.StopCount()];
+        RouteNode tourNode = tour1.HeadNode.Previous;
+        JobPart[] parts1 = new JobPart[tour1.StopCount];
         int count1 = 0;
         bool movable = true;
-        for (; tourNode != null; tourNode = tourNode.Previous())
+        for (; tourNode != null; tourNode = tourNode.Previous)
         {
-          if (tourNode != tour1.EndNode())
+          if (tourNode != tour1.EndNode)
           {
-            if (tourNode.JobPart().PartIndex == 0 && !tour1.IsNodeMovable(tourNode))
+            if (tourNode.JobPart.PartIndex == 0 && !tour1.IsNodeMovable(tourNode))
             {
               movable = false;
               break;
             }
-            parts1[count1++] = tourNode.JobPart();
+            parts1[count1++] = tourNode.JobPart;
           }
         }
         if (!movable)
@@ -1542,7 +1542,7 @@ public class Solver
         for (int index2 = index1 + 1; index2 < toursArray.Length; ++index2)
         {
           RouteBuilder tour2 = toursArray[index2];
-          if (round - changedInRound[tour1.SolutionIndex()] > 1 && round - changedInRound[tour2.SolutionIndex()] > 1)
+          if (round - changedInRound[tour1.SolutionIndex] > 1 && round - changedInRound[tour2.SolutionIndex] > 1)
             continue;
           bool compatible = true;
           foreach (JobPart jobPart in parts1)
@@ -1555,19 +1555,19 @@ public class Solver
           }
           if (!compatible)
             continue;
-          RouteNode tourNode2 = tour2.HeadNode().Previous();
-          JobPart[] parts2 = new JobPart[tour2.StopCount()];
+          RouteNode tourNode2 = tour2.HeadNode.Previous;
+          JobPart[] parts2 = new JobPart[tour2.StopCount];
           int count2 = 0;
-          for (; tourNode2 != null; tourNode2 = tourNode2.Previous())
+          for (; tourNode2 != null; tourNode2 = tourNode2.Previous)
           {
-            if (tourNode2 != tour2.EndNode())
+            if (tourNode2 != tour2.EndNode)
             {
-              if (tourNode2.JobPart().PartIndex == 0 && (!tour2.IsNotFixed(tourNode2.JobPart().Job) || !this.Matrix.IsAssignable(tour1, tourNode2.JobPart().Job)))
+              if (tourNode2.JobPart.PartIndex == 0 && (!tour2.IsNotFixed(tourNode2.JobPart.Job) || !this.Matrix.IsAssignable(tour1, tourNode2.JobPart.Job)))
               {
                 compatible = false;
                 break;
               }
-              parts2[count2++] = tourNode2.JobPart();
+              parts2[count2++] = tourNode2.JobPart;
             }
           }
           if (!compatible)
@@ -1576,16 +1576,16 @@ public class Solver
           this.RestoreParts(parts2, tour1);
           this.RestoreParts(parts1, tour2);
           ++this.SolutionsGenerated;
-          if (improvementCondition.Evaluate(true, objectiveFunctionValue, solution.c()) && this.IsRouteFeasible(tour1) && this.IsRouteFeasible(tour2))
+          if (improvementCondition.Evaluate(true, objectiveFunctionValue, solution.TotalObjectiveFunctionValue) && this.IsRouteFeasible(tour1) && this.IsRouteFeasible(tour2))
           {
             improved = true;
             ++swaps;
-            tStamps[tour1.SolutionIndex()] = currentStamp;
-            tStamps[tour2.SolutionIndex()] = currentStamp;
-            changedInRound[tour1.SolutionIndex()] = round;
-            changedInRound[tour2.SolutionIndex()] = round;
+            tStamps[tour1.SolutionIndex] = currentStamp;
+            tStamps[tour2.SolutionIndex] = currentStamp;
+            changedInRound[tour1.SolutionIndex] = round;
+            changedInRound[tour2.SolutionIndex] = round;
             if (this.verbose)
-              ConsoleLog.WriteSuccess("Info: Imprv found at SER " + tour1.VehicleResource().ID + " " + tour2.VehicleResource().ID);
+              ConsoleLog.WriteSuccess("Info: Imprv found at SER " + tour1.VehicleResource.ID + " " + tour2.VehicleResource.ID);
             swapped = true;
             break;
           }
@@ -1603,10 +1603,10 @@ public class Solver
 
   private void ClearRoute(RouteBuilder tour)
   {
-    double cost = tour.Cost();
+    double cost = tour.Cost;
     tour.ResetRoute();
-    Solution solution = tour.ParentSolution();
-    solution.A(solution.a() - (cost - tour.Cost()));
+    Solution solution = tour.ParentSolution;
+    solution._objectiveValue = solution._objectiveValue - (cost - tour.Cost);
   }
 
   private void RestoreParts(JobPart[] parts, RouteBuilder tour)
@@ -1618,21 +1618,21 @@ public class Solver
       else
         tour.AppendNode(part);
     }
-    double cost = tour.Cost();
+    double cost = tour.Cost;
     tour.RecalculateTotals();
-    Solution solution = tour.ParentSolution();
-    solution.A(solution.a() - (cost - tour.Cost()));
+    Solution solution = tour.ParentSolution;
+    solution._objectiveValue = solution._objectiveValue - (cost - tour.Cost);
   }
 
   private bool IsRouteFeasible(RouteBuilder tour)
   {
-    Resource resource = tour.VehicleResource();
-    for (RouteNode tourNode = tour.HeadNode().Previous(); tourNode != null; tourNode = tourNode.Previous())
+    Resource resource = tour.VehicleResource;
+    for (RouteNode tourNode = tour.HeadNode.Previous; tourNode != null; tourNode = tourNode.Previous)
     {
-      if (!tourNode.JobPart().IsArrivalFeasible(tourNode.ArrivalTicks()) || !resource.IsLoadFeasible(tourNode.Load()))
+      if (!tourNode.JobPart.IsArrivalFeasible(tourNode.ArrivalTicks) || !resource.IsLoadFeasible(tourNode.Load))
         return false;
     }
-    if (resource.MaxWorkTime.Ticks >= 0L && tour.WorkTimeTicks() > resource.MaxWorkTime.Ticks || resource.MaxDrivingTime.Ticks >= 0L && tour.DrivingTicks() > resource.MaxDrivingTime.Ticks)
+    if (resource.MaxWorkTime.Ticks >= 0L && tour.WorkTimeTicks > resource.MaxWorkTime.Ticks || resource.MaxDrivingTime.Ticks >= 0L && tour.DrivingTicks > resource.MaxDrivingTime.Ticks)
       return false;
     return true;
   }
@@ -1640,17 +1640,17 @@ public class Solver
   private InsertionCandidate FindBestInsertion(Solution solution, Job stayingJob, bool[] allowedTours, bool includeEmptyRoutes)
   {
     InsertionCandidate best = new InsertionCandidate(0);
-    for (int index = 0; index < solution.A().Length; ++index)
+    for (int index = 0; index < solution._routes.Length; ++index)
     {
       if (this.IsStopped || this.IsLimitReached())
         break;
       this.RefreshObjectiveIfDue(solution, false);
-      RouteBuilder tour = solution.A()[index];
-      if (allowedTours[tour.SolutionIndex()] && this.Matrix.IsAssignable(tour, stayingJob) && (includeEmptyRoutes || !tour.HasOnlyBreaks()))
+      RouteBuilder tour = solution._routes[index];
+      if (allowedTours[tour.SolutionIndex] && this.Matrix.IsAssignable(tour, stayingJob) && (includeEmptyRoutes || !tour.HasOnlyBreaks()))
       {
         InsertionCandidate candidate = tour.BuildRouteCandidate(stayingJob);
-        this.SolutionsGenerated += candidate.StartTicks();
-        if (candidate.IsFeasible() && (!best.IsFeasible() || DoubleComparer.IsLess(candidate.Cost(), best.Cost())))
+        this.SolutionsGenerated += candidate.StartTicks;
+        if (candidate.IsFeasible && (!best.IsFeasible || DoubleComparer.IsLess(candidate.Cost, best.Cost)))
           best = candidate;
       }
     }

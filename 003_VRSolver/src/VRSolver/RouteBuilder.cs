@@ -237,7 +237,6 @@ namespace Gating
 
         internal InsertionCandidate BuildRouteCandidate(VRSolver.Job job)
         {
-            ParentSolution.GetTotalCost();
             VRSolver.JobPart[] parts = job.Parts;
             InsertionCandidate created = new InsertionCandidate(parts.Length);
             created.Route = this;
@@ -278,7 +277,7 @@ namespace Gating
 
             while (node != null);
             foreach (VRSolver.Job fixedJob in VehicleResource.FixedAssignments)
-                if (!ParentSolution.IsAssigned(fixedJob.Index) || ParentSolution.GetRoute(fixedJob).VehicleResource != VehicleResource)
+                if (!ParentSolution.IsJobAssigned(fixedJob.Index) || ParentSolution._GetRouteByJob(fixedJob).VehicleResource != VehicleResource)
                     violations.Add(new VRSolver.Violation()
                     {
                         ViolationType = VRSolver.ViolationType.FixedAssignment,
@@ -484,10 +483,10 @@ namespace Gating
                         else
                         {
                             count++;
-                            if (!candidate.IsFeasible || DoubleComparer.IsLess(ParentSolution.GetTotalCost(), candidate.Cost))
+                            if (!candidate.IsFeasible || DoubleComparer.IsLess(ParentSolution.TotalObjectiveFunctionValue, candidate.Cost))
                             {
                                 candidate.IsFeasible = true;
-                                candidate.Cost = ParentSolution.GetTotalCost();
+                                candidate.Cost = ParentSolution.TotalObjectiveFunctionValue;
                                 for (int i = 0; i < sequence.Length - 1; i++)
                                     candidate.Sequence[i] = sequence[i];
                                 candidate.Sequence[sequence.Length - 1] = node.JobPart;
@@ -544,9 +543,9 @@ namespace Gating
         {
             if (part.PartIndex == 0)
             {
-                ParentSolution.JobRouteIndices[part.Job.Index] = SolutionIndex;
-                ParentSolution.UnassignedJobCount = ParentSolution.UnassignedJobCount - 1;
-                ParentSolution.UnassignedWeight = ParentSolution.UnassignedWeight - part.Job.UnassignedWeight;
+                ParentSolution._jobStatus[part.Job.Index] = SolutionIndex;
+                ParentSolution._unassignedJobCount = ParentSolution._unassignedJobCount - 1;
+                ParentSolution._unassignedPenalty = ParentSolution._unassignedPenalty - part.Job.UnassignedWeight;
                 JobCount = JobCount + 1;
             }
             StopCount = StopCount + 1;
@@ -741,7 +740,7 @@ namespace Gating
         {
             double previousCost = Cost;
             UpdateCost();
-            ParentSolution.Cost = ParentSolution.Cost - (previousCost - Cost);
+            ParentSolution._objectiveValue = ParentSolution._objectiveValue - (previousCost - Cost);
         }
 
         internal double ExcessJobTimeCost()
@@ -864,9 +863,9 @@ namespace Gating
         {
             if (part.PartIndex == 0)
             {
-                ParentSolution.JobRouteIndices[part.Job.Index] = -1;
-                ParentSolution.UnassignedJobCount = ParentSolution.UnassignedJobCount + 1;
-                ParentSolution.UnassignedWeight = ParentSolution.UnassignedWeight + part.Job.UnassignedWeight;
+                ParentSolution._jobStatus[part.Job.Index] = -1;
+                ParentSolution._unassignedJobCount = ParentSolution._unassignedJobCount + 1;
+                ParentSolution._unassignedPenalty = ParentSolution._unassignedPenalty + part.Job.UnassignedWeight;
                 JobCount = JobCount - 1;
             }
             StopCount = StopCount - 1;
