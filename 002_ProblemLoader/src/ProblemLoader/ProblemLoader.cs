@@ -1368,7 +1368,7 @@ namespace ProblemLoader
                         for (int i = 0; i < job.Parts.Length; ++i)
                         {
                             VRSolver.JobPart part = job.Parts[i];
-                            part.Position = VRSolver.JobPart.RoutePosition.Free;
+                            part.Position = VRSolver.JobPart.RoutePosition.AfterEndNoLocation;
                             part.Loc = null;
                         }
                     }
