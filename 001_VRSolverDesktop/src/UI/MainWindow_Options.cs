@@ -1,4 +1,3 @@
-using Taldevex.ProblemLoader;
 using Microsoft.Win32;
 using NetTopologySuite.Geometries;
 using System.Net.Http;
@@ -6,7 +5,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
 using System.Windows.Controls;
 using VRSolver;
-using VRSolverDesktop.Utils;
 using VRSolverDesktop.Windows;
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -125,7 +126,7 @@ namespace VRSolverDesktop
 
         private void EndDrag()
         {
-            if (Cmp.NE(0, splitterTranslate.Y))
+            if (Gating.DoubleComparer.IsNotEqual(0, splitterTranslate.Y))
             {
                 double delta = splitterTranslate.Y;
                 Top += delta;
@@ -154,7 +155,7 @@ namespace VRSolverDesktop
                 if (val > maxY) val = maxY;
             }
 
-            if (Cmp.NE(splitterTranslate.Y, val)) splitterTranslate.Y = val;
+            if (Gating.DoubleComparer.IsNotEqual(splitterTranslate.Y, val)) splitterTranslate.Y = val;
         }
 
         protected override int VisualChildrenCount { get { return children.Count; } }

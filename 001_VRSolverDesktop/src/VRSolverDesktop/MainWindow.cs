@@ -9,10 +9,6 @@ using OfficeOpenXml;
 
 using Microsoft.Win32;
 
-using BruTile;
-using BruTile.Wmts;
-using BruTile.Web;
-using BruTile.Wmts.Generated;
 
 using NetTopologySuite.Geometries;
 
@@ -512,11 +508,11 @@ namespace VRSolverDesktop
             level = Math.Round(level, 1);
             var diff = level - this.CurrentScale;
 
-            if (Cmp.GT(diff, 0.1))
+            if (Gating.DoubleComparer.IsGreater(diff, 0.1))
             {
                 level = level - 0.1;
             }
-            else if (Cmp.LT(diff, -0.1))
+            else if (Gating.DoubleComparer.IsLess(diff, -0.1))
             {
                 level = level + 0.1;
             }
@@ -548,12 +544,12 @@ namespace VRSolverDesktop
         
         internal bool ZoomToLevel(double level)
         {
-            if (Cmp.EQ(this.CurrentScale, level))
+            if (Gating.DoubleComparer.AreEqual(this.CurrentScale, level))
             {
                 return false;
             }
 
-            if (Cmp.LT(level, minZoomLevel))
+            if (Gating.DoubleComparer.IsLess(level, minZoomLevel))
             {
                 return false;
             }
@@ -803,7 +799,7 @@ namespace VRSolverDesktop
                 contextMenu.Items.Add(new Separator());
             }
 
-            contextMenu.Items.Add(new ClearSolutionMenuItem(this));
+            contextMenu.Items.Add(new ClearSolutionMenuItem(this.routePanel));
 
             MenuItem miExport = new MenuItem();
             miExport.Header = "Export";
@@ -986,7 +982,7 @@ namespace VRSolverDesktop
                         MainWindow.FormatNum(rm.MaxWorkTimeCost) + "\t" +
                         (rm.JobWeightTotal > 100000.0 ? "inf" : MainWindow.FormatNum(rm.JobWeightTotal)) + "\t");
 
-                    MapFooter footer = MapFooter.GetRouteInfo(items, false, true);
+                    RouteInfo footer = MapFooter.GetRouteInfo(items, false, true);
 
                     foreach (string[] row in footer.TableData)
                     {

@@ -8,7 +8,7 @@ internal class NodeVisual: DrawingVisual
 {
     internal bool CanDrag
     {
-        get { return Node.ItemType == RouteItemType.JobPart; }
+        get { return Node.ItemType == RouteItemType.Job; }
     }
     internal double X;
     internal double Y;

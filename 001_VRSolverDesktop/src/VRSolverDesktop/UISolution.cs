@@ -241,7 +241,7 @@ namespace VRSolverDesktop
             string cs = jobPart.WindowClose.ToString("HHmm");
             string partLabel = "(" + PartIndex.ToString() + ")";
             string jobID = MainWindow.GetReportID(jobPart);
-            return jobID + ", " + os + "-" + cs + " [" + GetDurationLabel((int)TicksToMinutes(jobPart.JobTime)) + ", " + GetLoadStr(jobPart.LoadChange) + ", " + partLabel + "]" + (jobPart.Position == JobPart.RoutePosition.MustBeLast ? " (Schedule at end location)" : "") + (String.IsNullOrEmpty(jobPart.Label) ? "" : ", " + jobPart.Label);
+            return jobID + ", " + os + "-" + cs + " [" + GetDurationLabel((int)TicksToMinutes(jobPart.JobTime)) + ", " + GetLoadStr(jobPart.LoadChange) + ", " + partLabel + "]" + (jobPart.Position == JobPart.RoutePosition.AfterEndNoLocation ? " (Schedule at end location)" : "") + (String.IsNullOrEmpty(jobPart.Label) ? "" : ", " + jobPart.Label);
         }
         internal static string GetToolTip(JobPart jobPart, int PartIndex)
         {

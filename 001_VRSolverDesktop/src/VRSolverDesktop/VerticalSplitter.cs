@@ -152,7 +152,7 @@ namespace VRSolverDesktop
         }
         private void EndDrag()
         {
-            if (Cmp.NE(0, splitterTranslate.X))
+            if (Gating.DoubleComparer.IsNotEqual(0, splitterTranslate.X))
             {
                 double dx = splitterTranslate.X;
                 Left += dx;
@@ -176,7 +176,7 @@ namespace VRSolverDesktop
                 if (dx > max)
                     dx = max;
             }
-            if (Cmp.NE(splitterTranslate.X, dx))
+            if (Gating.DoubleComparer.IsNotEqual(splitterTranslate.X, dx))
                 splitterTranslate.X = dx;
 
         }

@@ -1,6 +1,5 @@
 using BruTile;
 using Mapsui;
-using Mapsui.Extensions;
 using Mapsui.Layers;
 using Mapsui.Manipulations;
 using Mapsui.Nts;
@@ -318,7 +317,7 @@ namespace VRSolverDesktop.Maps
 
                 AddJobPartFeature(new IndexedJobPart(item.Job, item.JobPartIndex), features, goNo.ToString(), this.routePens[resource.ID]);
 
-                if (item.ItemType == RouteItemType.JobDelivery)
+                if (item.ItemType == RouteItemType.End)
                 {
                     break;
                 }
@@ -390,7 +389,7 @@ namespace VRSolverDesktop.Maps
                 {
                     list.Add(new Coordinate(SphericalMercator.FromLonLat(r1.JobPart.Loc.Long, r1.JobPart.Loc.Lat)));
                 }
-                if (r1.ItemType == RouteItemType.JobDelivery)
+                if (r1.ItemType == RouteItemType.End)
                 {
                     break;
                 }

@@ -225,7 +225,7 @@ namespace VRSolverDesktop
             double height = Math.Max(ViewportHeight, TableHeight);
             DrawingFunctions.DrawSnappedRectangle(gb, styles.BackgroundBrush, null, new Rect(new Size(width, height))); // Background, leave outside border for viewport panning
 
-            GlyphRun grun = new GlyphRun(gr.GlyphTypeface, 0, false, gr.FontSize, MainWindow.PixelsPerDip, gr.GlyphIndexes, new Point(lineMargin + innerMargin, toptextMargin + headerHeight), gr.AdvanceWidths, null, null, null, null, null);
+            GlyphRun grun = new GlyphRun(gr.GlyphTypeface, 0, false, gr.FontSize, MainWindow.PixelsPerDip, gr.GlyphIndexes, new Point(lineMargin + innerMargin, toptextMargin + headerHeight), gr.AdvanceWidths, null, null, null, null, null, null);
             DrawingFunctions.DrawSnappedGlyphRun(gb, styles.PopUpForeground, grun, null);
 
             if (unassignedCount > 0)

@@ -483,7 +483,7 @@ namespace VRSolverDesktop
             RouteItem node = lastClickedVisual.Node;
             if (mouseOverEmployee == employeeOld)
             {
-                if (node.JobPart.Position == JobPart.RoutePosition.End)
+                if (node.JobPart.Position == JobPart.RoutePosition.AfterEndNoLocation)
                 {
                     int routeLength = solution.Solution.GetRouteLength(employeeOld.Resource);
                     if (indxNew >= routeLength)
@@ -491,7 +491,7 @@ namespace VRSolverDesktop
                 }
 
                 if (lastClickedVisual.Node.Index == indxNew || lastClickedVisual.Node.Index == indxNew + 1 ||
-                    (node.JobPart.Position == JobPart.RoutePosition.Start &&
+                    (node.JobPart.Position == JobPart.RoutePosition.BetweenStartAndEnd &&
                     indxNew >= GetRouteEndIndex(solution.Solution, employeeOld.Resource)))
                 {
                     ShowDraggedVisual();
@@ -508,14 +508,14 @@ namespace VRSolverDesktop
             }
             else
             {
-                if (node.JobPart.Position == JobPart.RoutePosition.End)
+                if (node.JobPart.Position == JobPart.RoutePosition.AfterEndNoLocation)
                 {
                     int routeLength = solution.Solution.GetRouteLength(mouseOverEmployee.Resource);
                     if (indxNew > routeLength - 1)
                         indxNew = routeLength - 1;
                 }
 
-                if (node.JobPart.Position == JobPart.RoutePosition.Start &&
+                if (node.JobPart.Position == JobPart.RoutePosition.BetweenStartAndEnd &&
                     indxNew >= GetRouteEndIndex(solution.Solution, mouseOverEmployee.Resource))
                 {
                     ShowDraggedVisual();
@@ -558,7 +558,7 @@ namespace VRSolverDesktop
             int index = 1; //skip start
             while (node != null)
             {
-                if (node.ItemType == RouteItemType.TerminalEnd)
+                if (node.ItemType == RouteItemType.End)
                     return index;
                 index++;
                 node = node.Next;
@@ -1131,7 +1131,7 @@ namespace VRSolverDesktop
                 dist = item.DistanceToNext * solution.Solution.Problem.TotalDistanceWeight;
                 locationLabel = "[S] " + (locIndex).ToString("000");
             }
-            else if (item.ItemType == RouteItemType.TerminalEnd)// end node
+            else if (item.ItemType == RouteItemType.End)// end node
             {
                 number = "end";
                 arr = Util.GetTime(item.ArrivalTime.Ticks);
@@ -1249,7 +1249,7 @@ namespace VRSolverDesktop
             Point center = new Point(r2.Left + r2.Width / 2, r2.Top + r2.Height / 2);
             dc.DrawEllipse(brush, TableStyles.NodeStrokePen, center, rr, rr);
 
-            if (node.ItemType == RouteItemType.Start || node.ItemType == RouteItemType.TerminalEnd)
+            if (node.ItemType == RouteItemType.Start || node.ItemType == RouteItemType.End)
             {
                 dc.DrawEllipse(Brushes.Black, null, center, w * 0.30, w * 0.30);
 
@@ -1608,34 +1608,34 @@ namespace VRSolverDesktop
                 b.Append("‣ " + v.ViolationType.ToString() + " : ");
                 switch (v.ViolationType)
                 {
-                    case ViolationType.ArriveAfterWindowClose:
+                    case ViolationType.Window:
                         b.AppendLine("The resource does not arive at the node before or within the time window");
                         break;
-                    case ViolationType.CapacityExceeded:
+                    case ViolationType.LoadCapacity:
                         b.AppendLine("The resource exceeds its capacity at this node");
                         break;
-                    case ViolationType.JobPartOrderNotRespected:
+                    case ViolationType.JobPartOrdering:
                         b.AppendLine("The parts of a job are not done in the correct order");
                         break;
-                    case ViolationType.NecessaryAssignmentIsMissing:
+                    case ViolationType.FixedAssignment:
                         b.AppendLine("A pre-assigned job is not assigned to this resource");
                         break;
-                    case ViolationType.PreposterousAssignmentIsPresent:
+                    case ViolationType.NonAssignment:
                         b.AppendLine("The job should not be assigned to this resource");
                         break;
-                    case ViolationType.WindowConstraintsViolatedByMandatoryDriverBreak:
+                    case ViolationType.WindowViolationsCausedByBreaks:
                         b.AppendLine("A window constraint is not satisfied because of a mandatory driver break");
                         break;
-                    case ViolationType.WorkTimeViolatedByOvertime:
+                    case ViolationType.MaxWorkTime:
                         b.AppendLine("The resource's maximum working time is exceeded");
                         break;
-                    case ViolationType.WorkTimeViolatedByTraffic:
+                    case ViolationType.MaxDrivingTime:
                         b.AppendLine("The resource's maximum driving time is exceeded");
                         break;
-                    case ViolationType.JobPartAssignedToDifferentResources:
+                    case ViolationType.JobPartPairing:
                         b.AppendLine("The parts of a job are not all assigned to the same resource");
                         break;
-                    case ViolationType.JobPartRoutePositionConstraintViolated:
+                    case ViolationType.JobPartRoutePosition:
                         b.AppendLine("The RoutePosition constraints of a job part are not satisifed");
                         break;
                 }
