@@ -75,7 +75,7 @@ internal class Specs
             return -1;
         }
 
-        int columnCount = problem.Jobs.Length + 2;
+        int columnCount = problem.JobPartsCount + 2;
 
         double rightBorder = GetXCoord(columnCount);
         if (X >= rightBorder)

@@ -27,6 +27,25 @@ namespace VRSolverDesktop.Windows
         private String[,] NumberFormats;
         private Int32 NumberFormatSelectedIndex;
 
+        public OptionsDialog()
+        {
+            InitializeComponent();
+            NumberFormats = new String[,]
+            {
+                { "1,234.5678 (as precise as needed)", MainWindow.CustomNumberFormat },
+                { "1,235 (whole numbers)", "#,##0" },
+                { "1,234.57 (two decimals)", "#,##0.00" },
+                { "1234.5678 (plain)", "0.#######" },
+            };
+            for (int i = 0; i < NumberFormats.GetLength(0); i++)
+            {
+                labelsComboBox.Items.Add(NumberFormats[i, 0]);
+            }
+            SetCurrentValues();
+            Closing += new System.ComponentModel.CancelEventHandler(Dialog_Closing);
+            Loaded += new RoutedEventHandler(Dialog_Loaded);
+        }//ctor
+
         private void SetCurrentValues()
         {
             labelsComboBox.SelectedIndex = NumberFormatSelectedIndex;
