@@ -45,7 +45,7 @@ namespace Mapsui.Layers
         public PointFeature(MPoint point) => Point = point;
 
         public MPoint Point { get; }
-        public MRect? Extent => new(Point.X, Point.Y, Point.X, Point.Y);
+        public MRect Extent => new(Point.X, Point.Y, Point.X, Point.Y);
         public ICollection<IStyle> Styles { get; } = new List<IStyle>();
 
         public object? this[string key]
@@ -57,8 +57,6 @@ namespace Mapsui.Layers
 
     public class RasterFeature : IFeature
     {
-        public MRect? Extent { get; init; }
-        public ICollection<IStyle> Styles { get; } = new List<IStyle>();
     }
 }
 
@@ -69,7 +67,6 @@ namespace Mapsui.Nts
         public GeometryFeature(NetTopologySuite.Geometries.Geometry geometry) => Geometry = geometry;
 
         public NetTopologySuite.Geometries.Geometry Geometry { get; }
-        public MRect? Extent => Geometry.IsEmpty ? null : new(Geometry.EnvelopeInternal.MinX, Geometry.EnvelopeInternal.MinY, Geometry.EnvelopeInternal.MaxX, Geometry.EnvelopeInternal.MaxY);
         public ICollection<IStyle> Styles { get; } = new List<IStyle>();
     }
 }
@@ -141,9 +138,7 @@ namespace Mapsui.Styles
     {
         public enum HorizontalAlignmentEnum
         {
-            Left,
             Center,
-            Right,
         }
 
         public string? Text { get; set; }
@@ -159,8 +154,5 @@ namespace BruTile.Predefined
     public enum KnownTileSource
     {
         OpenStreetMap,
-        BingAerial,
-        BingHybrid,
-        BingRoads,
     }
 }

@@ -39,8 +39,6 @@ namespace Mapsui
 
     public interface IFeature
     {
-        MRect? Extent { get; }
-        ICollection<Styles.IStyle> Styles { get; }
     }
 
     public class MapEventArgs : EventArgs
