@@ -6,7 +6,6 @@ namespace Mapsui.Layers
 {
     public interface ILayer
     {
-        string Name { get; }
         double Opacity { get; set; }
         IEnumerable<IFeature> GetFeatures();
     }

@@ -41,7 +41,9 @@ namespace VRSolverDesktop
         internal static void DrawSnappedGlyphRun(DrawingContext dc, Brush brush, GlyphRun glyphRun)
         {
             Point origin = glyphRun.BaselineOrigin;
-            DrawSnappedGlyphRun(dc, brush, glyphRun, new GuidelineSet(new double[] { origin.X }, new double[] { origin.Y }));
+            dc.PushGuidelineSet(new GuidelineSet(new double[] { origin.X }, new double[] { origin.Y }));
+            dc.DrawGlyphRun(brush, glyphRun);
+            dc.Pop();
         }
 
         [Obsolete("Use DrawSnappedGlyphRun(DrawingContext, Brush, GlyphRun), which snaps to the glyph run's baseline origin.")]
@@ -49,8 +51,8 @@ namespace VRSolverDesktop
         {
             if (guidelines == null)
             {
-                Point origin = glyphRun.BaselineOrigin;
-                guidelines = new GuidelineSet(new double[] { origin.X }, new double[] { origin.Y });
+                DrawSnappedGlyphRun(dc, brush, glyphRun);
+                return;
             }
             dc.PushGuidelineSet(guidelines);
             dc.DrawGlyphRun(brush, glyphRun);
