@@ -6,7 +6,7 @@ namespace VRSolver
 	{
 		public TimeSpan DrivingTimeTotal { get; internal set; }
 
-		public int ErrorCountTotal => PairingConstraintViolationsCount + WindowViolationCount + JobPartOrderingViolationCount + LoadCapacityViolationCount + NonAssignmentViolationCount + FixedAssignmentViolationCount + MaxWorkTimeViolationsCount + MaxDrivingTimeViolationsCount;
+		public int ErrorCountTotal => PairingConstraintViolationsCount + WindowViolationCount + JobPartOrderingViolationCount + LoadCapacityViolationCount + NonAssignmentViolationCount + FixedAssignmentViolationCount + MaxWorkTimeViolationsCount + MaxDrivingTimeViolationsCount + RoutePositionViolationCount;
 
 		public int FixedAssignmentViolationCount { get; internal set; }
 

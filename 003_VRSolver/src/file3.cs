@@ -21,15 +21,9 @@ namespace Gating
 			{
 				problemFileName = " ";
 			}
-			try
+			using (StreamWriter streamWriter = File.CreateText(solutionFileName))
 			{
-				StreamWriter streamWriter = File.CreateText(solutionFileName);
 				SaveSolution(sol, streamWriter, problemFileName, authors, date, reference);
-				streamWriter.Close();
-			}
-			catch (Exception ex)
-			{
-				ConsoleLog.WriteWarning(ex.Message);
 			}
 		}
 

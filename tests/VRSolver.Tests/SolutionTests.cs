@@ -52,13 +52,19 @@ public class SolutionTests
 	{
 		var problem = FourDeliveries();
 		problem.GetJobPart("P3").WindowClose = Day.AddHours(8).AddMinutes(20);
+		var teardown = Part("teardown", 0, 0);
+		teardown.Position = JobPart.RoutePosition.AfterEndNoLocation;
+		problem.AddJob(Job("J5", teardown));
 		var solution = new Solution(problem);
 		solution.CreateNewRoute("R0", new List<string> { "P1", "P2", "P3" });
+		Assert.True(solution.InsertJobPart(problem.GetResource("R1"), teardown, 0));
 
 		var metrics = solution.GetSolutionMetrics();
 
 		Assert.Equal(1, metrics.WindowViolationCount);
 		Assert.Equal(2, metrics.LoadCapacityViolationCount);
+		Assert.Equal(1, metrics.RoutePositionViolationCount);
+		Assert.Equal(4, metrics.ErrorCountTotal);
 		Assert.Contains(solution.GetRouteMetrics("R0").Violations, v => v.ViolationType == ViolationType.Window);
 	}
 
@@ -83,6 +89,7 @@ public class SolutionTests
 			Assert.Equal(new[] { "P1", "P2" }, RouteIds(loaded, "R0"));
 			Assert.Equal(new[] { "P4" }, RouteIds(loaded, "R1"));
 			Assert.Equal(solution.ObjectiveFunctionValue, loaded.ObjectiveFunctionValue);
+			Assert.Throws<DirectoryNotFoundException>(() => solution.Save(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.sol")));
 		}
 		finally
 		{

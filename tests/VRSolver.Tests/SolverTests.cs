@@ -58,6 +58,9 @@ public class SolverTests
 		Assert.Equal(32000, solution.ObjectiveFunctionValue);
 		var pairs = problem.Resources.Select(r => string.Join(",", RouteIds(solution, r.ID).OrderBy(id => id))).OrderBy(s => s);
 		Assert.Equal(new[] { "P1,P2", "P3,P4" }, pairs);
+
+		problem.AddJob(Job("J5", Part("P5", 1, 4)));
+		Assert.Equal(1, QuickSolver().Solve(problem).JobsNotAssignedCount);
 	}
 
 	[Fact]

@@ -82,6 +82,7 @@ namespace VRSolver {
 			resource.Index = Resources.Length;
 			Array.Resize(ref Resources, Resources.Length + 1);
 			Resources[Resources.Length - 1] = resource;
+			arrayLengthsChecked = false;
 			for(int i = 0; i < FixedAssigns.Count; i++) {
 				var ra = FixedAssigns[i];
 				if(!resource.ID.Equals(ra.ResourceID, StringComparison.Ordinal)) {
@@ -117,6 +118,7 @@ namespace VRSolver {
 			Array.Resize(ref Jobs, Jobs.Length + 1);
 			Jobs[Jobs.Length - 1] = job;
 			JobsDictionary.Add(job.ID, job);
+			arrayLengthsChecked = false;
 		}
 
 		/// <summary>
