@@ -10,31 +10,9 @@ namespace VRSolver;
 
 public class Solver
 {
-  private int randomSeed = 1;
-  private TimeSpan maxSolveTime = new TimeSpan(0, 10, 0);
-  private long maxSolutionsGenerated = -1;
-  private ISolverStatusReceiver statusReceiver;
-  private string solvingSummary;
-  private TimeSpan solveDuration;
-  private DateTime deadline;
-  private DateTime lastStatusUpdate;
-  private bool resourcesShareLocations = true;
-  private bool isStopped = true;
-  private Random rng;
-  private Solution bestSolution;
-  private long solutionsGenerated;
-  private long refreshInterval = 100000;
-  private int iterationCount;
-  private int restartsWithoutImprovement;
   internal int iterationLimit;
-  private Job[][] nearestJobs;
-  private long lastRefreshAt;
-  private double disruptionPercent;
-  private int lnsIterations;
-  private DateTime startTime;
   private bool verbose = true;
   internal int[] operatorUsageCounts;
-  private AssignmentMatrix matrix;
   private Solver.Improver[] improvers;
   private const int LnsHistoryLength = 2000;
   private Solver.Improver[] lnsImprovers;
@@ -74,141 +52,53 @@ public class Solver
     set => this.IsStopped = value;
   }
 
-  public int RandomSeed
-  {
-    get => this.randomSeed;
-    set => this.randomSeed = value;
-  }
+  public int RandomSeed { get; set; } = 1;
 
-  public ISolverStatusReceiver SolverStatusReceiver
-  {
-    get => this.statusReceiver;
-    set => this.statusReceiver = value;
-  }
+  public ISolverStatusReceiver SolverStatusReceiver { get; set; }
 
   public event EventHandler<SolverStatusUpdatedArgs> SolverStatusUpdated;
 
-  public TimeSpan MaximumSolveTime
-  {
-    get => this.maxSolveTime;
-    set => this.maxSolveTime = value;
-  }
+  public TimeSpan MaximumSolveTime { get; set; } = new TimeSpan(0, 10, 0);
 
   public long TotalSolutionsGenerated => this.SolutionsGenerated;
 
-  public long MaximumSolutionsGenerated
-  {
-    get => this.maxSolutionsGenerated;
-    set => this.maxSolutionsGenerated = value;
-  }
+  public long MaximumSolutionsGenerated { get; set; } = -1;
 
-  public string SolvingSummary
-  {
-    get => this.solvingSummary;
-    private set => this.solvingSummary = value;
-  }
+  public string SolvingSummary { get; private set; }
 
-  public TimeSpan SolveDuration
-  {
-    get => this.solveDuration;
-    private set => this.solveDuration = value;
-  }
+  public TimeSpan SolveDuration { get; private set; }
 
-  private DateTime StartTime
-  {
-    get => this.startTime;
-    set => this.startTime = value;
-  }
+  private DateTime StartTime { get; set; }
 
-  private DateTime Deadline
-  {
-    get => this.deadline;
-    set => this.deadline = value;
-  }
+  private DateTime Deadline { get; set; }
 
-  private DateTime LastStatusUpdate
-  {
-    get => this.lastStatusUpdate;
-    set => this.lastStatusUpdate = value;
-  }
+  private DateTime LastStatusUpdate { get; set; }
 
-  private bool ResourcesShareLocations
-  {
-    get => this.resourcesShareLocations;
-    set => this.resourcesShareLocations = value;
-  }
+  private bool ResourcesShareLocations { get; set; } = true;
 
-  private Random Rng
-  {
-    get => this.rng;
-    set => this.rng = value;
-  }
+  private Random Rng { get; set; }
 
-  private Solution BestSolution
-  {
-    get => this.bestSolution;
-    set => this.bestSolution = value;
-  }
+  private Solution BestSolution { get; set; }
 
-  private bool IsStopped
-  {
-    get => this.isStopped;
-    set => this.isStopped = value;
-  }
+  private bool IsStopped { get; set; } = true;
 
-  private long SolutionsGenerated
-  {
-    get => this.solutionsGenerated;
-    set => this.solutionsGenerated = value;
-  }
+  private long SolutionsGenerated { get; set; }
 
-  private int IterationCount
-  {
-    get => this.iterationCount;
-    set => this.iterationCount = value;
-  }
+  private int IterationCount { get; set; }
 
-  private int RestartsWithoutImprovement
-  {
-    get => this.restartsWithoutImprovement;
-    set => this.restartsWithoutImprovement = value;
-  }
+  private int RestartsWithoutImprovement { get; set; }
 
-  private Job[][] NearestJobs
-  {
-    get => this.nearestJobs;
-    set => this.nearestJobs = value;
-  }
+  private Job[][] NearestJobs { get; set; }
 
-  private long RefreshInterval
-  {
-    get => this.refreshInterval;
-    set => this.refreshInterval = value;
-  }
+  private long RefreshInterval { get; set; } = 100000;
 
-  private long LastRefreshAt
-  {
-    get => this.lastRefreshAt;
-    set => this.lastRefreshAt = value;
-  }
+  private long LastRefreshAt { get; set; }
 
-  private double DisruptionPercent
-  {
-    get => this.disruptionPercent;
-    set => this.disruptionPercent = value;
-  }
+  private double DisruptionPercent { get; set; }
 
-  private int LnsIterations
-  {
-    get => this.lnsIterations;
-    set => this.lnsIterations = value;
-  }
+  private int LnsIterations { get; set; }
 
-  private AssignmentMatrix Matrix
-  {
-    get => this.matrix;
-    set => this.matrix = value;
-  }
+  private AssignmentMatrix Matrix { get; set; }
 
   private static void CheckAssignments(Solution solution)
   {

@@ -70,18 +70,15 @@ namespace VRSolver
 				unassignedPenalty += job.UnassignedWeight;
 			}
 			routes = new RouteBuilder[problem.Resources.Length];
-			int num = 0;
-			Resource[] resources = problem.Resources;
-			foreach (Resource res in resources)
+			for (int i = 0; i < routes.Length; i++)
 			{
-				routes[num] = new RouteBuilder(this, res, num);
-				num++;
+				routes[i] = new RouteBuilder(this, problem.Resources[i], i);
 			}
 			BuildRouteReferences();
 			jobStatus = new int[problem.Jobs.Length];
-			for (int num2 = 0; num2 < jobStatus.Length; num2++)
+			for (int i = 0; i < jobStatus.Length; i++)
 			{
-				jobStatus[num2] = -1;
+				jobStatus[i] = -1;
 			}
 			SetObjectiveFunction();
 		}
@@ -96,15 +93,15 @@ namespace VRSolver
 		{
 			get
 			{
-				int num = 0;
+				int count = 0;
 				for (int i = 0; i < routes.Length; i++)
 				{
 					if (!routes[i].HasOnlyBreaks())
 					{
-						num++;
+						count++;
 					}
 				}
-				return num;
+				return count;
 			}
 		}
 
@@ -112,12 +109,12 @@ namespace VRSolver
 		{
 			get
 			{
-				double num = 0.0;
+				double distance = 0.0;
 				for (int i = 0; i < routes.Length; i++)
 				{
-					num += routes[i].TotalDistance;
+					distance += routes[i].TotalDistance;
 				}
-				return num;
+				return distance;
 			}
 		}
 
@@ -125,12 +122,12 @@ namespace VRSolver
 		{
 			get
 			{
-				long num = 0L;
+				long ticks = 0L;
 				for (int i = 0; i < routes.Length; i++)
 				{
-					num += routes[i].DrivingTicks;
+					ticks += routes[i].DrivingTicks;
 				}
-				return new TimeSpan(num);
+				return new TimeSpan(ticks);
 			}
 		}
 
@@ -138,12 +135,12 @@ namespace VRSolver
 		{
 			get
 			{
-				long num = 0L;
+				long ticks = 0L;
 				for (int i = 0; i < routes.Length; i++)
 				{
-					num += routes[i].WorkTimeTicks;
+					ticks += routes[i].WorkTimeTicks;
 				}
-				return new TimeSpan(num);
+				return new TimeSpan(ticks);
 			}
 		}
 
@@ -185,12 +182,12 @@ namespace VRSolver
 		{
 			SetObjectiveFunction();
 			var result = new SolutionMetrics();
-			Dictionary<JobPart, int> dictionary = new Dictionary<JobPart, int>();
-			foreach (Job job2 in Problem.Jobs)
+			Dictionary<JobPart, int> partRoutes = new Dictionary<JobPart, int>();
+			foreach (Job job in Problem.Jobs)
 			{
-				foreach (JobPart key in job2.Parts)
+				foreach (JobPart part in job.Parts)
 				{
-					dictionary.Add(key, -1);
+					partRoutes.Add(part, -1);
 				}
 			}
 			foreach (RouteBuilder route in routes)
@@ -200,26 +197,24 @@ namespace VRSolver
 				{
 					if (routeStop != route.EndNode)
 					{
-						if (!dictionary.ContainsKey(routeStop.JobPart))
+						if (!partRoutes.ContainsKey(routeStop.JobPart))
 						{
 							ConsoleLog.WriteWarning("Warning: JobPart ID not defined in any Jobs");
 						}
 						else
 						{
-							dictionary[routeStop.JobPart] = route.SolutionIndex;
+							partRoutes[routeStop.JobPart] = route.SolutionIndex;
 						}
 					}
 					routeStop = routeStop.Previous;
 				}
 				while (routeStop != null);
 			}
-			foreach (KeyValuePair<JobPart, int> item in dictionary)
+			foreach (KeyValuePair<JobPart, int> item in partRoutes)
 			{
 				if (item.Value < 0)
 				{
-					SolutionMetrics solutionMetrics = result;
-					int num = solutionMetrics.UnassignedJobPartsCount;
-					solutionMetrics.UnassignedJobPartsCount = num + 1;
+					result.UnassignedJobPartsCount++;
 				}
 			}
 			foreach (Job job in Problem.Jobs)
@@ -228,107 +223,70 @@ namespace VRSolver
 				{
 					continue;
 				}
-				RouteBuilder route2 = _GetRouteByJob(job.Index);
+				RouteBuilder route = _GetRouteByJob(job.Index);
 				for (int i = 0; i < job.Parts.Length; i++)
 				{
-					if (route2.FindNode(job.Parts[i]) == null)
+					if (route.FindNode(job.Parts[i]) == null)
 					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.PairingConstraintViolationsCount;
-						solutionMetrics.PairingConstraintViolationsCount = num + 1;
+						result.PairingConstraintViolationsCount++;
 					}
 				}
 			}
-			long num2 = 0L;
-			long num3 = 0L;
-			long num4 = 0L;
-			long num5 = 0L;
-			long num6 = 0L;
-			RouteBuilder[] array = routes;
-			foreach (RouteBuilder item2 in array)
+			long drivingTicks = 0L;
+			long idleTicks = 0L;
+			long lateTicks = 0L;
+			long workTicks = 0L;
+			long jobTicks = 0L;
+			foreach (RouteBuilder route in routes)
 			{
-				RouteMetrics routeMetrics = item2.ComputeMetrics();
-				if (!item2.HasOnlyBreaks())
+				RouteMetrics routeMetrics = route.ComputeMetrics();
+				if (!route.HasOnlyBreaks())
 				{
-					SolutionMetrics solutionMetrics = result;
-					int num = solutionMetrics.ResourceCount;
-					solutionMetrics.ResourceCount = num + 1;
+					result.ResourceCount++;
 					result.TotalDistance += routeMetrics.TotalDistance;
-					num3 += routeMetrics.IdleTimeTotal.Ticks;
-					num4 += routeMetrics.LateTimeTotal.Ticks;
-					num5 += routeMetrics.WorkTimeTotal.Ticks;
-					num2 += routeMetrics.DrivingTimeTotal.Ticks;
-					num6 += routeMetrics.JobTimeTotal.Ticks;
+					idleTicks += routeMetrics.IdleTimeTotal.Ticks;
+					lateTicks += routeMetrics.LateTimeTotal.Ticks;
+					workTicks += routeMetrics.WorkTimeTotal.Ticks;
+					drivingTicks += routeMetrics.DrivingTimeTotal.Ticks;
+					jobTicks += routeMetrics.JobTimeTotal.Ticks;
 				}
 				for (int j = 0; j < routeMetrics.Violations.Length; j++)
 				{
 					switch (routeMetrics.Violations[j].ViolationType)
 					{
 					case ViolationType.Window:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.WindowViolationCount;
-						solutionMetrics.WindowViolationCount = num + 1;
+						result.WindowViolationCount++;
 						break;
-					}
 					case ViolationType.LoadCapacity:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.LoadCapacityViolationCount;
-						solutionMetrics.LoadCapacityViolationCount = num + 1;
+						result.LoadCapacityViolationCount++;
 						break;
-					}
 					case ViolationType.JobPartRoutePosition:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.RoutePositionViolationCount;
-						solutionMetrics.RoutePositionViolationCount = num + 1;
+						result.RoutePositionViolationCount++;
 						break;
-					}
 					case ViolationType.JobPartOrdering:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.JobPartOrderingViolationCount;
-						solutionMetrics.JobPartOrderingViolationCount = num + 1;
+						result.JobPartOrderingViolationCount++;
 						break;
-					}
 					case ViolationType.FixedAssignment:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.FixedAssignmentViolationCount;
-						solutionMetrics.FixedAssignmentViolationCount = num + 1;
+						result.FixedAssignmentViolationCount++;
 						break;
-					}
 					case ViolationType.NonAssignment:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.NonAssignmentViolationCount;
-						solutionMetrics.NonAssignmentViolationCount = num + 1;
+						result.NonAssignmentViolationCount++;
 						break;
-					}
 					case ViolationType.MaxWorkTime:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.MaxWorkTimeViolationsCount;
-						solutionMetrics.MaxWorkTimeViolationsCount = num + 1;
+						result.MaxWorkTimeViolationsCount++;
 						break;
-					}
 					case ViolationType.MaxDrivingTime:
-					{
-						SolutionMetrics solutionMetrics = result;
-						int num = solutionMetrics.MaxDrivingTimeViolationsCount;
-						solutionMetrics.MaxDrivingTimeViolationsCount = num + 1;
+						result.MaxDrivingTimeViolationsCount++;
 						break;
-					}
 					}
 				}
 			}
 			result.UnassignedJobsCount = unassignedJobCount;
-			result.IdleTimeTotal = new TimeSpan(num3);
-			result.LateTimeTotal = new TimeSpan(num4);
-			result.WorkTimeTotal = new TimeSpan(num5);
-			result.DrivingTimeTotal = new TimeSpan(num2);
-			result.JobTimeTotal = new TimeSpan(num6);
+			result.IdleTimeTotal = new TimeSpan(idleTicks);
+			result.LateTimeTotal = new TimeSpan(lateTicks);
+			result.WorkTimeTotal = new TimeSpan(workTicks);
+			result.DrivingTimeTotal = new TimeSpan(drivingTicks);
+			result.JobTimeTotal = new TimeSpan(jobTicks);
 			return result;
 		}
 
@@ -385,13 +343,13 @@ namespace VRSolver
 			{
 				return new RouteItem[0];
 			}
-			RouteItem[] array = new RouteItem[route.StopCount + 2];
+			RouteItem[] items = new RouteItem[route.StopCount + 2];
 			RouteNode routeStop = route.HeadNode;
-			int num = 0;
+			int index = 0;
 			do
 			{
 				JobPart jobPart = routeStop.JobPart;
-				string iD;
+				string id;
 				string externalID;
 				Dictionary<string, double> loadChange = new Dictionary<string, double>();
 				TimeSpan serviceTime = new TimeSpan(0L);
@@ -405,17 +363,17 @@ namespace VRSolver
 				if (routeStop == route.HeadNode)
 				{
 					itemType = RouteItemType.Start;
-					iD = "";
+					id = "";
 					externalID = "";
 					departureTime = new DateTime(routeStop.FinishTicks);
-					TravelTime timeDistance = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, routeStop.Location, routeStop.Previous.Location);
-					travelTimeToNext = new TimeSpan(timeDistance.Time);
-					distanceToNext = timeDistance.Distance;
+					TravelTime travel = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, routeStop.Location, routeStop.Previous.Location);
+					travelTimeToNext = new TimeSpan(travel.Time);
+					distanceToNext = travel.Distance;
 				}
 				else if (routeStop == route.EndNode)
 				{
 					itemType = RouteItemType.End;
-					iD = "";
+					id = "";
 					externalID = "";
 					arrivalTime = new DateTime(routeStop.ArrivalTicks);
 					departureTime = new DateTime(routeStop.FinishTicks);
@@ -425,7 +383,7 @@ namespace VRSolver
 				else
 				{
 					itemType = RouteItemType.Job;
-					iD = jobPart.ID;
+					id = jobPart.ID;
 					externalID = jobPart.ExternalID;
 					loadChange = jobPart.LoadChange;
 					serviceTime = new TimeSpan(routeStop.JobPart.GetJobTime(route.VehicleResource));
@@ -433,13 +391,13 @@ namespace VRSolver
 					lateTime = new TimeSpan(jobPart.SoftWindowIsUsed ? Math.Max(0L, routeStop.ArrivalTicks - jobPart.SoftWindowEndTicks) : 0);
 					arrivalTime = new DateTime(routeStop.ArrivalTicks);
 					departureTime = new DateTime(routeStop.FinishTicks);
-					TravelTime timeDistance2 = ((routeStop == route.AnchorNode) ? TravelTime.Zero : route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(routeStop), routeStop.Previous.Location));
-					travelTimeToNext = new TimeSpan(timeDistance2.Time);
-					distanceToNext = timeDistance2.Distance;
+					TravelTime travel = (routeStop == route.AnchorNode) ? TravelTime.Zero : route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(routeStop), routeStop.Previous.Location);
+					travelTimeToNext = new TimeSpan(travel.Time);
+					distanceToNext = travel.Distance;
 				}
-				array[num] = new RouteItem
+				items[index] = new RouteItem
 				{
-					ID = iD,
+					ID = id,
 					ExternalID = externalID,
 					ServiceTime = serviceTime,
 					ArrivalTime = arrivalTime,
@@ -453,21 +411,21 @@ namespace VRSolver
 					LoadChange = loadChange,
 					JobPart = jobPart,
 					CurrentLoad = _d2load(routeStop.Load),
-					Index = num
+					Index = index
 				};
-				num++;
+				index++;
 				routeStop = routeStop.Previous;
 			}
 			while (routeStop != null);
-			for (int i = 0; i < array.Length - 1; i++)
+			for (int i = 0; i < items.Length - 1; i++)
 			{
-				array[i].Next = array[i + 1];
+				items[i].Next = items[i + 1];
 			}
-			for (int j = 1; j < array.Length; j++)
+			for (int j = 1; j < items.Length; j++)
 			{
-				array[j].Previous = array[j - 1];
+				items[j].Previous = items[j - 1];
 			}
-			return array;
+			return items;
 		}
 
         public void Save(string solutionFileName)
@@ -517,32 +475,30 @@ namespace VRSolver
             Solution solution = new Solution(problem);
             using (StreamReader streamReader = new StreamReader(solutionfile))
             {
-                bool flag = false;
+                bool inRoutes = false;
                 char[] separator = new char[2] { ' ', '\t' };
-                string text;
-                while ((text = streamReader.ReadLine()) != null)
+                string line;
+                while ((line = streamReader.ReadLine()) != null)
                 {
-                    if (flag)
+                    if (inRoutes)
                     {
-                        string[] array = text.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-                        List<string> list = new List<string>();
-                        if (array.Length >= 2)
+                        string[] fields = line.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                        List<string> jobPartIDs = new List<string>();
+                        if (fields.Length >= 2)
                         {
-                            string s = array[1];
-                            for (int i = 3; i < array.Length; i++)
+                            for (int i = 3; i < fields.Length; i++)
                             {
-                                list.Add(array[i]);
+                                jobPartIDs.Add(fields[i]);
                             }
-                            solution.CreateNewRoute(s.ToString(), list);
+                            solution.CreateNewRoute(fields[1], jobPartIDs);
                         }
                         continue;
                     }
-                    if (text.StartsWith("Solution", StringComparison.Ordinal))
+                    if (line.StartsWith("Solution", StringComparison.Ordinal))
                     {
-                        flag = true;
+                        inRoutes = true;
                     }
                 }
-                streamReader.Close();
             }
             solution.SetObjectiveFunction();
             return solution;
@@ -591,8 +547,8 @@ namespace VRSolver
 				return new JobInsertion(new InsertionCandidate(0), 0.0, job);
 			}
 			InsertionCandidate routeInsertion = route.BuildRouteCandidate(job);
-			double num = (routeInsertion.IsFeasible ? (routeInsertion.Cost - TotalObjectiveFunctionValue) : 0.0);
-			return new JobInsertion(routeInsertion, num, job);
+			double change = routeInsertion.IsFeasible ? routeInsertion.Cost - TotalObjectiveFunctionValue : 0.0;
+			return new JobInsertion(routeInsertion, change, job);
 		}
 
 		public bool AddJobToRoute(Resource resource, Job job)
@@ -613,8 +569,8 @@ namespace VRSolver
 			for (int i = 0; i < job.Parts.Length; i++)
 			{
 				JobPart jobPart = job.Parts[i];
-				RouteNode rstop = ((jobPart.Position == JobPart.RoutePosition.AfterEndNoLocation) ? route.EndNode : route.EndNode.Next);
-				if (!route.TryInsertAfter(rstop, jobPart, false, null, false))
+				RouteNode after = (jobPart.Position == JobPart.RoutePosition.AfterEndNoLocation) ? route.EndNode : route.EndNode.Next;
+				if (!route.TryInsertAfter(after, jobPart, false, null, false))
 				{
 					return false;
 				}
@@ -713,34 +669,31 @@ namespace VRSolver
 			{
 				RouteBuilder route = routes[i];
 				RouteNode routeStop = route.HeadNode.Previous;
-				RouteBuilder route2 = new RouteBuilder(solution, route.VehicleResource, i);
-				RouteNode next = route2.HeadNode;
-				RouteNode routeStop2;
-				while (true)
+				RouteBuilder copy = new RouteBuilder(solution, route.VehicleResource, i);
+				RouteNode before = copy.HeadNode;
+				RouteNode copyStop;
+				do
 				{
 					if (routeStop == route.EndNode)
 					{
-						routeStop2 = route2.EndNode;
+						copyStop = copy.EndNode;
 					}
 					else
 					{
-						routeStop2 = new RouteNode(routeStop.JobPart);
+						copyStop = new RouteNode(routeStop.JobPart);
 					}
-					next.Previous = routeStop2;
-					routeStop2.Next = next;
-					if (routeStop2 != route2.EndNode)
+					before.Previous = copyStop;
+					copyStop.Next = before;
+					if (copyStop != copy.EndNode)
 					{
-						route2.AddPartToRoute(routeStop2.JobPart);
+						copy.AddPartToRoute(copyStop.JobPart);
 					}
 					routeStop = routeStop.Previous;
-					next = routeStop2;
-					if (routeStop == null)
-					{
-						break;
-					}
+					before = copyStop;
 				}
-				route2.AnchorNode = routeStop2;
-				solution.routes[i] = route2;
+				while (routeStop != null);
+				copy.AnchorNode = copyStop;
+				solution.routes[i] = copy;
 			}
 			solution.BuildRouteReferences();
 			solution.SetObjectiveFunction();
@@ -758,14 +711,13 @@ namespace VRSolver
 
 		internal void SetObjectiveFunction()
 		{
-			double num = 0.0;
-			RouteBuilder[] array = routes;
-			foreach (RouteBuilder route in array)
+			double cost = 0.0;
+			foreach (RouteBuilder route in routes)
 			{
 				route.RecalculateTotals();
-				num += route.Cost;
+				cost += route.Cost;
 			}
-			routesCost = num;
+			routesCost = cost;
 		}
 
 		internal bool IsJobAssigned(int jIdx)
@@ -806,14 +758,15 @@ namespace VRSolver
 			for (int i = 0; i < s.routes.Length; i++)
 			{
 				RouteBuilder route = s.routes[i];
-				RouteBuilder route2 = (routes[i] = new RouteBuilder(this, route.VehicleResource, i));
-				for (RouteNode next = route.HeadNode.Previous; next != route.EndNode; next = next.Previous)
+				RouteBuilder copy = new RouteBuilder(this, route.VehicleResource, i);
+				routes[i] = copy;
+				for (RouteNode node = route.HeadNode.Previous; node != route.EndNode; node = node.Previous)
 				{
-					route2.AppendNode(next.JobPart);
+					copy.AppendNode(node.JobPart);
 				}
-				for (RouteNode next2 = route.EndNode.Previous; next2 != null; next2 = next2.Previous)
+				for (RouteNode node = route.EndNode.Previous; node != null; node = node.Previous)
 				{
-					route2.PrependNode(next2.JobPart);
+					copy.PrependNode(node.JobPart);
 				}
 			}
 			BuildRouteReferences();
@@ -832,12 +785,12 @@ namespace VRSolver
 
 		private Dictionary<string, double> _d2load(LoadVector lt)
 		{
-			Dictionary<string, double> dictionary = new Dictionary<string, double>(lt.Values.Length);
+			Dictionary<string, double> loads = new Dictionary<string, double>(lt.Values.Length);
 			for (int i = 0; i < lt.Values.Length; i++)
 			{
-				dictionary.Add(Problem.GetLoadId(i), lt.Values[i]);
+				loads.Add(Problem.GetLoadId(i), lt.Values[i]);
 			}
-			return dictionary;
+			return loads;
 		}
 	}
 }

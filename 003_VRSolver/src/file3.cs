@@ -9,10 +9,7 @@ namespace Gating
 	{
 		internal static void SaveSolution(Solution sol, string solutionFileName, string problemFileName)
 		{
-			string text = " ";
-			string text2 = DateTime.Now.ToString("dd MMMM yyyy");
-			string text3 = " ";
-			SaveSolution(sol, solutionFileName, problemFileName, text, text2, text3);
+			SaveSolution(sol, solutionFileName, problemFileName, " ", DateTime.Now.ToString("dd MMMM yyyy"), " ");
 		}
 
 		internal static void SaveSolution(Solution sol, string solutionFileName, string problemFileName, string authors, string date, string reference)
@@ -34,13 +31,11 @@ namespace Gating
 			tw.WriteLine("Date          : " + date);
 			tw.WriteLine("Reference     : " + reference);
 			tw.WriteLine("Solution");
-			RouteBuilder[] array = sol._routes;
-			foreach (RouteBuilder route in array)
+			foreach (RouteBuilder route in sol._routes)
 			{
 				if (!route.HasOnlyBreaks())
 				{
-					string iD = route.VehicleResource.ID;
-					tw.Write("Route " + iD + " :");
+					tw.Write("Route " + route.VehicleResource.ID + " :");
 					for (RouteNode routeStop = route.HeadNode.Previous; routeStop != null; routeStop = routeStop.Previous)
 					{
 						if (routeStop != route.EndNode)

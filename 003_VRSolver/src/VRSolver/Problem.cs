@@ -396,14 +396,8 @@ namespace VRSolver {
 			if(arrayLengthsChecked) { return; }
 			foreach(var resource in Resources) {
 				if(resource.MaxWorkTimeSoftConstraintWeight < 0) { resource.MaxWorkTimeSoftConstraintWeight = TotalWorkTimeWeight; }
-				{
-					TimeSpan temp = resource.MaxWorkTime;
-					if(temp.Ticks < 0) { resource.MaxWorkTime = MaxWorkTime; }
-				}
-				{
-					TimeSpan temp = resource.MaxDrivingTime;
-					if(temp.Ticks < 0) { resource.MaxDrivingTime = MaxDrivingTime; }
-				}
+				if(resource.MaxWorkTime.Ticks < 0) { resource.MaxWorkTime = MaxWorkTime; }
+				if(resource.MaxDrivingTime.Ticks < 0) { resource.MaxDrivingTime = MaxDrivingTime; }
 			}
 			foreach(var resource in Resources) {
 				if(resource.TimeMatrixIndex >= TravelTimes.GetLength(0)) { throw new InvalidOperationException("Resource '" + resource.ID + "' has TimeMatrixIndex ('" + resource.TimeMatrixIndex.ToString() + "') out of bounds of TravelTime matrix."); }

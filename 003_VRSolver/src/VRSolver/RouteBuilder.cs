@@ -8,24 +8,11 @@ namespace Gating
     class RouteBuilder
     {
         const double TicksPerMinute = 600000000.0;
-        double cost;
-        double totalDistance;
-        long drivingTicks;
-        RouteNode endNode;
-        int solutionIndex;
-        int stopCount;
-        int softWindowCount;
-        int jobCount;
-        long jobTimeTicks;
-        RouteNode anchorNode;
-        readonly VRSolver.Resource vehicleResource;
-        readonly VRSolver.Solution parentSolution;
-        RouteNode headNode;
 
         internal RouteBuilder(VRSolver.Solution solution, VRSolver.Resource resource, int index)
         {
-            parentSolution = solution;
-            vehicleResource = resource;
+            ParentSolution = solution;
+            VehicleResource = resource;
             SolutionIndex = index;
             VRSolver.JobPart startPart = new VRSolver.JobPart() { ID = "", Loc = resource.StartLocation, PartIndex = 0, Loads = new LoadVector() { Values = new double[resource.MaxLoadArray.Values.Length] }, JobTimeTicks = 0, WindowStartTicks = resource.EarliestStartTicks, WindowEndTicks = resource.LatestStartTicks, SoftWindowEndTicks = 0, SoftWindowIsUsed = false };
             VRSolver.JobPart endPart;
@@ -44,86 +31,36 @@ namespace Gating
             RecalculateTotals();
         }
 
-        internal double Cost
-        {
-            get => cost;
-            private set => cost = value;
-        }
+        internal double Cost { get; private set; }
 
-        internal double TotalDistance
-        {
-            get => totalDistance;
-            private set => totalDistance = value;
-        }
+        internal double TotalDistance { get; private set; }
 
-        internal long DrivingTicks
-        {
-            get => drivingTicks;
-            private set => drivingTicks = value;
-        }
+        internal long DrivingTicks { get; private set; }
 
-        internal RouteNode EndNode
-        {
-            get => endNode;
-            private set => endNode = value;
-        }
+        internal RouteNode EndNode { get; private set; }
 
         internal long AnchorTime
         {
             get => AnchorNode.ArrivalTicks;
         }
 
-        internal int SolutionIndex
-        {
-            get => solutionIndex;
-            private set => solutionIndex = value;
-        }
+        internal int SolutionIndex { get; private set; }
 
-        internal int StopCount
-        {
-            get => stopCount;
-            private set => stopCount = value;
-        }
+        internal int StopCount { get; private set; }
 
-        internal int SoftWindowCount
-        {
-            get => softWindowCount;
-            private set => softWindowCount = value;
-        }
+        internal int SoftWindowCount { get; private set; }
 
-        internal int JobCount
-        {
-            get => jobCount;
-            private set => jobCount = value;
-        }
+        internal int JobCount { get; private set; }
 
-        internal long JobTimeTicks
-        {
-            get => jobTimeTicks;
-            private set => jobTimeTicks = value;
-        }
+        internal long JobTimeTicks { get; private set; }
 
-        internal RouteNode AnchorNode
-        {
-            get => anchorNode;
-            set => anchorNode = value;
-        }
+        internal RouteNode AnchorNode { get; set; }
 
-        internal VRSolver.Resource VehicleResource
-        {
-            get => vehicleResource;
-        }
+        internal VRSolver.Resource VehicleResource { get; }
 
-        internal VRSolver.Solution ParentSolution
-        {
-            get => parentSolution;
-        }
+        internal VRSolver.Solution ParentSolution { get; }
 
-        internal RouteNode HeadNode
-        {
-            get => headNode;
-            private set => headNode = value;
-        }
+        internal RouteNode HeadNode { get; private set; }
 
         internal long WorkTimeTicks
         {
@@ -238,9 +175,7 @@ namespace Gating
         internal InsertionCandidate BuildRouteCandidate(VRSolver.Job job)
         {
             VRSolver.JobPart[] parts = job.Parts;
-            InsertionCandidate created = new InsertionCandidate(parts.Length);
-            created.Route = this;
-            InsertionCandidate candidate = created;
+            InsertionCandidate candidate = new InsertionCandidate(parts.Length) { Route = this };
             VRSolver.JobPart[] sequence = new VRSolver.JobPart[parts.Length];
             candidate.StartTicks = TryInsertParts(parts, 0, HeadNode, candidate, null, sequence);
             return candidate;
@@ -363,7 +298,7 @@ namespace Gating
             do
             {
                 if (node == EndNode) afterEnd = true;
-                else if (node.JobPart.Position == VRSolver.JobPart.RoutePosition.BetweenStartAndEnd & afterEnd)
+                else if (node.JobPart.Position == VRSolver.JobPart.RoutePosition.BetweenStartAndEnd && afterEnd)
                     violations.Add(new VRSolver.Violation() { ViolationType = VRSolver.ViolationType.JobPartRoutePosition, RoutePositions = new int[] { position } });
 
                 else if (node.JobPart.Position == VRSolver.JobPart.RoutePosition.AfterEndNoLocation && !afterEnd)
@@ -453,7 +388,7 @@ namespace Gating
             VRSolver.JobPart part = parts[partIndex];
             long earliestFinish = part.WindowStartTicks + part.GetJobTime(VehicleResource);
             RouteNode node;
-            if (part.Position == VRSolver.JobPart.RoutePosition.AfterEndNoLocation && (partIndex == 0 || parts[partIndex - 1].Position == default(VRSolver.JobPart.RoutePosition)))
+            if (part.Position == VRSolver.JobPart.RoutePosition.AfterEndNoLocation && (partIndex == 0 || parts[partIndex - 1].Position == VRSolver.JobPart.RoutePosition.BetweenStartAndEnd))
                 node = EndNode;
             else node = searchFrom;
             bool isFirst = partIndex == 0;
@@ -515,10 +450,9 @@ namespace Gating
 
         internal void PrependNode(VRSolver.JobPart part)
         {
-            RouteNode created = new RouteNode(part);
-            created.Next = AnchorNode;
-            created.Previous = null;
-            RouteNode added = created;
+            RouteNode added = new RouteNode(part);
+            added.Next = AnchorNode;
+            added.Previous = null;
             AnchorNode.Previous = added;
             AnchorNode = added;
             AddPartToRoute(part);
@@ -544,15 +478,15 @@ namespace Gating
             if (part.PartIndex == 0)
             {
                 ParentSolution._jobStatus[part.Job.Index] = SolutionIndex;
-                ParentSolution._unassignedJobCount = ParentSolution._unassignedJobCount - 1;
-                ParentSolution._unassignedPenalty = ParentSolution._unassignedPenalty - part.Job.UnassignedWeight;
-                JobCount = JobCount + 1;
+                ParentSolution._unassignedJobCount--;
+                ParentSolution._unassignedPenalty -= part.Job.UnassignedWeight;
+                JobCount++;
             }
-            StopCount = StopCount + 1;
-            JobTimeTicks = JobTimeTicks + part.GetJobTime(VehicleResource);
+            StopCount++;
+            JobTimeTicks += part.GetJobTime(VehicleResource);
             if (part.SoftWindowIsUsed)
             {
-                SoftWindowCount = SoftWindowCount + 1;
+                SoftWindowCount++;
             }
         }
 
@@ -593,8 +527,8 @@ namespace Gating
                 VRSolver.TravelTime toRemoved = problem.GetTimeDistance(VehicleResource, fromLocation, node.Location);
                 VRSolver.TravelTime fromRemoved = problem.GetTimeDistance(VehicleResource, node.Location, toLocation);
                 VRSolver.TravelTime direct = problem.GetTimeDistance(VehicleResource, fromLocation, toLocation);
-                TotalDistance = TotalDistance - (toRemoved.Distance + fromRemoved.Distance - direct.Distance);
-                DrivingTicks = DrivingTicks - (toRemoved.Time + fromRemoved.Time - direct.Time);
+                TotalDistance -= toRemoved.Distance + fromRemoved.Distance - direct.Distance;
+                DrivingTicks -= toRemoved.Time + fromRemoved.Time - direct.Time;
             }
             UpdateAnchorTimes(after);
             RefreshCost();
@@ -666,7 +600,7 @@ namespace Gating
             if (!part.HasNoLocation)
             {
                 DrivingTicks = newDrivingTicks;
-                TotalDistance = TotalDistance - (direct.Distance - (toInserted.Distance + fromInserted.Distance));
+                TotalDistance -= direct.Distance - (toInserted.Distance + fromInserted.Distance);
             }
             AddPartToRoute(part);
             RefreshCost();
@@ -740,7 +674,7 @@ namespace Gating
         {
             double previousCost = Cost;
             UpdateCost();
-            ParentSolution._objectiveValue = ParentSolution._objectiveValue - (previousCost - Cost);
+            ParentSolution._objectiveValue -= previousCost - Cost;
         }
 
         internal double ExcessJobTimeCost()
@@ -864,15 +798,15 @@ namespace Gating
             if (part.PartIndex == 0)
             {
                 ParentSolution._jobStatus[part.Job.Index] = -1;
-                ParentSolution._unassignedJobCount = ParentSolution._unassignedJobCount + 1;
-                ParentSolution._unassignedPenalty = ParentSolution._unassignedPenalty + part.Job.UnassignedWeight;
-                JobCount = JobCount - 1;
+                ParentSolution._unassignedJobCount++;
+                ParentSolution._unassignedPenalty += part.Job.UnassignedWeight;
+                JobCount--;
             }
-            StopCount = StopCount - 1;
-            JobTimeTicks = JobTimeTicks - part.GetJobTime(VehicleResource);
+            StopCount--;
+            JobTimeTicks -= part.GetJobTime(VehicleResource);
             if (part.SoftWindowIsUsed)
             {
-                SoftWindowCount = SoftWindowCount - 1;
+                SoftWindowCount--;
             }
         }
 
@@ -883,7 +817,7 @@ namespace Gating
             {
                 Cost = TotalDistance * ParentSolution.Problem.TotalDistanceWeight + ExcessWorkTimeCost() + ShortfallWorkTimeCost() + ExcessJobTimeCost() + ShortfallJobTimeCost() + VehicleResource.UseCost;
                 if (SoftWindowCount > 0)
-                    Cost = Cost + SoftLateTicks() / TicksPerMinute * ParentSolution.Problem.TotalLatenessWeight;
+                    Cost += SoftLateTicks() / TicksPerMinute * ParentSolution.Problem.TotalLatenessWeight;
             }
         }
     }
