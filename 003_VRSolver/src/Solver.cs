@@ -107,7 +107,7 @@ public class Solver
       if (solution.IsJobAssigned(jobIndex))
       {
         Job job = solution.Problem.Jobs[jobIndex];
-        foreach (RouteNode node in FindJobNodes(solution._GetRouteByJob(job), job))
+        foreach (RouteNode node in FindJobNodes(solution.GetRouteByJob(job), job))
         {
           if (node == null)
             ConsoleLog.WriteWarning("Warning : vertices[x]==null @ CheckAssignments");
@@ -120,14 +120,14 @@ public class Solver
   {
     Problem problem = route.ParentSolution.Problem;
     double distance = 0.0;
-    RouteNode node = route.HeadNode.Previous;
+    RouteNode node = route.HeadNode.Next;
     double[] load = new double[route.HeadNode.Load.Values.Length];
     for (int index = 0; index < load.Length; ++index)
       load[index] = route.HeadNode.Load.Values[index];
-    long time = problem.LeaveStartLocationAsLateAsPossible ? route.VehicleResource.EarliestStartTicks : node.Next.FinishTicks;
+    long time = problem.LeaveStartLocationAsLateAsPossible ? route.VehicleResource.EarliestStartTicks : node.Previous.FinishTicks;
     do
     {
-      RouteNode from = node.Next;
+      RouteNode from = node.Previous;
       TravelTime travel = problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
       distance += travel.Distance;
       long arrival = time + travel.Time;
@@ -137,7 +137,7 @@ public class Solver
       if (!route.VehicleResource.IsLoadFeasible(load))
         return (false, distance);
       time = Math.Max(arrival, node.JobPart.WindowStartTicks) + node.JobPart.GetJobTime(route.VehicleResource);
-      node = node.Previous;
+      node = node.Next;
     }
     while (node != null);
     if (DoubleComparer.IsNotEqual(distance, route.TotalDistance))
@@ -148,11 +148,11 @@ public class Solver
   private static void CheckRouteDistance(RouteBuilder route)
   {
     double distance = 0.0;
-    RouteNode node = route.HeadNode.Previous;
+    RouteNode node = route.HeadNode.Next;
     Problem problem = route.ParentSolution.Problem;
-    for (; node != null; node = node.Previous)
+    for (; node != null; node = node.Next)
     {
-      RouteNode from = node.Next;
+      RouteNode from = node.Previous;
       TravelTime travel = problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
       distance += travel.Distance;
     }
@@ -163,7 +163,7 @@ public class Solver
   private static bool CheckDistances(Solution solution)
   {
     double total = 0.0;
-    foreach (RouteBuilder route in solution._routes)
+    foreach (RouteBuilder route in solution.Routes)
     {
       (bool feasible, double distance) = CheckRoute(route);
       if (!feasible)
@@ -177,17 +177,17 @@ public class Solver
 
   private static void CheckTimeConstraints(Solution solution)
   {
-    foreach (RouteBuilder route in solution._routes)
+    foreach (RouteBuilder route in solution.Routes)
     {
       long originalEndTime = route.AnchorNode.ArrivalTicks;
       long arrivalTime = !solution.Problem.LeaveStartLocationAsLateAsPossible ? route.HeadNode.ArrivalTicks : route.ComputeLatestStart();
-      RouteNode node = route.HeadNode.Previous;
+      RouteNode node = route.HeadNode.Next;
       do
       {
-        RouteNode from = node.Next;
+        RouteNode from = node.Previous;
         TravelTime travel = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(from), node.Location);
         arrivalTime = from.JobPart.GetJobTime(route.VehicleResource) + Math.Max(arrivalTime, from.JobPart.WindowStartTicks) + travel.Time;
-        node = node.Previous;
+        node = node.Next;
       }
       while (node != null);
       if (route.VehicleResource.MaxDrivingTime.Ticks >= 0L && route.DrivingTicks > route.VehicleResource.MaxDrivingTime.Ticks)
@@ -206,7 +206,7 @@ public class Solver
       if (solution.IsJobAssigned(jobIndex))
       {
         Job job = solution.Problem.Jobs[jobIndex];
-        RouteBuilder route = solution._GetRouteByJob(job);
+        RouteBuilder route = solution.GetRouteByJob(job);
         solution.Problem.SetFixAssign(job, route.VehicleResource);
       }
     }
@@ -245,7 +245,7 @@ public class Solver
     if (this.SolverStatusReceiver == null && this.SolverStatusUpdated == null)
       return;
     if (DoubleComparer.IsLess(current.TotalObjectiveFunctionValue, this.BestSolution.TotalObjectiveFunctionValue))
-      this.BestSolution._copyStructure(current);
+      this.BestSolution.CopyStructure(current);
     if (DateTime.UtcNow.Subtract(this.LastStatusUpdate).TotalMilliseconds < 100.0)
       return;
     this.LastStatusUpdate = DateTime.UtcNow;
@@ -280,7 +280,7 @@ public class Solver
     nodes[0] = node;
     for (int index = 1; index < nodes.Length; ++index)
     {
-      RouteNode found = route.FindNodeFrom(node.Previous, job.Parts[index]);
+      RouteNode found = route.FindNodeFrom(node.Next, job.Parts[index]);
       nodes[index] = found;
       node = found;
     }
@@ -299,16 +299,16 @@ public class Solver
   {
     JobPart[] parts = new JobPart[nodes.Length - 1];
     for (int index = 0; index < parts.Length; ++index)
-      parts[index] = nodes[index + 1].Next.JobPart;
+      parts[index] = nodes[index + 1].Previous.JobPart;
     return parts;
   }
 
   private List<RouteBuilder> GetUsedRoutes(Solution solution)
   {
-    List<RouteBuilder> routes = new List<RouteBuilder>(solution._routes.Length);
-    for (int index = 0; index < solution._routes.Length; ++index)
+    List<RouteBuilder> routes = new List<RouteBuilder>(solution.Routes.Length);
+    for (int index = 0; index < solution.Routes.Length; ++index)
     {
-      RouteBuilder route = solution._routes[index];
+      RouteBuilder route = solution.Routes[index];
       if (!route.HasOnlyBreaks())
         routes.Add(route);
     }
@@ -358,7 +358,7 @@ public class Solver
     {
       if (resource.FixedAssignments.Count != 0)
       {
-        RouteBuilder route = solution._GetRouteByRes(resource);
+        RouteBuilder route = solution.GetRouteByResource(resource);
         if (route == null)
         {
           ConsoleLog.WriteWarning("Warning: Missing resource at IFA");
@@ -372,7 +372,7 @@ public class Solver
           {
             if (solution.IsJobAssigned(job.Index))
             {
-              if (solution._GetRouteByJob(job).VehicleResource != resource)
+              if (solution.GetRouteByJob(job).VehicleResource != resource)
                 ConsoleLog.WriteWarning("Warning: Job already assigned to another resource at IFA");
             }
             else if (!this.Matrix.IsAssignable(route, job))
@@ -398,7 +398,7 @@ public class Solver
   {
     Problem problem = solution.Problem;
     this.NearestJobs = new Job[problem.Jobs.Length][];
-    Resource resource = solution._routes[0].VehicleResource;
+    Resource resource = solution.Routes[0].VehicleResource;
     for (int jobIndex = 0; jobIndex < this.NearestJobs.Length; ++jobIndex)
     {
       Job anchorJob = problem.Jobs[jobIndex];
@@ -617,7 +617,7 @@ public class Solver
     Job job = tourNode.JobPart.Job;
     if (!sourceTour.IsNotFixed(job))
       return (0, 1);
-    RouteNode node = tourNode.Next;
+    RouteNode node = tourNode.Previous;
     RouteNode[] nodes = sourceTour.GetJobNodes(tourNode);
     JobPart[] parts = this.CollectParts(nodes);
     Solution solution = sourceTour.ParentSolution;
@@ -654,7 +654,7 @@ public class Solver
             Job otherJob = otherTourNode.JobPart.Job;
             if (targetTour.IsNotFixed(otherJob) && this.Matrix.IsAssignable(sourceTour, otherJob))
             {
-              RouteNode otherNode = otherTourNode.Next;
+              RouteNode otherNode = otherTourNode.Previous;
               RouteNode[] otherNodes = targetTour.GetJobNodes(otherTourNode);
               JobPart[] otherParts = this.CollectParts(otherNodes);
               double otherObjectiveFunctionValue = solution.TotalObjectiveFunctionValue;
@@ -697,7 +697,7 @@ public class Solver
     int roundsWithoutImprovement = 0;
     int stamp = 0;
     if (tStamps == null)
-      tStamps = new int[solution._routes.Length];
+      tStamps = new int[solution.Routes.Length];
     while (true)
     {
       for (int index = 0; index < improverSet.Length; ++index)
@@ -735,7 +735,7 @@ public class Solver
     while (iteration - lastImprovement < LnsPatience || iteration < this.LnsIterations)
     {
       ++iteration;
-      bool[] updatedTours = new bool[solution._routes.Length];
+      bool[] updatedTours = new bool[solution.Routes.Length];
       List<RouteBuilder> routes = this.GetUsedRoutes(solution);
       int removed;
       if (this.Rng.NextDouble() <= StrategyProbability)
@@ -753,7 +753,7 @@ public class Solver
         removed = this.RemoveRandomJobs(solution, this.Rng.Next(61) + MinRandomRemovals, updatedTours);
       if (removed != 0)
       {
-        int[] tStamps = new int[solution._routes.Length];
+        int[] tStamps = new int[solution.Routes.Length];
         for (int index = 0; index < updatedTours.Length; ++index)
         {
           if (!updatedTours[index])
@@ -766,21 +766,21 @@ public class Solver
         if (DoubleComparer.IsLess(value, history[slot]))
         {
           history[slot] = value;
-          current._copyStructure(solution);
+          current.CopyStructure(solution);
           if (DoubleComparer.IsLess(value, best.TotalObjectiveFunctionValue))
           {
-            best._copyStructure(solution);
+            best.CopyStructure(solution);
             lastImprovement = iteration;
           }
         }
         else
-          solution._copyStructure(current);
+          solution.CopyStructure(current);
         this.ReportStatus("Stage : LNS (" + this.RestartsWithoutImprovement.ToString() + "/" + this.IterationCount.ToString() + ")", best);
         if (this.IsStopped || this.IsLimitReached())
           break;
       }
     }
-    solution._copyStructure(best);
+    solution.CopyStructure(best);
     if (iteration - lastImprovement > LnsPatience)
       this.LnsIterations = Math.Max(800, this.LnsIterations - LnsPatience);
     else
@@ -796,12 +796,12 @@ public class Solver
       Job job = relatedJobs[index];
       if (solution.IsJobAssigned(job.Index))
       {
-        RouteBuilder tour = solution._GetRouteByJob(job);
+        RouteBuilder tour = solution.GetRouteByJob(job);
         if (tour.IsNotFixed(job))
         {
           double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
           RouteNode[] nodes = FindJobNodes(tour, job);
-          RouteNode node = nodes[0].Next;
+          RouteNode node = nodes[0].Previous;
           JobPart[] parts = this.CollectParts(nodes);
           if (!tour.RemoveNodesAndCheck(nodes, true))
           {
@@ -831,7 +831,7 @@ public class Solver
       if (tour.IsNodeMovable(tourNode))
       {
         double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
-        RouteNode node = tourNode.Next;
+        RouteNode node = tourNode.Previous;
         RouteNode[] nodes = tour.GetJobNodes(tourNode);
         JobPart[] parts = this.CollectParts(nodes);
         if (!tour.RemoveNodesAndCheck(nodes, true))
@@ -868,7 +868,7 @@ public class Solver
       return 0;
     int[] jobOrder = this.CreateJobIndexes(solution);
     Shuffle(this.Rng, jobOrder);
-    bool[] allTours = new bool[solution._routes.Length];
+    bool[] allTours = new bool[solution.Routes.Length];
     Fill(allTours, true);
     int inserted = 0;
     for (int index = 0; index < jobOrder.Length; ++index)
@@ -928,15 +928,15 @@ public class Solver
             int neighbourIndex = neighbour.Index;
             if (jobIndex != neighbourIndex && solution.IsJobAssigned(neighbourIndex))
             {
-              RouteBuilder tour = solution._GetRouteByJob(neighbourIndex);
+              RouteBuilder tour = solution.GetRouteByJob(neighbourIndex);
               if (tour.IsNotFixed(neighbour) && this.Matrix.IsAssignable(tour, job))
               {
                 double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
                 RouteNode[] nodes = FindJobNodes(tour, neighbour);
-                RouteNode node = nodes[0].Next;
+                RouteNode node = nodes[0].Previous;
                 JobPart[] parts = new JobPart[nodes.Length - 1];
                 for (int partIndex = 1; partIndex < nodes.Length; ++partIndex)
-                  parts[partIndex - 1] = nodes[partIndex].Next.JobPart;
+                  parts[partIndex - 1] = nodes[partIndex].Previous.JobPart;
                 tour.RemoveNodesAndCheck(nodes, false);
                 InsertionCandidate bestCost = tour.BuildRouteCandidate(job);
                 this.SolutionsGenerated += bestCost.StartTicks;
@@ -969,9 +969,9 @@ public class Solver
     bool reportStatus)
   {
     int moves = 0;
-    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution.Routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution._routes[index];
+      toursArray[index] = solution.Routes[index];
     Shuffle(this.Rng, toursArray);
     for (int index = 0; index < toursArray.Length; ++index)
     {
@@ -990,10 +990,10 @@ public class Solver
             if (this.IsStopped || this.IsLimitReached())
               return moves;
             improved = false;
-            RouteNode jobNode = tour.HeadNode.Previous;
+            RouteNode jobNode = tour.HeadNode.Next;
             int counter = 0;
             this.RefreshObjectiveIfDue(solution, false);
-            for (; jobNode != null; jobNode = jobNode.Previous)
+            for (; jobNode != null; jobNode = jobNode.Next)
             {
               if (tour.StopCount >= 50 && ++counter % 8 == 0)
               {
@@ -1005,7 +1005,7 @@ public class Solver
               if (jobNode.JobPart.PartIndex == 0 && jobNode != tour.EndNode)
               {
                 RouteNode[] nodes = tour.GetJobNodes(jobNode);
-                RouteNode node = jobNode.Next;
+                RouteNode node = jobNode.Previous;
                 JobPart[] parts = this.CollectParts(nodes);
                 double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
                 if (!tour.RemoveNodesAndCheck(nodes, false))
@@ -1048,17 +1048,17 @@ public class Solver
     bool improved = true;
     int moves = 0;
     int round = 1;
-    int[] changedInRound = new int[solution._routes.Length];
+    int[] changedInRound = new int[solution.Routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution.Routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution._routes[index];
+      toursArray[index] = solution.Routes[index];
     Shuffle(this.Rng, toursArray);
-    bool[] candidateTours = new bool[solution._routes.Length];
+    bool[] candidateTours = new bool[solution.Routes.Length];
     while (improved)
     {
       improved = false;
@@ -1071,7 +1071,7 @@ public class Solver
         RouteBuilder tour = toursArray[index];
         if (!tour.HasOnlyBreaks())
         {
-          RouteNode jobNode = tour.HeadNode.Previous;
+          RouteNode jobNode = tour.HeadNode.Next;
           for (int other = 0; other < candidateTours.Length; ++other)
             candidateTours[other] = round - changedInRound[tour.SolutionIndex] <= 1 || round - changedInRound[other] <= 1;
           int counter = 0;
@@ -1088,10 +1088,10 @@ public class Solver
             if (jobNode.JobPart.PartIndex == 0 && jobNode != tour.EndNode && tour.IsNodeMovable(jobNode))
             {
               RouteNode[] nodes = tour.GetJobNodes(jobNode);
-              RouteNode node = jobNode.Next;
+              RouteNode node = jobNode.Previous;
               JobPart[] parts = this.CollectParts(nodes);
               double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
-              RouteNode resumeNode = jobNode.Next;
+              RouteNode resumeNode = jobNode.Previous;
               if (!tour.RemoveNodesAndCheck(nodes, true))
               {
                 tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
@@ -1100,7 +1100,7 @@ public class Solver
               {
                 if (improvementCondition.Evaluate(true, objectiveFunctionValue, solution.TotalObjectiveFunctionValue))
                 {
-                  jobNode = resumeNode.Previous;
+                  jobNode = resumeNode.Next;
                   improved = true;
                   ++moves;
                   changedInRound[tour.SolutionIndex] = round;
@@ -1113,7 +1113,7 @@ public class Solver
                 if (improvementCondition.Evaluate(bestCost.IsFeasible, objectiveFunctionValue, bestCost.Cost))
                 {
                   bestCost.Route.AssignJobParts(jobNode.JobPart.Job, bestCost.Sequence, bestCost.Cost);
-                  jobNode = resumeNode.Previous;
+                  jobNode = resumeNode.Next;
                   improved = true;
                   ++moves;
                   changedInRound[tour.SolutionIndex] = round;
@@ -1127,7 +1127,7 @@ public class Solver
                 tour.AppendJobParts(jobNode.JobPart.Job, node, parts, objectiveFunctionValue);
               }
             }
-            jobNode = jobNode.Previous;
+            jobNode = jobNode.Next;
           }
         }
       }
@@ -1149,15 +1149,15 @@ public class Solver
     bool improved = true;
     int swaps = 0;
     int round = 1;
-    int[] changedInRound = new int[solution._routes.Length];
+    int[] changedInRound = new int[solution.Routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution.Routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution._routes[index];
+      toursArray[index] = solution.Routes[index];
     Shuffle(this.Rng, toursArray);
     while (improved)
     {
@@ -1169,17 +1169,17 @@ public class Solver
         if (reportStatus)
           this.ReportStatus(stage, solution);
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode1 = tour1.HeadNode.Previous;
+        RouteNode tourNode1 = tour1.HeadNode.Next;
         this.RefreshObjectiveIfDue(solution, false);
         while (tourNode1 != null)
         {
           if (tourNode1.JobPart.PartIndex != 0 || tourNode1 == tour1.EndNode || !tour1.IsNodeMovable(tourNode1))
           {
-            tourNode1 = tourNode1.Previous;
+            tourNode1 = tourNode1.Next;
             continue;
           }
           Job job1 = tourNode1.JobPart.Job;
-          RouteNode node1 = tourNode1.Next;
+          RouteNode node1 = tourNode1.Previous;
           RouteNode[] nodes1 = tour1.GetJobNodes(tourNode1);
           JobPart[] parts1 = this.CollectParts(nodes1);
           double objectiveFunctionValue1 = solution.TotalObjectiveFunctionValue;
@@ -1190,23 +1190,23 @@ public class Solver
             RouteBuilder tour2 = toursArray[index2];
             if ((round - changedInRound[tour1.SolutionIndex] <= 1 || round - changedInRound[tour2.SolutionIndex] <= 1) && this.Matrix.IsAssignable(tour2, job1))
             {
-              RouteNode tourNode2 = tour2.HeadNode.Previous;
+              RouteNode tourNode2 = tour2.HeadNode.Next;
               while (tourNode2 != null)
               {
                 if (tourNode2.JobPart.PartIndex != 0 || tourNode2 == tour2.EndNode || !tour2.IsNodeMovable(tourNode2))
                 {
-                  tourNode2 = tourNode2.Previous;
+                  tourNode2 = tourNode2.Next;
                   continue;
                 }
                 Job job2 = tourNode2.JobPart.Job;
                 if (!this.Matrix.IsAssignable(tour1, job2))
                 {
-                  tourNode2 = tourNode2.Previous;
+                  tourNode2 = tourNode2.Next;
                   continue;
                 }
                 RouteNode[] nodes2 = tour2.GetJobNodes(tourNode2);
                 JobPart[] parts2 = this.CollectParts(nodes2);
-                RouteNode node2 = tourNode2.Next;
+                RouteNode node2 = tourNode2.Previous;
                 double objectiveFunctionValue2 = solution.TotalObjectiveFunctionValue;
                 tour2.RemoveNodesAndCheck(nodes2, false);
                 InsertionCandidate bestCost = tour1.BuildRouteCandidate(job2);
@@ -1221,7 +1221,7 @@ public class Solver
                     tour2.AssignJobParts(job1, cost.Sequence, cost.Cost);
                     improved = true;
                     ++swaps;
-                    tourNode1 = tour1.HeadNode.Previous;
+                    tourNode1 = tour1.HeadNode.Next;
                     tStamps[tour1.SolutionIndex] = currentStamp;
                     tStamps[tour2.SolutionIndex] = currentStamp;
                     changedInRound[tour1.SolutionIndex] = round;
@@ -1232,14 +1232,14 @@ public class Solver
                   tour1.RemoveNodesAndCheck(tour1.GetJobNodes(tour1.FindNode(tourNode2.JobPart)), false);
                 }
                 tour2.AppendJobParts(job2, node2, parts2, objectiveFunctionValue2);
-                tourNode2 = tourNode2.Previous;
+                tourNode2 = tourNode2.Next;
               }
             }
           }
           if (swapped)
             continue;
           tour1.AppendJobParts(job1, node1, parts1, objectiveFunctionValue1);
-          tourNode1 = tourNode1.Previous;
+          tourNode1 = tourNode1.Next;
         }
       }
       ++round;
@@ -1260,7 +1260,7 @@ public class Solver
     bool improved = true;
     int moves = 0;
     int round = 1;
-    int[] changedInRound = new int[solution._routes.Length];
+    int[] changedInRound = new int[solution.Routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
@@ -1269,9 +1269,9 @@ public class Solver
     RouteBuilder[] toursArray;
     if (includeEmptyRoutes)
     {
-      toursArray = new RouteBuilder[solution._routes.Length];
+      toursArray = new RouteBuilder[solution.Routes.Length];
       for (int index = 0; index < toursArray.Length; ++index)
-        toursArray[index] = solution._routes[index];
+        toursArray[index] = solution.Routes[index];
     }
     else
     {
@@ -1288,19 +1288,19 @@ public class Solver
         if (reportStatus)
           this.ReportStatus(stage, solution);
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode = tour1.HeadNode.Previous;
+        RouteNode tourNode = tour1.HeadNode.Next;
         this.RefreshObjectiveIfDue(solution, false);
         while (tourNode != null)
         {
           if (tourNode.JobPart.PartIndex != 0 || tourNode == tour1.EndNode || !tour1.IsNodeMovable(tourNode))
           {
-            tourNode = tourNode.Previous;
+            tourNode = tourNode.Next;
             continue;
           }
           Job job1 = tourNode.JobPart.Job;
           RouteNode[] nodes1 = tour1.GetJobNodes(tourNode);
           JobPart[] parts1 = this.CollectParts(nodes1);
-          RouteNode node1 = tourNode.Next;
+          RouteNode node1 = tourNode.Previous;
           double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
           bool moved = false;
           if (tour1.RemoveNodesAndCheck(nodes1, true))
@@ -1310,16 +1310,16 @@ public class Solver
               if (index2 == index1)
                 continue;
               RouteBuilder tour2 = toursArray[index2];
-              RouteNode tourNode2 = tour2.HeadNode.Previous;
+              RouteNode tourNode2 = tour2.HeadNode.Next;
               while (tourNode2 != null)
               {
                 if (tourNode2.JobPart.PartIndex != 0 || tourNode2 == tour2.EndNode || !this.Matrix.IsAssignable(tour2, job1) || !tour2.IsNodeMovable(tourNode2))
                 {
-                  tourNode2 = tourNode2.Previous;
+                  tourNode2 = tourNode2.Next;
                   continue;
                 }
                 Job job2 = tourNode2.JobPart.Job;
-                RouteNode node2 = tourNode2.Next;
+                RouteNode node2 = tourNode2.Previous;
                 RouteNode[] nodes2 = tour2.GetJobNodes(tourNode2);
                 JobPart[] parts2 = this.CollectParts(nodes2);
                 double objectiveFunctionValue2 = solution.TotalObjectiveFunctionValue;
@@ -1343,7 +1343,7 @@ public class Solver
                         tour3.AssignJobParts(tourNode2.JobPart.Job, cost.Sequence, cost.Cost);
                         improved = true;
                         ++moves;
-                        tourNode = tour1.HeadNode.Previous;
+                        tourNode = tour1.HeadNode.Next;
                         tStamps[tour1.SolutionIndex] = currentStamp;
                         tStamps[tour2.SolutionIndex] = currentStamp;
                         tStamps[tour3.SolutionIndex] = currentStamp;
@@ -1359,14 +1359,14 @@ public class Solver
                   tour2.RemoveNodesAndCheck(tour2.GetJobNodes(tour2.FindNode(tourNode.JobPart)), false);
                 }
                 tour2.AppendJobParts(tourNode2.JobPart.Job, node2, parts2, objectiveFunctionValue2);
-                tourNode2 = tourNode2.Previous;
+                tourNode2 = tourNode2.Next;
               }
             }
           }
           if (moved)
             continue;
           tour1.AppendJobParts(job1, node1, parts1, objectiveFunctionValue);
-          tourNode = tourNode.Previous;
+          tourNode = tourNode.Next;
         }
       }
       ++round;
@@ -1387,15 +1387,15 @@ public class Solver
     bool improved = true;
     int swaps = 0;
     int round = 1;
-    int[] changedInRound = new int[solution._routes.Length];
+    int[] changedInRound = new int[solution.Routes.Length];
     for (int index = 0; index < changedInRound.Length; ++index)
     {
       if (currentStamp - tStamps[index] >= nStages)
         changedInRound[index] = -1;
     }
-    RouteBuilder[] toursArray = new RouteBuilder[solution._routes.Length];
+    RouteBuilder[] toursArray = new RouteBuilder[solution.Routes.Length];
     for (int index = 0; index < toursArray.Length; ++index)
-      toursArray[index] = solution._routes[index];
+      toursArray[index] = solution.Routes[index];
     Shuffle(this.Rng, toursArray);
     while (improved)
     {
@@ -1408,11 +1408,11 @@ public class Solver
           this.ReportStatus(stage, solution);
         double objectiveFunctionValue = solution.TotalObjectiveFunctionValue;
         RouteBuilder tour1 = toursArray[index1];
-        RouteNode tourNode = tour1.HeadNode.Previous;
+        RouteNode tourNode = tour1.HeadNode.Next;
         JobPart[] parts1 = new JobPart[tour1.StopCount];
         int count1 = 0;
         bool movable = true;
-        for (; tourNode != null; tourNode = tourNode.Previous)
+        for (; tourNode != null; tourNode = tourNode.Next)
         {
           if (tourNode != tour1.EndNode)
           {
@@ -1445,10 +1445,10 @@ public class Solver
           }
           if (!compatible)
             continue;
-          RouteNode tourNode2 = tour2.HeadNode.Previous;
+          RouteNode tourNode2 = tour2.HeadNode.Next;
           JobPart[] parts2 = new JobPart[tour2.StopCount];
           int count2 = 0;
-          for (; tourNode2 != null; tourNode2 = tourNode2.Previous)
+          for (; tourNode2 != null; tourNode2 = tourNode2.Next)
           {
             if (tourNode2 != tour2.EndNode)
             {
@@ -1496,7 +1496,7 @@ public class Solver
     double cost = tour.Cost;
     tour.ResetRoute();
     Solution solution = tour.ParentSolution;
-    solution._objectiveValue = solution._objectiveValue - (cost - tour.Cost);
+    solution.RoutesCost = solution.RoutesCost - (cost - tour.Cost);
   }
 
   private void RestoreParts(JobPart[] parts, RouteBuilder tour)
@@ -1511,13 +1511,13 @@ public class Solver
     double cost = tour.Cost;
     tour.RecalculateTotals();
     Solution solution = tour.ParentSolution;
-    solution._objectiveValue = solution._objectiveValue - (cost - tour.Cost);
+    solution.RoutesCost = solution.RoutesCost - (cost - tour.Cost);
   }
 
   private bool IsRouteFeasible(RouteBuilder tour)
   {
     Resource resource = tour.VehicleResource;
-    for (RouteNode tourNode = tour.HeadNode.Previous; tourNode != null; tourNode = tourNode.Previous)
+    for (RouteNode tourNode = tour.HeadNode.Next; tourNode != null; tourNode = tourNode.Next)
     {
       if (!tourNode.JobPart.IsArrivalFeasible(tourNode.ArrivalTicks) || !resource.IsLoadFeasible(tourNode.Load))
         return false;
@@ -1530,12 +1530,12 @@ public class Solver
   private InsertionCandidate FindBestInsertion(Solution solution, Job stayingJob, bool[] allowedTours, bool includeEmptyRoutes)
   {
     InsertionCandidate best = new InsertionCandidate(0);
-    for (int index = 0; index < solution._routes.Length; ++index)
+    for (int index = 0; index < solution.Routes.Length; ++index)
     {
       if (this.IsStopped || this.IsLimitReached())
         break;
       this.RefreshObjectiveIfDue(solution, false);
-      RouteBuilder tour = solution._routes[index];
+      RouteBuilder tour = solution.Routes[index];
       if (allowedTours[tour.SolutionIndex] && this.Matrix.IsAssignable(tour, stayingJob) && (includeEmptyRoutes || !tour.HasOnlyBreaks()))
       {
         InsertionCandidate candidate = tour.BuildRouteCandidate(stayingJob);

@@ -20,9 +20,9 @@ namespace VRSolver
 
 		private Dictionary<string, RouteBuilder> resRoutes;
 
-		internal RouteBuilder[] _routes => routes;
+		internal RouteBuilder[] Routes => routes;
 
-		internal double _unassignedPenalty
+		internal double UnassignedPenalty
 		{
 			get
 			{
@@ -34,9 +34,9 @@ namespace VRSolver
 			}
 		}
 
-		internal int[] _jobStatus => jobStatus;
+		internal int[] JobStatus => jobStatus;
 
-		internal int _unassignedJobCount
+		internal int UnassignedJobCount
 		{
 			get
 			{
@@ -48,7 +48,7 @@ namespace VRSolver
 			}
 		}
 
-		internal double _objectiveValue
+		internal double RoutesCost
 		{
 			get
 			{
@@ -157,7 +157,7 @@ namespace VRSolver
 			{
 				throw new ArgumentException("Resource ID not defined", "resourceID");
 			}
-			RouteBuilder route = _GetRouteByRes(resourceInternal);
+			RouteBuilder route = GetRouteByResource(resourceInternal);
 			route.ResetRoute();
 			foreach (string jobPartID in jobPartIDs)
 			{
@@ -192,7 +192,7 @@ namespace VRSolver
 			}
 			foreach (RouteBuilder route in routes)
 			{
-				RouteNode routeStop = route.HeadNode.Previous;
+				RouteNode routeStop = route.HeadNode.Next;
 				do
 				{
 					if (routeStop != route.EndNode)
@@ -206,7 +206,7 @@ namespace VRSolver
 							partRoutes[routeStop.JobPart] = route.SolutionIndex;
 						}
 					}
-					routeStop = routeStop.Previous;
+					routeStop = routeStop.Next;
 				}
 				while (routeStop != null);
 			}
@@ -223,7 +223,7 @@ namespace VRSolver
 				{
 					continue;
 				}
-				RouteBuilder route = _GetRouteByJob(job.Index);
+				RouteBuilder route = GetRouteByJob(job.Index);
 				for (int i = 0; i < job.Parts.Length; i++)
 				{
 					if (route.FindNode(job.Parts[i]) == null)
@@ -310,7 +310,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("resource");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				return new RouteMetrics();
@@ -338,7 +338,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("resource");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				return new RouteItem[0];
@@ -366,7 +366,7 @@ namespace VRSolver
 					id = "";
 					externalID = "";
 					departureTime = new DateTime(routeStop.FinishTicks);
-					TravelTime travel = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, routeStop.Location, routeStop.Previous.Location);
+					TravelTime travel = route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, routeStop.Location, routeStop.Next.Location);
 					travelTimeToNext = new TimeSpan(travel.Time);
 					distanceToNext = travel.Distance;
 				}
@@ -391,7 +391,7 @@ namespace VRSolver
 					lateTime = new TimeSpan(jobPart.SoftWindowIsUsed ? Math.Max(0L, routeStop.ArrivalTicks - jobPart.SoftWindowEndTicks) : 0);
 					arrivalTime = new DateTime(routeStop.ArrivalTicks);
 					departureTime = new DateTime(routeStop.FinishTicks);
-					TravelTime travel = (routeStop == route.AnchorNode) ? TravelTime.Zero : route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(routeStop), routeStop.Previous.Location);
+					TravelTime travel = (routeStop == route.AnchorNode) ? TravelTime.Zero : route.ParentSolution.Problem.GetTimeDistance(route.VehicleResource, RouteBuilder.FindBackwardLocation(routeStop), routeStop.Next.Location);
 					travelTimeToNext = new TimeSpan(travel.Time);
 					distanceToNext = travel.Distance;
 				}
@@ -410,11 +410,11 @@ namespace VRSolver
 					ItemType = itemType,
 					LoadChange = loadChange,
 					JobPart = jobPart,
-					CurrentLoad = _d2load(routeStop.Load),
+					CurrentLoad = ToLoadDictionary(routeStop.Load),
 					Index = index
 				};
 				index++;
-				routeStop = routeStop.Previous;
+				routeStop = routeStop.Next;
 			}
 			while (routeStop != null);
 			for (int i = 0; i < items.Length - 1; i++)
@@ -519,7 +519,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("resource");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -537,7 +537,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("job");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -561,7 +561,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("job");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -569,7 +569,7 @@ namespace VRSolver
 			for (int i = 0; i < job.Parts.Length; i++)
 			{
 				JobPart jobPart = job.Parts[i];
-				RouteNode after = (jobPart.Position == JobPart.RoutePosition.AfterEndNoLocation) ? route.EndNode : route.EndNode.Next;
+				RouteNode after = (jobPart.Position == JobPart.RoutePosition.AfterEndNoLocation) ? route.EndNode : route.EndNode.Previous;
 				if (!route.TryInsertAfter(after, jobPart, false, null, false))
 				{
 					return false;
@@ -588,7 +588,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("jobPart");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -611,7 +611,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("jobPart");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -638,7 +638,7 @@ namespace VRSolver
 			{
 				throw new ArgumentNullException("resource");
 			}
-			RouteBuilder route = _GetRouteByRes(resource);
+			RouteBuilder route = GetRouteByResource(resource);
 			if (route == null)
 			{
 				throw new ArgumentException("Cannot find resource", "resource");
@@ -668,7 +668,7 @@ namespace VRSolver
 			for (int i = 0; i < routes.Length; i++)
 			{
 				RouteBuilder route = routes[i];
-				RouteNode routeStop = route.HeadNode.Previous;
+				RouteNode routeStop = route.HeadNode.Next;
 				RouteBuilder copy = new RouteBuilder(solution, route.VehicleResource, i);
 				RouteNode before = copy.HeadNode;
 				RouteNode copyStop;
@@ -682,13 +682,13 @@ namespace VRSolver
 					{
 						copyStop = new RouteNode(routeStop.JobPart);
 					}
-					before.Previous = copyStop;
-					copyStop.Next = before;
+					before.Next = copyStop;
+					copyStop.Previous = before;
 					if (copyStop != copy.EndNode)
 					{
 						copy.AddPartToRoute(copyStop.JobPart);
 					}
-					routeStop = routeStop.Previous;
+					routeStop = routeStop.Next;
 					before = copyStop;
 				}
 				while (routeStop != null);
@@ -725,18 +725,18 @@ namespace VRSolver
 			return jobStatus[jIdx] >= 0;
 		}
 
-		internal RouteBuilder _GetRouteByRes(Resource res)
+		internal RouteBuilder GetRouteByResource(Resource res)
 		{
 			resRoutes.TryGetValue(res.ID, out var value);
 			return value;
 		}
 
-		internal RouteBuilder _GetRouteByJob(Job job)
+		internal RouteBuilder GetRouteByJob(Job job)
 		{
-			return _GetRouteByJob(job.Index);
+			return GetRouteByJob(job.Index);
 		}
 
-		internal RouteBuilder _GetRouteByJob(int jIdx)
+		internal RouteBuilder GetRouteByJob(int jIdx)
 		{
 			return routes[jobStatus[jIdx]];
 		}
@@ -751,7 +751,7 @@ namespace VRSolver
 			}
 		}
 
-		internal void _copyStructure(Solution s)
+		internal void CopyStructure(Solution s)
 		{
 			UnassignAll();
 			routes = new RouteBuilder[s.routes.Length];
@@ -760,11 +760,11 @@ namespace VRSolver
 				RouteBuilder route = s.routes[i];
 				RouteBuilder copy = new RouteBuilder(this, route.VehicleResource, i);
 				routes[i] = copy;
-				for (RouteNode node = route.HeadNode.Previous; node != route.EndNode; node = node.Previous)
+				for (RouteNode node = route.HeadNode.Next; node != route.EndNode; node = node.Next)
 				{
 					copy.AppendNode(node.JobPart);
 				}
-				for (RouteNode node = route.EndNode.Previous; node != null; node = node.Previous)
+				for (RouteNode node = route.EndNode.Next; node != null; node = node.Next)
 				{
 					copy.PrependNode(node.JobPart);
 				}
@@ -783,7 +783,7 @@ namespace VRSolver
 			return true;
 		}
 
-		private Dictionary<string, double> _d2load(LoadVector lt)
+		private Dictionary<string, double> ToLoadDictionary(LoadVector lt)
 		{
 			Dictionary<string, double> loads = new Dictionary<string, double>(lt.Values.Length);
 			for (int i = 0; i < lt.Values.Length; i++)

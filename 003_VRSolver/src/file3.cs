@@ -31,12 +31,12 @@ namespace Gating
 			tw.WriteLine("Date          : " + date);
 			tw.WriteLine("Reference     : " + reference);
 			tw.WriteLine("Solution");
-			foreach (RouteBuilder route in sol._routes)
+			foreach (RouteBuilder route in sol.Routes)
 			{
 				if (!route.HasOnlyBreaks())
 				{
 					tw.Write("Route " + route.VehicleResource.ID + " :");
-					for (RouteNode routeStop = route.HeadNode.Previous; routeStop != null; routeStop = routeStop.Previous)
+					for (RouteNode routeStop = route.HeadNode.Next; routeStop != null; routeStop = routeStop.Next)
 					{
 						if (routeStop != route.EndNode)
 						{

@@ -23,10 +23,10 @@ namespace Gating
             endPart = new VRSolver.JobPart() { ID = "", Loc = resource.EndLocation, PartIndex = 0, Loads = new LoadVector() { Values = new double[resource.MaxLoadArray.Values.Length] }, JobTimeTicks = 0, WindowStartTicks = 0, WindowEndTicks = resource.LatestReturnTicks, SoftWindowEndTicks = 0, SoftWindowIsUsed = false };
             endPart.Job = new VRSolver.Job() { Index = -1, Parts = new VRSolver.JobPart[] { endPart } };
             EndNode = new RouteNode(endPart);
-            HeadNode.Next = null;
-            HeadNode.Previous = EndNode;
-            EndNode.Next = HeadNode;
-            EndNode.Previous = null;
+            HeadNode.Previous = null;
+            HeadNode.Next = EndNode;
+            EndNode.Previous = HeadNode;
+            EndNode.Next = null;
             AnchorNode = EndNode;
             RecalculateTotals();
         }
@@ -70,14 +70,14 @@ namespace Gating
         public override string ToString()
         {
             StringBuilder text = new StringBuilder("S");
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             do
             {
                 if (node == EndNode)
                     text.Append(" - E");
                 else
                     text.Append(" - " + node.JobPart.Job.Index + "[" + node.JobPart.PartIndex + "][" + node.Load + "]");
-                node = node.Previous;
+                node = node.Next;
             } while (node != null);
             return text.ToString();
         }
@@ -86,7 +86,7 @@ namespace Gating
         {
             if (node.Location.Index >= 0)
                 return node.Location;
-            for (RouteNode current = node.Previous; current != null; current = current.Previous)
+            for (RouteNode current = node.Next; current != null; current = current.Next)
                 if (current.Location.Index >= 0)
                     return current.Location;
             return node.Location;
@@ -97,7 +97,7 @@ namespace Gating
             if (node.Location.Index >= 0)
                 return node.Location;
 
-            for (RouteNode current = node.Next; current != null; current = current.Next)
+            for (RouteNode current = node.Previous; current != null; current = current.Previous)
                 if (current.Location.Index >= 0)
                     return current.Location;
 
@@ -119,7 +119,7 @@ namespace Gating
             TryInsertAfter(node, job.Parts[0], false, null, false);
             for (int i = 0; i < anchorParts.Length; i++)
             {
-                RouteNode searchFrom = node.Previous;
+                RouteNode searchFrom = node.Next;
                 VRSolver.JobPart anchorPart = anchorParts[i];
                 VRSolver.JobPart part = job.Parts[i + 1];
                 node = FindNodeFrom(searchFrom, anchorPart);
@@ -129,12 +129,12 @@ namespace Gating
 
         internal long TotalWaitTicks()
         {
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             long total = 0;
             do
             {
                 total += Math.Max(0, node.JobPart.WindowStartTicks - node.ArrivalTicks);
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return total;
@@ -143,12 +143,12 @@ namespace Gating
         internal long SoftLateTicks()
         {
             long total = 0;
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             do
             {
                 if (node.JobPart.SoftWindowIsUsed && node.ArrivalTicks > node.JobPart.SoftWindowEndTicks)
                     total += node.ArrivalTicks - node.JobPart.SoftWindowEndTicks;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return total;
@@ -159,11 +159,11 @@ namespace Gating
             VRSolver.Problem problem = ParentSolution.Problem;
             long latest = VehicleResource.LatestStartTicks;
             long offset = 0;
-            RouteNode node = HeadNode.Previous;
-            for (; node != AnchorNode; node = node.Previous)
+            RouteNode node = HeadNode.Next;
+            for (; node != AnchorNode; node = node.Next)
             {
                 VRSolver.TravelTime travel = problem.GetTimeDistance(VehicleResource, HeadNode.Location, node.Location);
-                offset += node.Next.JobPart.GetJobTime(VehicleResource) + travel.Time;
+                offset += node.Previous.JobPart.GetJobTime(VehicleResource) + travel.Time;
                 if (node.Location.Index != HeadNode.Location.Index)
                     break;
                 if (node.JobPart.WindowEndTicks < latest)
@@ -183,7 +183,7 @@ namespace Gating
 
         internal RouteNode NodeAtPosition(int position)
         {
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             int count = 0;
             do
             {
@@ -191,7 +191,7 @@ namespace Gating
                 {
                     if (count == position) return node; count++;
                 }
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return null;
@@ -202,23 +202,23 @@ namespace Gating
             List<VRSolver.Violation> violations = new List<VRSolver.Violation>();
             int position;
             double jobWeight = 0;
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             do
             {
                 if (node.JobPart.PartIndex == 0 && node != EndNode)
                     jobWeight += node.JobPart.Job.UnassignedWeight;
-                node = node.Previous;
+                node = node.Next;
             }
 
             while (node != null);
             foreach (VRSolver.Job fixedJob in VehicleResource.FixedAssignments)
-                if (!ParentSolution.IsJobAssigned(fixedJob.Index) || ParentSolution._GetRouteByJob(fixedJob).VehicleResource != VehicleResource)
+                if (!ParentSolution.IsJobAssigned(fixedJob.Index) || ParentSolution.GetRouteByJob(fixedJob).VehicleResource != VehicleResource)
                     violations.Add(new VRSolver.Violation()
                     {
                         ViolationType = VRSolver.ViolationType.FixedAssignment,
                         RoutePositions = new int[] { 0, StopCount + 2 - 1 }
                     });
-            node = HeadNode.Previous;
+            node = HeadNode.Next;
             do
             {
                 if (node.JobPart.PartIndex == 0 && node != EndNode && !CanBeAssigned(node.JobPart.Job))
@@ -227,10 +227,10 @@ namespace Gating
                         ViolationType = VRSolver.ViolationType.NonAssignment,
                         RoutePositions = GetJobPositions(node.JobPart.Job)
                     });
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
-            node = HeadNode.Previous;
+            node = HeadNode.Next;
             do
             {
                 if (node.JobPart.PartIndex == 0 && node != EndNode)
@@ -247,10 +247,10 @@ namespace Gating
                         }
                     }
                 }
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
-            node = HeadNode.Previous;
+            node = HeadNode.Next;
             position = 1;
             while (node != null)
             {
@@ -258,7 +258,7 @@ namespace Gating
                     violations.Add(new VRSolver.Violation() { ViolationType = VRSolver.ViolationType.Window, RoutePositions = new int[] { position } });
                 if (!VehicleResource.IsLoadFeasible(node.Load))
                     violations.Add(new VRSolver.Violation() { ViolationType = VRSolver.ViolationType.LoadCapacity, RoutePositions = new int[] { position } });
-                node = node.Previous;
+                node = node.Next;
                 position++;
             }
             if (VehicleResource.MaxWorkTime.Ticks >= 0)
@@ -267,7 +267,7 @@ namespace Gating
             if (VehicleResource.MaxDrivingTime.Ticks >= 0)
                 if (DrivingTicks > VehicleResource.MaxDrivingTime.Ticks)
                     violations.Add(new VRSolver.Violation() { ViolationType = VRSolver.ViolationType.MaxDrivingTime, RoutePositions = new int[] { 0, StopCount + 2 - 1 } });
-            node = HeadNode.Previous;
+            node = HeadNode.Next;
             position = 1;
             HashSet<VRSolver.Job> checkedJobs = new HashSet<VRSolver.Job>();
             do
@@ -289,11 +289,11 @@ namespace Gating
                     }
                 }
                 position++;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             bool afterEnd = false;
-            node = HeadNode.Previous;
+            node = HeadNode.Next;
             position = 1;
             do
             {
@@ -304,7 +304,7 @@ namespace Gating
                 else if (node.JobPart.Position == VRSolver.JobPart.RoutePosition.AfterEndNoLocation && !afterEnd)
                     violations.Add(new VRSolver.Violation() { ViolationType = VRSolver.ViolationType.JobPartRoutePosition, RoutePositions = new int[] { position } });
                 position++;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             long lateTicks = SoftLateTicks();
@@ -339,7 +339,7 @@ namespace Gating
             {
                 if (node.JobPart == part)
                     return node;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return null;
@@ -348,7 +348,7 @@ namespace Gating
         internal RouteNode GetNodeByIndex(int index)
         {
             int count = 0;
-            for (RouteNode node = HeadNode; node != null; node = node.Previous)
+            for (RouteNode node = HeadNode; node != null; node = node.Next)
             {
                 if (count == index) return node;
                 count++;
@@ -362,13 +362,13 @@ namespace Gating
             RouteNode[] nodes = new RouteNode[parts.Length];
             nodes[0] = firstNode;
             for (int i = 1; i < nodes.Length; i++)
-                nodes[i] = FindNodeFrom(nodes[i - 1].Previous, parts[i]);
+                nodes[i] = FindNodeFrom(nodes[i - 1].Next, parts[i]);
             return nodes;
         }
 
         internal bool HasOnlyBreaks()
         {
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             do
             {
                 if (node != EndNode)
@@ -376,7 +376,7 @@ namespace Gating
                     if (node.JobPart.Type != VRSolver.JobPart.SpecialType.BreakWindow) return false;
                 }
 
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return true;
@@ -396,7 +396,7 @@ namespace Gating
             do
             {
                 if (node.FinishTicks > part.WindowEndTicks) break;
-                if (node.Previous == null || earliestFinish <= node.Previous.JobPart.WindowEndTicks)
+                if (node.Next == null || earliestFinish <= node.Next.JobPart.WindowEndTicks)
                 {
                     if (isFirst)
                     {
@@ -412,7 +412,7 @@ namespace Gating
                         if (!isLast)
                         {
                             sequence[partIndex] = node.JobPart;
-                            count += TryInsertParts(parts, partIndex + 1, node.Previous, candidate, firstNode, sequence);
+                            count += TryInsertParts(parts, partIndex + 1, node.Next, candidate, firstNode, sequence);
                         }
 
                         else
@@ -428,10 +428,10 @@ namespace Gating
                             }
                         }
 
-                        RemoveNode(node.Previous);
+                        RemoveNode(node.Next);
                     }
                 }
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null && node != EndNode);
             return count;
@@ -440,20 +440,20 @@ namespace Gating
         internal void AppendNode(VRSolver.JobPart part)
         {
             RouteNode added = new RouteNode(part);
-            RouteNode before = EndNode.Next;
-            before.Previous = added;
-            added.Next = before;
-            added.Previous = EndNode;
-            EndNode.Next = added;
+            RouteNode before = EndNode.Previous;
+            before.Next = added;
+            added.Previous = before;
+            added.Next = EndNode;
+            EndNode.Previous = added;
             AddPartToRoute(part);
         }
 
         internal void PrependNode(VRSolver.JobPart part)
         {
             RouteNode added = new RouteNode(part);
-            added.Next = AnchorNode;
-            added.Previous = null;
-            AnchorNode.Previous = added;
+            added.Previous = AnchorNode;
+            added.Next = null;
+            AnchorNode.Next = added;
             AnchorNode = added;
             AddPartToRoute(part);
         }
@@ -477,9 +477,9 @@ namespace Gating
         {
             if (part.PartIndex == 0)
             {
-                ParentSolution._jobStatus[part.Job.Index] = SolutionIndex;
-                ParentSolution._unassignedJobCount--;
-                ParentSolution._unassignedPenalty -= part.Job.UnassignedWeight;
+                ParentSolution.JobStatus[part.Job.Index] = SolutionIndex;
+                ParentSolution.UnassignedJobCount--;
+                ParentSolution.UnassignedPenalty -= part.Job.UnassignedWeight;
                 JobCount++;
             }
             StopCount++;
@@ -494,29 +494,29 @@ namespace Gating
         {
             long driving = 0;
             double distance = 0;
-            RouteNode node = HeadNode.Previous;
+            RouteNode node = HeadNode.Next;
             while (true)
             {
-                RouteNode before = node.Next;
+                RouteNode before = node.Previous;
                 VRSolver.TravelTime travel = ParentSolution.Problem.GetTimeDistance(VehicleResource, FindBackwardLocation(before), node.Location);
                 distance += travel.Distance;
                 driving += travel.Time;
                 if (node == EndNode) break;
-                node = node.Previous;
+                node = node.Next;
             }
             TotalDistance = distance;
             DrivingTicks = driving;
-            UpdateAnchorTimes(HeadNode.Previous);
+            UpdateAnchorTimes(HeadNode.Next);
             UpdateCost();
         }
 
         internal void RemoveNode(RouteNode node)
         {
-            RouteNode before = node.Next;
-            RouteNode after = node.Previous;
-            before.Previous = after;
+            RouteNode before = node.Previous;
+            RouteNode after = node.Next;
+            before.Next = after;
             if (after != null)
-                after.Next = before;
+                after.Previous = before;
             else AnchorNode = before;
             RemovePartFromRoute(node.JobPart);
             if (!node.JobPart.HasNoLocation)
@@ -537,27 +537,27 @@ namespace Gating
         internal bool TryInsertAfter(RouteNode after, VRSolver.JobPart part, bool checkLoad, RouteNode loadFrom, bool checkLimits)
         {
             RouteNode oldAnchor = AnchorNode;
-            RouteNode following = after.Previous;
+            RouteNode following = after.Next;
             RouteNode inserted = new RouteNode(part);
-            after.Previous = inserted;
-            inserted.Next = after;
-            inserted.Previous = following;
+            after.Next = inserted;
+            inserted.Previous = after;
+            inserted.Next = following;
             if (following != null)
-                following.Next = inserted;
+                following.Previous = inserted;
             else AnchorNode = inserted;
             if (checkLimits && !IsScheduleFeasibleFrom(inserted))
             {
-                after.Previous = following;
+                after.Next = following;
                 if (following != null)
-                    following.Next = after;
+                    following.Previous = after;
                 else AnchorNode = oldAnchor;
                 return false;
             }
             if (checkLoad && !IsLoadFeasibleFrom(loadFrom))
             {
-                after.Previous = following;
+                after.Next = following;
                 if (following != null)
-                    following.Next = after;
+                    following.Previous = after;
                 else AnchorNode = oldAnchor;
                 return false;
             }
@@ -578,9 +578,9 @@ namespace Gating
                     if (VehicleResource.MaxDrivingTime.Ticks >= 0)
                         if (newDrivingTicks > VehicleResource.MaxDrivingTime.Ticks)
                         {
-                            after.Previous = following;
+                            after.Next = following;
                             if (following != null)
-                                following.Next = after;
+                                following.Previous = after;
                             else AnchorNode = oldAnchor;
                             return false;
                         }
@@ -590,9 +590,9 @@ namespace Gating
                 if (VehicleResource.MaxWorkTime.Ticks >= 0)
                     if (WorkTimeTicks > VehicleResource.MaxWorkTime.Ticks)
                     {
-                        after.Previous = following;
+                        after.Next = following;
                         if (following != null)
-                            following.Next = after;
+                            following.Previous = after;
                         else AnchorNode = oldAnchor;
                         UpdateAnchorTimes(following);
                         return false;
@@ -609,13 +609,13 @@ namespace Gating
 
         internal void ResetRoute()
         {
-            for (RouteNode node = HeadNode.Previous; node != null; node = node.Previous)
+            for (RouteNode node = HeadNode.Next; node != null; node = node.Next)
                 if (node != EndNode)
                     RemovePartFromRoute(node.JobPart);
-            HeadNode.Next = null;
-            HeadNode.Previous = EndNode;
-            EndNode.Next = HeadNode;
-            EndNode.Previous = null;
+            HeadNode.Previous = null;
+            HeadNode.Next = EndNode;
+            EndNode.Previous = HeadNode;
+            EndNode.Next = null;
             AnchorNode = EndNode;
             RecalculateTotals();
         }
@@ -632,7 +632,7 @@ namespace Gating
                 if (VehicleResource.MaxDrivingTime.Ticks >= 0)
                     if (DrivingTicks > VehicleResource.MaxDrivingTime.Ticks)
                         return false;
-                if (!AreArrivalsFeasibleFrom(nodes[0].Next.Previous))
+                if (!AreArrivalsFeasibleFrom(nodes[0].Previous.Next))
                     return false;
             }
             return true;
@@ -643,7 +643,7 @@ namespace Gating
             if (ParentSolution.Problem.LeaveStartLocationAsLateAsPossible)
             {
                 HeadNode.ArrivalTicks = ComputeLatestStart();
-                UpdateTimes(HeadNode.Previous);
+                UpdateTimes(HeadNode.Next);
             }
             else UpdateTimes(node);
             UpdateLoads(node);
@@ -651,9 +651,9 @@ namespace Gating
 
         private void UpdateLoads(RouteNode node)
         {
-            for (; node != null; node = node.Previous)
+            for (; node != null; node = node.Next)
             {
-                RouteNode before = node.Next;
+                RouteNode before = node.Previous;
                 for (int i = 0; i < node.Load.Values.Length; i++)
                     node.Load.Values[i] = before.Load.Values[i] + node.JobPart.Loads.Values[i];
             }
@@ -662,9 +662,9 @@ namespace Gating
         internal void UpdateTimes(RouteNode node)
         {
             VRSolver.Problem problem = ParentSolution.Problem;
-            for (; node != null; node = node.Previous)
+            for (; node != null; node = node.Next)
             {
-                RouteNode before = node.Next;
+                RouteNode before = node.Previous;
                 node.ArrivalTicks = before.FinishTicks + problem.GetTimeDistance(VehicleResource, FindBackwardLocation(before), node.Location).Time;
                 node.ServiceTicks = node.JobPart.GetJobTime(VehicleResource);
             }
@@ -674,7 +674,7 @@ namespace Gating
         {
             double previousCost = Cost;
             UpdateCost();
-            ParentSolution._objectiveValue -= previousCost - Cost;
+            ParentSolution.RoutesCost -= previousCost - Cost;
         }
 
         internal double ExcessJobTimeCost()
@@ -718,7 +718,7 @@ namespace Gating
             {
                 if (node == target) return position;
                 position++;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return -1;
@@ -732,7 +732,7 @@ namespace Gating
             {
                 if (node.JobPart == part) return position;
                 position++;
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return -1;
@@ -755,8 +755,8 @@ namespace Gating
             double[] values = new double[load.Values.Length];
             for (int i = 0; i < values.Length; i++)
                 values[i] = load.Values[i];
-            node = node.Previous;
-            for (; node != null; node = node.Previous)
+            node = node.Next;
+            for (; node != null; node = node.Next)
             {
                 LoadVector.AddInto(values, node.JobPart.Loads.Values);
                 if (!VehicleResource.IsLoadFeasible(values))
@@ -767,7 +767,7 @@ namespace Gating
 
         bool AreArrivalsFeasibleFrom(RouteNode node)
         {
-            for (; node != null; node = node.Previous)
+            for (; node != null; node = node.Next)
                 if (!node.JobPart.IsArrivalFeasible(node.ArrivalTicks))
                     return false;
             return true;
@@ -777,17 +777,17 @@ namespace Gating
         {
             VRSolver.Problem problem = ParentSolution.Problem;
             long departure;
-            if (problem.LeaveStartLocationAsLateAsPossible && node.Next == HeadNode)
+            if (problem.LeaveStartLocationAsLateAsPossible && node.Previous == HeadNode)
                 departure = VehicleResource.EarliestStartTicks;
-            else departure = node.Next.FinishTicks;
+            else departure = node.Previous.FinishTicks;
             do
             {
-                VRSolver.TravelTime travel = problem.GetTimeDistance(VehicleResource, FindBackwardLocation(node.Next), node.Location);
+                VRSolver.TravelTime travel = problem.GetTimeDistance(VehicleResource, FindBackwardLocation(node.Previous), node.Location);
                 long arrival = departure + travel.Time;
                 if (!node.JobPart.IsArrivalFeasible(arrival))
                     return false;
                 departure = Math.Max(arrival, node.JobPart.WindowStartTicks) + node.JobPart.GetJobTime(VehicleResource);
-                node = node.Previous;
+                node = node.Next;
             }
             while (node != null);
             return true;
@@ -797,9 +797,9 @@ namespace Gating
         {
             if (part.PartIndex == 0)
             {
-                ParentSolution._jobStatus[part.Job.Index] = -1;
-                ParentSolution._unassignedJobCount++;
-                ParentSolution._unassignedPenalty += part.Job.UnassignedWeight;
+                ParentSolution.JobStatus[part.Job.Index] = -1;
+                ParentSolution.UnassignedJobCount++;
+                ParentSolution.UnassignedPenalty += part.Job.UnassignedWeight;
                 JobCount--;
             }
             StopCount--;
