@@ -10,64 +10,28 @@ namespace VRSolver
 	{
 		private RouteBuilder[] routes;
 
-		private double routesCost;
-
 		private int[] jobStatus;
-
-		private int unassignedJobCount;
-
-		private double unassignedPenalty;
 
 		private Dictionary<string, RouteBuilder> resRoutes;
 
 		internal RouteBuilder[] Routes => routes;
 
-		internal double UnassignedPenalty
-		{
-			get
-			{
-				return unassignedPenalty;
-			}
-			set
-			{
-				unassignedPenalty = value;
-			}
-		}
+		internal double UnassignedPenalty { get; set; }
 
 		internal int[] JobStatus => jobStatus;
 
-		internal int UnassignedJobCount
-		{
-			get
-			{
-				return unassignedJobCount;
-			}
-			set
-			{
-				unassignedJobCount = value;
-			}
-		}
+		internal int UnassignedJobCount { get; set; }
 
-		internal double RoutesCost
-		{
-			get
-			{
-				return routesCost;
-			}
-			set
-			{
-				routesCost = value;
-			}
-		}
+		internal double RoutesCost { get; set; }
 
 		public Solution(Problem problem)
 		{
 			problem.CheckArrayLengths();
 			Problem = problem;
-			unassignedJobCount = problem.Jobs.Length;
+			UnassignedJobCount = problem.Jobs.Length;
 			foreach (Job job in problem.Jobs)
 			{
-				unassignedPenalty += job.UnassignedWeight;
+				UnassignedPenalty += job.UnassignedWeight;
 			}
 			routes = new RouteBuilder[problem.Resources.Length];
 			for (int i = 0; i < routes.Length; i++)
@@ -85,9 +49,9 @@ namespace VRSolver
 
         public Problem Problem { get; private set; }
 
-        internal double TotalObjectiveFunctionValue => routesCost + unassignedPenalty;
+        internal double TotalObjectiveFunctionValue => RoutesCost + UnassignedPenalty;
 
-        public int JobsNotAssignedCount => unassignedJobCount;
+        public int JobsNotAssignedCount => UnassignedJobCount;
 
         public int ResourcesUsedCount
 		{
@@ -281,7 +245,7 @@ namespace VRSolver
 					}
 				}
 			}
-			result.UnassignedJobsCount = unassignedJobCount;
+			result.UnassignedJobsCount = UnassignedJobCount;
 			result.IdleTimeTotal = new TimeSpan(idleTicks);
 			result.LateTimeTotal = new TimeSpan(lateTicks);
 			result.WorkTimeTotal = new TimeSpan(workTicks);
@@ -717,7 +681,7 @@ namespace VRSolver
 				route.RecalculateTotals();
 				cost += route.Cost;
 			}
-			routesCost = cost;
+			RoutesCost = cost;
 		}
 
 		internal bool IsJobAssigned(int jIdx)
