@@ -11,12 +11,7 @@ public class ProblemLoaderTests : IDisposable
 
 	public ProblemLoaderTests() => Directory.CreateDirectory(dir);
 
-	public void Dispose()
-	{
-		Directory.Delete(dir, true);
-		foreach (string file in Directory.GetFiles(Path.GetDirectoryName(dir), Path.GetFileName(dir) + "\\*"))
-			File.Delete(file);
-	}
+	public void Dispose() => Directory.Delete(dir, true);
 
 	private string Write(string name, params string[] lines)
 	{
@@ -24,9 +19,6 @@ public class ProblemLoaderTests : IDisposable
 		File.WriteAllLines(path, lines);
 		return path;
 	}
-
-	/// <summary>The directory readers open dir + @"\Name.txt", which is a file of that name beside the folder here.</summary>
-	private void WriteBeside(string name, params string[] lines) => File.WriteAllLines(dir + "\\" + name, lines);
 
 	private static string Row(params object[] cells) => string.Join("\t", cells);
 
@@ -175,8 +167,8 @@ public class ProblemLoaderTests : IDisposable
 	[Fact]
 	public void DemoFolderLoadsResourcesJobsMatrixAndConstraints()
 	{
-		WriteBeside("Resource.txt", Row("VAN1", "52.0", "-1.0", "08:00", "18:00"), Row("VAN2", "52.0", "-1.0", "08:00", "18:00"));
-		WriteBeside("Jobs.txt",
+		Write("Resource.txt", Row("VAN1", "52.0", "-1.0", "08:00", "18:00"), Row("VAN2", "52.0", "-1.0", "08:00", "18:00"));
+		Write("Jobs.txt",
 			Row("J1", "J1-a", "52.1", "-1.1", "09:00", "12:00", "15"),
 			Row("J2", "J2-a", "52.2", "-1.2", "09:00", "17:00", "15"),
 			Row("J2", "J2-b", "52.1", "-1.1", "09:00", "17:00", "10"),
@@ -187,9 +179,9 @@ public class ProblemLoaderTests : IDisposable
 			for (int j = 0; j < points.Length; j++)
 				if (i != j)
 					matrix.Add(Row("VAN1", "x", points[i], points[j], "0", "0", 1000 * Math.Abs(i - j), 600 * Math.Abs(i - j)));
-		WriteBeside("Matrix.txt", matrix.ToArray());
-		WriteBeside("NotAssign.txt", Row("J1", "VAN2"));
-		WriteBeside("FixAssign.txt", Row("J3", "VAN2"));
+		Write("Matrix.txt", matrix.ToArray());
+		Write("NotAssign.txt", Row("J1", "VAN2"));
+		Write("FixAssign.txt", Row("J3", "VAN2"));
 
 		var problem = loader.LoadInstance(Path.Combine(dir, "demo1"));
 
@@ -213,10 +205,10 @@ public class ProblemLoaderTests : IDisposable
 
 	private void WriteTcFolder()
 	{
-		WriteBeside("Resource.txt", Row("Code", "Lat", "Lng", "Earliest", "Latest"),
+		Write("Resource.txt", Row("Code", "Lat", "Lng", "Earliest", "Latest"),
 			Row("VAN1", "52.0", "-1.0", "08:00", "18:00"), Row("VAN2", "52.0", "-1.1", "08:00", "18:00"));
 		string[] header = Enumerable.Range(0, 19).Select(i => "c" + i).ToArray();
-		WriteBeside("Jobs.txt", Row(header),
+		Write("Jobs.txt", Row(header),
 			Row("V1", "27/02/2018", "09:00", "12:00", "15", "52.1", "-1.1", "", "", "", "", "0", "NULL", "NULL", "NULL", "NULL", "NULL", "NULL", "NULL"),
 			Row("V2", "27/02/2018", "10:00", "13:00", "15", "52.2", "-1.2", "", "", "", "", "0", "R2", "KEY1", "08:00", "10:00", "52.3", "-1.3", "KEY1"));
 		string[] codes = { "VAN1", "VAN2", "V1", "V2", "KEY1" };
@@ -225,8 +217,8 @@ public class ProblemLoaderTests : IDisposable
 			foreach (string to in codes)
 				if (from != to)
 					matrix.Add(Row("", "", "", "", 5000, from, "", "", 600, to, "", ""));
-		WriteBeside("Matrix.txt", matrix.ToArray());
-		WriteBeside("ResourceSkills.txt", Row("Job", "Resource"), Row("V1", "VAN1"), Row("V2", "VAN2"));
+		Write("Matrix.txt", matrix.ToArray());
+		Write("ResourceSkills.txt", Row("Job", "Resource"), Row("V1", "VAN1"), Row("V2", "VAN2"));
 	}
 
 	[Fact]

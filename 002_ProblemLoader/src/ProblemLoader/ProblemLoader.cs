@@ -254,7 +254,7 @@ namespace ProblemLoader
             var coordStrSplit = new char[] { '|' };
             string line;
             int locationIndex = 0;
-            using (StreamReader infile = new StreamReader(dir + @"\locations.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "locations.txt")))
             {
                 int lineCounter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -285,7 +285,7 @@ namespace ProblemLoader
             var tt = new VRSolver.TravelTime[1, jobLocations.Count, jobLocations.Count];   // travel time and distance from depot to each job
 
             // Read distance and duration matrix file
-            using (StreamReader infile = new StreamReader(dir + @"\distances.txt.CAR.FINAL.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "distances.txt.CAR.FINAL.txt")))
             {
                 string headers = infile.ReadLine();
                 while ((line = infile.ReadLine()) != null)
@@ -340,7 +340,7 @@ namespace ProblemLoader
             // Load jobs, add as job to problem
             DateTime timeZero = new DateTime(2018, 12, 3, 0, 0, 0, 0);
 
-            using (StreamReader infile = new StreamReader(dir + @"\locations.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "locations.txt")))
             {
                 int lineCounter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -438,7 +438,7 @@ namespace ProblemLoader
 
             // *** LOAD AND PARSE UNIQUE JOB LOCATIONS ***
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 int lineCounter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -461,7 +461,7 @@ namespace ProblemLoader
                 infile.Close();
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Header not used
                 var header = infile.ReadLine();
@@ -501,7 +501,7 @@ namespace ProblemLoader
 
             var tt = new VRSolver.TravelTime[1, locations.Count, locations.Count];   // travel time and distance from depot to each job
 
-            using (StreamReader infile = new StreamReader(dir + @"\Matrix.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Matrix.txt")))
             {
                 // File is quarter-based format, so no dependent on start time of trip, use 0 time point
                 string header = infile.ReadLine();
@@ -553,7 +553,7 @@ namespace ProblemLoader
             // *** LOAD THE JOBS INTO THE SOLVER MODEL ***
 
             // Load JOB file header for timestamp
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Note - we take VOLUME date to be the same as the Jobs.txt date
                 var header = infile.ReadLine(); // Skip headers
@@ -573,7 +573,7 @@ namespace ProblemLoader
             // Now load all jobs from file
 
             int skipped = 0;
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Header not used
                 var header = infile.ReadLine();
@@ -690,7 +690,7 @@ namespace ProblemLoader
 
             // *** LOAD RESOURCES DATA AND ADD SHIFTS - 0 MINS DRIVE TIME FROM BASE ***
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 var header = infile.ReadLine();
                 while ((line = infile.ReadLine()) != null)
@@ -761,7 +761,7 @@ namespace ProblemLoader
             }
 
             // Allow (fix) assign
-            using (StreamReader infile = new StreamReader(dir + @"\ResourceSkills.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "ResourceSkills.txt")))
             {
                 var header = infile.ReadLine();
                 while ((line = infile.ReadLine()) != null)
@@ -820,7 +820,7 @@ namespace ProblemLoader
 
             // *** LOAD AND PARSE UNIQUE JOB LOCATIONS ***
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 int lineCounter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -842,7 +842,7 @@ namespace ProblemLoader
                 infile.Close();
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Header not used
                 var header = infile.ReadLine();
@@ -882,7 +882,7 @@ namespace ProblemLoader
 
             var tt = new VRSolver.TravelTime[1, locations.Count, locations.Count];   // travel time and distance from depot to each job
 
-            using (StreamReader infile = new StreamReader(dir + @"\Matrix.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Matrix.txt")))
             {
                 // File is quarter-based format, so no dependent on start time of trip, use 0 time point
                 string header = infile.ReadLine();
@@ -936,7 +936,7 @@ namespace ProblemLoader
 
             // Load JOB file header for timestamp
             DateTime fileDate = new DateTime();
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Note - we take VOLUME date to be the same as the Jobs.txt date
                 infile.ReadLine(); // Skip headers
@@ -955,7 +955,7 @@ namespace ProblemLoader
 
             // Now load all jobs from file
             int skipped = 0;
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 // Header not used
                 var header = infile.ReadLine();
@@ -1063,7 +1063,7 @@ namespace ProblemLoader
 
             // *** LOAD RESOURCES DATA AND ADD SHIFTS - 0 MINS DRIVE TIME FROM BASE ***
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 var header = infile.ReadLine();
                 while ((line = infile.ReadLine()) != null)
@@ -1134,7 +1134,7 @@ namespace ProblemLoader
             }
 
             // Allow (fix) assign
-            using (StreamReader infile = new StreamReader(dir + @"\ResourceSkills.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "ResourceSkills.txt")))
             {
                 var header = infile.ReadLine();
                 while ((line = infile.ReadLine()) != null)
@@ -1193,7 +1193,7 @@ namespace ProblemLoader
 
             // Create locations dictionary
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1212,7 +1212,7 @@ namespace ProblemLoader
                 infile.Close();
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1234,7 +1234,7 @@ namespace ProblemLoader
 
             var tt = new VRSolver.TravelTime[1, locations.Count, locations.Count];   // travel time and distance from depot to each job
 
-            using (StreamReader infile = new StreamReader(dir + @"\Matrix.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Matrix.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1296,7 +1296,7 @@ namespace ProblemLoader
             var rand = new Random(1);
             int skipped = 0;
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 int counter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -1381,7 +1381,7 @@ namespace ProblemLoader
                 }
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1430,9 +1430,9 @@ namespace ProblemLoader
 
             // Load the files for NOT ASSIGN constraints if they exists
             // NotAssign - operators may specify 'NA' - this is used to prevent assignment of a job to a Resource that cannot ever do that job (e.g. based on skillset)
-            if (File.Exists(dir + @"\NotAssign.txt"))
+            if (File.Exists(Path.Combine(dir, "NotAssign.txt")))
             {
-                using (StreamReader infile = new StreamReader(dir + @"\NotAssign.txt"))
+                using (StreamReader infile = new StreamReader(Path.Combine(dir, "NotAssign.txt")))
                 {
                     while ((line = infile.ReadLine()) != null)
                     {
@@ -1452,9 +1452,9 @@ namespace ProblemLoader
             }
 
             // Load the files for FIXED ASSIGN constraints if they exists
-            if (File.Exists(dir + @"\FixAssign.txt"))
+            if (File.Exists(Path.Combine(dir, "FixAssign.txt")))
             {
-                using (StreamReader infile = new StreamReader(dir + @"\FixAssign.txt"))
+                using (StreamReader infile = new StreamReader(Path.Combine(dir, "FixAssign.txt")))
                 {
                     while ((line = infile.ReadLine()) != null)
                     {
@@ -1513,7 +1513,7 @@ namespace ProblemLoader
 
             // Create locations dictionary
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1532,7 +1532,7 @@ namespace ProblemLoader
                 infile.Close();
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1554,7 +1554,7 @@ namespace ProblemLoader
 
             var tt = new VRSolver.TravelTime[1, locations.Count, locations.Count];   // travel time and distance from depot to each job
 
-            using (StreamReader infile = new StreamReader(dir + @"\Matrix.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Matrix.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1616,7 +1616,7 @@ namespace ProblemLoader
 
             int skipped = 0;
 
-            using (StreamReader infile = new StreamReader(dir + @"\Jobs.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Jobs.txt")))
             {
                 int counter = 0;
                 while ((line = infile.ReadLine()) != null)
@@ -1688,7 +1688,7 @@ namespace ProblemLoader
                 }
             }
 
-            using (StreamReader infile = new StreamReader(dir + @"\Resource.txt"))
+            using (StreamReader infile = new StreamReader(Path.Combine(dir, "Resource.txt")))
             {
                 while ((line = infile.ReadLine()) != null)
                 {
@@ -1736,9 +1736,9 @@ namespace ProblemLoader
             }
 
             // Load the files for NOT ASSIGN constraints if they exists
-            if (File.Exists(dir + @"\NotAssign.txt"))
+            if (File.Exists(Path.Combine(dir, "NotAssign.txt")))
             {
-                using (StreamReader infile = new StreamReader(dir + @"\NotAssign.txt"))
+                using (StreamReader infile = new StreamReader(Path.Combine(dir, "NotAssign.txt")))
                 {
                     while ((line = infile.ReadLine()) != null)
                     {
@@ -1758,9 +1758,9 @@ namespace ProblemLoader
             }
 
             // Load the files for FIXED ASSIGN constraints if they exists
-            if (File.Exists(dir + @"\FixAssign.txt"))
+            if (File.Exists(Path.Combine(dir, "FixAssign.txt")))
             {
-                using (StreamReader infile = new StreamReader(dir + @"\FixAssign.txt"))
+                using (StreamReader infile = new StreamReader(Path.Combine(dir, "FixAssign.txt")))
                 {
                     while ((line = infile.ReadLine()) != null)
                     {
