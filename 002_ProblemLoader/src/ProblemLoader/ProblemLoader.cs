@@ -769,9 +769,9 @@ namespace ProblemLoader
                     var items = line.Split(sep);
                     try
                     {
-                        string vehIn = items[0], jobIn = items[1];
+                        string jobIn = items[0], vehIn = items[1];
 
-                        rl.SetAllowAssign(vehIn, jobIn);
+                        rl.SetAllowAssign(jobIn, vehIn);
                     }
                     catch (Exception e)
                     {
@@ -1142,9 +1142,9 @@ namespace ProblemLoader
                     var items = line.Split(sep);
                     try
                     {
-                        string vehIn = items[0], jobIn = items[1];
+                        string jobIn = items[0], vehIn = items[1];
 
-                        rl.SetAllowAssign(vehIn, jobIn);
+                        rl.SetAllowAssign(jobIn, vehIn);
                     }
                     catch (Exception e)
                     {
@@ -1439,8 +1439,8 @@ namespace ProblemLoader
                         var items = line.Split(sep);
                         try
                         {
-                            string veh = items[0], job = items[1];
-                            rl.SetNotAssign(veh, job);
+                            string job = items[0], veh = items[1];
+                            rl.SetNotAssign(job, veh);
                         }
                         catch (Exception e)
                         {
@@ -1461,9 +1461,9 @@ namespace ProblemLoader
                         var items = line.Split(sep);
                         try
                         {
-                            string veh = items[0], job = items[1];
+                            string job = items[0], veh = items[1];
 
-                            rl.SetFixAssign(veh, job);
+                            rl.SetFixAssign(job, veh);
                         }
                         catch (Exception e)
                         {
@@ -1745,8 +1745,8 @@ namespace ProblemLoader
                         var items = line.Split(sep);
                         try
                         {
-                            string veh = items[0], job = items[1];
-                            rl.SetNotAssign(veh, job);
+                            string job = items[0], veh = items[1];
+                            rl.SetNotAssign(job, veh);
                         }
                         catch (Exception e)
                         {
@@ -1767,9 +1767,9 @@ namespace ProblemLoader
                         var items = line.Split(sep);
                         try
                         {
-                            string veh = items[0], job = items[1];
+                            string job = items[0], veh = items[1];
 
-                            rl.SetFixAssign(veh, job);
+                            rl.SetFixAssign(job, veh);
                         }
                         catch (Exception e)
                         {
@@ -1999,12 +1999,12 @@ namespace ProblemLoader
 
             foreach (KeyValuePair<int, HashSet<int>> kv in possibleRes)
             {
-                int vehID = kv.Key;
-                string jn = vehID.ToString();
-                foreach (int jobID in afterRes)
+                int jobID = kv.Key;
+                string jn = jobID.ToString();
+                foreach (int vehID in afterRes)
                 {
-                    if (!kv.Value.Contains(jobID))
-                        rl.SetNotAssign(jn, jobID.ToString());
+                    if (!kv.Value.Contains(vehID))
+                        rl.SetNotAssign(jn, vehID.ToString());
                 }
             }
 
