@@ -145,7 +145,7 @@ namespace VRSolverDesktop.Maps
             {
                 return;
             }
-            if (highlightedRoute >= 0 && highlightlayer != null)
+            if (highlightlayer != null)
             {
                 mapcontrol.Map.Layers.Remove(highlightlayer);
             }

@@ -90,6 +90,10 @@ namespace VRSolverDesktop.Windows
             object sender,
             RoutedEventArgs e)
         {
+            bool opened = mainWindow.OpenFile(openFileDialog.FileName, progressDialog);
+            progressDialog.Close();
+            if (opened)
+                this.Close();
         }//OpenFileProgressDialogLoaded
 
         private void updateMatrixButton_Click(object sender, RoutedEventArgs e)
